@@ -1,10 +1,8 @@
-using SimpleJSON;
 using System;
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
 using UnityEngine.UI;
-using Steamworks;
 using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
 

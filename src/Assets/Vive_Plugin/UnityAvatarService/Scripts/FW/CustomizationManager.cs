@@ -1,8 +1,6 @@
-using HTC.UnityPlugin.Vive;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using HTC.UnityPlugin.Utility;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,4 +1,3 @@
-using HTC.UnityPlugin.Utility;
 using UnityEngine;
 using UnityEngine.Rendering;
 
