@@ -477,7 +477,7 @@ public class Avatar2D : AvatarAnimCompBase {
     }
 
     void Update () {
-
+        UpdateModel();
     }
 
     //--------------------------------------------------------------------------

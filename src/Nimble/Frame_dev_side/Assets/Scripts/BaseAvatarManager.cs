@@ -2537,21 +2537,6 @@ public class BaseAvatarManager : MonoBehaviour
         InputEventHandler.THIS.EnterState(InputEventHandler.State.DeletePopup);
 	}
 
-	private void ChangeDirectoryPermissions(string dirname)
-	{
-		// set the attributes of each file
-		foreach (string file in Directory.GetFiles(dirname))
-		{
-			File.SetAttributes(file, FileAttributes.Normal);
-		}
-
-		// recursively set the attributes of each sub directory
-		foreach (string subDir in Directory.GetDirectories(dirname))
-		{
-			ChangeDirectoryPermissions(subDir);
-		}
-	}
-
 	public void DeleteAsset(bool value)
 	{
 		if (value && PreviousAvatar != null && CurrentAvatar != null)

@@ -1,0 +1,6 @@
+public enum DailyReward
+{
+    Login,
+    Loyalty,
+    Screenshot
+}

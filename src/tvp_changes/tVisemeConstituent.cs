@@ -1,0 +1,6 @@
+public struct tVisemeConstituent
+{
+    public eVisemeTypes nViseme;
+    public float fWeight;
+    public float fSmoothTime;
+}
