@@ -331,11 +331,11 @@ public static class MainScene
         GameObject newFace = Panel("NewFaceDetected", ui, false, typeof(RawImage));
         Label("Title", newFace.transform);
         Label("CalibrationDescription", newFace.transform);
-        Btn("CalibrateButton", newFace.transform, () => main.SetCalibrateUI(false));
+        Btn("CalibrateButton", newFace.transform, () => main.SetCalibrateUI(false, true));
         Label("ScanFace", newFace.transform);
         GameObject calibratePreview = Panel("CalibratePreviewPanel", ui, false);
         GameObject calibrateWidget = Sized(Ui("CalibrateCameraPreviewWidget", calibratePreview.transform, typeof(RawImage), typeof(AspectRatioFitter)), 480f, 640f);
-        GameObject calibrateMask = Btn("CalibrateFaceMask", calibratePreview.transform, () => main.SetCalibrateUI(false)).gameObject;
+        GameObject calibrateMask = Btn("CalibrateFaceMask", calibratePreview.transform, () => main.SetCalibrateUI(false, true)).gameObject;
 
         GameObject screenshot = Panel("ScreenshotPanel", ui, false);
         GameObject previewFrame = Panel("PreviewFrame", screenshot.transform, true);
@@ -393,6 +393,7 @@ public static class MainScene
         customization = Get<CustomizationManager>(Make("CustomizationManager", null, typeof(CustomizationManager)));
         props = Get<PropsManager>(Make("PropsManager", null, typeof(PropsManager)));
         GameObject cubemapCamera = Make("Main Camera", null, typeof(Camera), typeof(CopyOutputWithUI), typeof(DownscaleCommandBuffer));
+        cubemapCamera.tag = "MainCamera";
         Make("RawImage", null, typeof(RectTransform), typeof(RawImage));
         CubemapConvertor convertor = Get<CubemapConvertor>(Make("CubemapConvertor", null, typeof(CubemapConvertor)));
 

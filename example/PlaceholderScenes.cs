@@ -206,7 +206,6 @@ public static class PlaceholderScenes
         mesh.vertices = vertices;
         mesh.uv = uv;
         mesh.triangles = triangles.ToArray();
-        mesh.RecalculateBounds();
         return mesh;
     }
 

@@ -10,7 +10,7 @@ using UnityEngine.UI;
 // runs the frame loop and feeds it typed input (one command a line).
 public static class App
 {
-    public const string Usage = "commands: click NAME | key KEY | tap [X Y] | type NAME TEXT | frames N | show NAME   (NAME: object name or path A/B)";
+    public const string Usage = "commands: click NAME | key KEY | tap [X Y] | type NAME TEXT | frames N | show NAME   (NAME: an object name, or A/B: B below A)";
 
     public static void Boot(string persistentDataPath)
     {
@@ -33,7 +33,21 @@ public static class App
         throw new DirectoryNotFoundException("src/Assembly-CSharp.csproj not found above " + AppContext.BaseDirectory);
     }
 
+    // One typed command; an exception thrown by what it calls is logged and the loop goes on, as Unity does.
     public static void Command(string line)
+    {
+        try
+        {
+            Run(line);
+        }
+        catch (Exception e)
+        {
+            UnityHost.Exceptions.Add(e);
+            Console.Error.WriteLine(e.GetType().Name + " in " + line + ": " + e.Message + Environment.NewLine + e.StackTrace);
+        }
+    }
+
+    static void Run(string line)
     {
         string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0 || words[0].StartsWith("#"))
@@ -81,7 +95,7 @@ public static class App
             UnityHost.Frame();
     }
 
-    // An object by name or by path "A/B/C" (the last names under the first); active objects first.
+    // An object by name or "A/B/C" (C below B below A); active objects first.
     public static GameObject Find(string path)
     {
         return Candidates(path).FirstOrDefault();
@@ -117,14 +131,16 @@ public static class App
         return found;
     }
 
+    // The object's name is the last one; the others name ancestors, in order (not necessarily parent by parent).
     static bool PathEndsWith(Transform t, string[] names)
     {
-        for (int i = names.Length - 1; i >= 0; i--, t = t.parent)
+        int i = names.Length - 2;
+        for (t = t.parent; t != null && i >= 0; t = t.parent)
         {
-            if (t == null || t.name != names[i])
-                return false;
+            if (t.name == names[i])
+                i--;
         }
-        return true;
+        return i < 0;
     }
 
     static void Show(Transform t, int depth)

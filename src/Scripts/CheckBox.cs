@@ -57,7 +57,7 @@ public class CheckBox : MonoBehaviour
 
         for (int i = 0; i < nPersistantEventCount; i++)
         {
-            if ( this.Equals (ToggleButton.onClick.GetPersistentTarget(0)))
+            if ( this.Equals (ToggleButton.onClick.GetPersistentTarget(i)))
             {
                 alreadyAdded = true; //Already added it!
                 break;
@@ -193,7 +193,7 @@ public class CheckBox : MonoBehaviour
 
         if ( Type == CheckBoxType.CBT_CHANGE_RES )
         {
-            if ( MainScript.THIS.ResolutionState == MainScript.eResolutionState.RS_1_4TH )
+            if ( MainScript.THIS.ResolutionState != MainScript.eResolutionState.RS_FULL )
             {
                 MainScript.THIS.OnChangeResButton();
             }  
@@ -243,6 +243,11 @@ public class CheckBox : MonoBehaviour
             PlayerPrefs.SetString(LEFT_HANDED, IsOn ? "true" : "false" );
             PlayerPrefs.Save();
             MainScript.AnalyticsEvent("Option LEFT_HANDED turned ", "State", IsOn ? "ON" : "OFF");
+        }
+        else if (Type == CheckBoxType.CBT_AUTO_SAVE_MEDIA)
+        {
+            PlayerPrefs.SetString(AUTO_SAVE_MEDIA, IsOn ? "true" : "false");
+            PlayerPrefs.Save();
         }
 
 

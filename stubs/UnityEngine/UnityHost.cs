@@ -61,7 +61,7 @@ namespace UnityEngine
             ResetServices(persistentDataPath, resourcesRoot);
         }
 
-        // One frame in Unity's order: input; Start of new components; Update; coroutines; LateUpdate; rendering of the cameras;
+        // One frame in Unity's order: input; Start of new components; Update; coroutines; LateUpdate; canvas layout; rendering of the cameras;
         // OnRenderObject; WaitForEndOfFrame coroutines; pending Destroy; input cleared.
         public static void Frame(float deltaTime = 1f / 30f)
         {
@@ -80,6 +80,7 @@ namespace UnityEngine
                 SendToEnabled("Update", true);
                 Coroutine.RunPhase(false);
                 SendToEnabled("LateUpdate", true);
+                Canvas.ForceUpdateCanvases();
                 s_RenderObjectCalls = 0;
                 Camera.RenderCameras();
                 if (s_RenderObjectCalls == 0) RenderObjectPerCamera();

@@ -1501,6 +1501,8 @@ public class MainScript : MonoBehaviour
             {
                 SetCameraFacingFront(true);
             }
+
+            ToggleCameraFacingFrontUnity();
     }
 
     void UpdateCameraFacing()

@@ -108,6 +108,7 @@ public class ULSeeTrackerInterface : MonoBehaviour
         {
             m_lastStatus = status;
             MainScript.THIS.SetFaceDetectedState(bTracking);
+            MainScript.THIS.StartCalibrateScreenTimer(bTracking);
         }
     }
 

@@ -1415,7 +1415,7 @@ public class BaseAvatarManager : MonoBehaviour
             InputEventHandler.State currentState = InputEventHandler.THIS.GetCurrentState();
 			if (currentState == InputEventHandler.State.FullscreenSelectMenu)
 			{
-				OnOpenFullscreenSelectMenu(null);
+				OnOpenFullscreenSelectMenu(GetCurrentSelectionMenu());
 			}
 
 			CloseCurrentSelectionMenu();
@@ -1515,7 +1515,7 @@ public class BaseAvatarManager : MonoBehaviour
     {
         string[] names = PlayerPrefs.GetString(RECENTLY_LOADED_ASSETS, String.Empty).Split(' ');
 
-        for(int i=0; i<names.Length; ++i)
+        for(int i=names.Length - 1; i>=0; --i)
         {
             UpdateRecentWindow(names[i], false);
         }

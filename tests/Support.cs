@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using UnityEngine;
+using Xunit;
+
+// The engine stand-in is one static world: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+static class Support
+{
+	[DllImport("libc", CharSet = CharSet.Ansi)] static extern int setenv(string name, string value, int overwrite);
+	[DllImport("libc", CharSet = CharSet.Ansi)] static extern int unsetenv(string name);
+	[DllImport("FaceRig")] public static extern void FaceRigTest_SetDlcBought(string id, int bought);
+
+	// A setting seen by .NET and by the native stand-in (which reads it with getenv).
+	public static void SetEnv(string name, string value)
+	{
+		Environment.SetEnvironmentVariable(name, value);
+		if (value == null) unsetenv(name); else setenv(name, value, 1);
+	}
+
+	public static string NewDataFolder()
+	{
+		string dir = Path.Combine(Path.GetTempPath(), "facerig-tests", Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(dir);
+		return dir;
+	}
+
+	// The program as the start joins it: main scene, registered scenes, first frames.
+	public static string Boot(string dataFolder = null)
+	{
+		dataFolder = dataFolder ?? NewDataFolder();
+		App.Boot(dataFolder);
+		return dataFolder;
+	}
+
+	public static void Frames(int n) { App.Command("frames " + n); }
+
+	public static void NoExceptions()
+	{
+		Assert.True(UnityHost.Exceptions.Count == 0, string.Join("\n", UnityHost.Exceptions));
+	}
+}
