@@ -63,7 +63,7 @@ public static class MainScene
         return b;
     }
 
-    // A scroll view: ScrollRect on the object, a "Viewport" and its grid content (named as given), arrows beside it.
+    // A scroll view: ScrollRect on the object, a "Viewport" and its grid content (named as given), a scrollbar.
     static ScrollRect Scroll(string name, Transform parent, string contentName, bool horizontal, bool controller = true)
     {
         GameObject go = Panel(name, parent, true, typeof(ScrollRect));
@@ -127,8 +127,8 @@ public static class MainScene
         Transform ui = Panel("UI", c, true).transform;
         GameObject feed = Sized(Ui("UICameraFeed", ui, typeof(RawImage)), 480f, 640f);
         Ui("UICameraFeedOutline", feed.transform, typeof(Image));
-        Btn("ChangeCameraFacing", ui, main.ToggleCamera, main.ToggleCameraFacingFrontUnity);
-        Btn("ChangeCameraFacingNoFeed", ui, main.ToggleCamera, main.ToggleCameraFacingFrontUnity).gameObject.SetActive(false);
+        Btn("ChangeCameraFacing", ui, main.ToggleCamera);
+        Btn("ChangeCameraFacingNoFeed", ui, main.ToggleCamera).gameObject.SetActive(false);
         Label("FPSText", ui, "FPS");
 
         // interface buttons
@@ -138,7 +138,7 @@ public static class MainScene
         Button shopButton = Btn("ShopButton", top.transform, callbacks.OnOpenDlcShop);
         Btn("OptionsButton", top.transform, () => bam.OnOpenOptionsWindow());
         Button backButton = Btn("BackButton", top.transform, callbacks.OnBackButtonClick);
-        Button calibrateFacing = Btn("ChangeCameraFacingCalibrate", top.transform, main.ToggleCamera, main.ToggleCameraFacingFrontUnity);
+        Button calibrateFacing = Btn("ChangeCameraFacingCalibrate", top.transform, main.ToggleCamera);
         Button avatarsButton = Btn("AvatarsButton", bottom.transform, () => bam.OnToggleSelectionMenu());
         Button screenshotButton = Btn("ScreenshotButton", bottom.transform, () => main.OnScreenshotButtonClick(false));
         Button videoButton = Btn("VideoButton", bottom.transform, () => callbacks.OnVideoButtonClick(true));
@@ -310,8 +310,8 @@ public static class MainScene
         Btn("NoButton", deletePopup.transform);
         GameObject loading = Panel("LoadingScreen", ui, false, typeof(Image));
 
-        GameObject dailyLogin = Panel("DailyLoginPanel", ui, false, typeof(Image), typeof(Button));
-        Get<Button>(dailyLogin).onClick.AddPersistentListener(() => rewards.HideDailyLogin());
+        GameObject dailyLogin = Panel("DailyLoginPanel", ui, false, typeof(Image));
+        Btn("HideDailyLogin", dailyLogin.transform, () => rewards.HideDailyLogin());
         GameObject waiting = Panel("WaitingSavegamePanel", dailyLogin.transform, true);
         Label("DayInfo", waiting.transform);
         GameObject dayPanel = Ui("DayPanel", dailyLogin.transform);
@@ -532,6 +532,7 @@ public static class MainScene
         rewards.dayInfo = dayInfo.gameObject;
         rewards.locks = locks;
         rewards.RewardsForDays = new[] { 10, 15, 20, 25, 30, 40, 50 };
+        rewards.fillTime = 30f;
 
         customization.CustomizationMenu = customizationMenu;
         customization.CustomizationContentRoot = customizationContent;

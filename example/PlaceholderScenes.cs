@@ -46,9 +46,8 @@ public static class PlaceholderScenes
             declared.AddRange(shader[1..]);
         }
         UnityHost.RegisterScene("avatar01", () => Avatar3D("avatar01", false));
-        UnityHost.RegisterScene("avatar02_bundled", () => Avatar3D("avatar02", true));
+        UnityHost.RegisterScene("avatar02", () => Avatar3D("avatar02", true));
         UnityHost.RegisterScene("avatarmask01", () => FaceMaskAvatar("avatarmask01"));
-        UnityHost.RegisterScene("avatarlive2d01", () => Live2DAvatar());
         UnityHost.RegisterScene("Live2DScene", () => Live2DAvatar());
         UnityHost.RegisterScene("bg_2d_01", () => Background2D("bg_2d_01"));
         UnityHost.RegisterScene("bg_3d_01", () => Background3D("bg_3d_01"));

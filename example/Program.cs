@@ -170,6 +170,7 @@ public static class App
             case Slider slider: return "Slider " + slider.value;
             case CheckBox check: return "CheckBox " + (check.IsOn ? "on" : "off");
             case Animator animator: return DescribeAnimator(animator);
+            case LAppModelProxy proxy: return DescribeLive2D(proxy);
             case Renderer renderer: return DescribeMaterials(renderer);
             case Camera camera: return "Camera" + (camera.enabled ? "" : " disabled") + " at " + camera.transform.position + " fov " + camera.fieldOfView;
             case RectTransform rect: return rect.anchoredPosition == Vector2.zero ? null : "pos " + rect.anchoredPosition;
@@ -213,7 +214,25 @@ public static class App
         return s.ToString();
     }
 
-    static readonly string[] ColourProperties = { "_Color", "_MainColor", "_SecondaryColor" };
+    // The parameters Avatar2D drives.
+    static readonly string[] Live2DParameters =
+    {
+        "PARAM_ANGLE_X", "PARAM_ANGLE_Y", "PARAM_ANGLE_Z", "PARAM_BODY_ANGLE_X", "PARAM_EYE_L_OPEN", "PARAM_EYE_R_OPEN",
+        "PARAM_EYE_BALL_X", "PARAM_EYE_BALL_Y", "PARAM_BROW_L_Y", "PARAM_BROW_R_Y", "PARAM_MOUTH_OPEN_Y", "PARAM_MOUTH_FORM"
+    };
+
+    static string DescribeLive2D(LAppModelProxy proxy)
+    {
+        StringBuilder s = new StringBuilder("LAppModelProxy" + (proxy.enabled ? "" : " disabled") + " " + proxy.path);
+        LAppModel model = proxy.GetModel();
+        if (model == null)
+            return s.Append(" (no model)").ToString();
+        foreach (string name in Live2DParameters)
+            s.Append(' ').Append(name).Append('=').Append(model.getLive2DModel().getParamFloat(model.getLive2DModel().getParamIndex(name)).ToString("0.###"));
+        return s.ToString();
+    }
+
+    static readonly string[] ColourProperties = { "_Color", "_MainColor", "_SecondaryColor", "_AmbientDiffuse" };
 
     static string DescribeMaterials(Renderer renderer)
     {

@@ -1,5 +1,8 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using UnityEngine;
 using Xunit;
@@ -27,10 +30,38 @@ static class Support
 		return dir;
 	}
 
+	static readonly Dictionary<FieldInfo, object> s_StaticsAtStart = new Dictionary<FieldInfo, object>();
+
+	static Support()
+	{
+		foreach (Type type in typeof(MainScript).Assembly.GetTypes())
+		{
+			if (type.IsGenericTypeDefinition)
+				continue;
+			foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+			{
+				if (!field.IsLiteral && !field.IsInitOnly)
+					s_StaticsAtStart[field] = field.GetValue(null);
+			}
+		}
+	}
+
+	// The app's static fields as a new process has them (a second start in one test process sees no leftovers).
+	static void ResetAppStatics()
+	{
+		foreach (KeyValuePair<FieldInfo, object> entry in s_StaticsAtStart)
+		{
+			entry.Key.SetValue(null, entry.Value);
+			if (entry.Value is IList list && !list.IsFixedSize)
+				list.Clear();
+		}
+	}
+
 	// The program as the start joins it: main scene, registered scenes, first frames.
 	public static string Boot(string dataFolder = null)
 	{
 		dataFolder = dataFolder ?? NewDataFolder();
+		ResetAppStatics();
 		App.Boot(dataFolder);
 		return dataFolder;
 	}

@@ -122,14 +122,11 @@ namespace UnityEngine
             return layerIndex == 0 ? 1f : 0f;
         }
 
+        // An index outside the controller's layers is ignored.
         public void SetLayerWeight(int layerIndex, float weight)
         {
-            if (layerIndex < 0 || layerIndex >= layerCount)
-            {
-                Debug.LogError("Invalid Layer Index '" + layerIndex + "'");
-                return;
-            }
-            m_LayerWeights[layerIndex] = weight;
+            if (layerIndex >= 0 && layerIndex < layerCount)
+                m_LayerWeights[layerIndex] = weight;
         }
 
         public void SetFloat(string name, float value) => m_Values[StringToHash(name)] = value;

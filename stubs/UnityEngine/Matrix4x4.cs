@@ -11,15 +11,7 @@ namespace UnityEngine
         public float m02, m12, m22, m32;
         public float m03, m13, m23, m33;
 
-        public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
-        {
-            m00 = column0.x; m10 = column0.y; m20 = column0.z; m30 = column0.w;
-            m01 = column1.x; m11 = column1.y; m21 = column1.z; m31 = column1.w;
-            m02 = column2.x; m12 = column2.y; m22 = column2.z; m32 = column2.w;
-            m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
-        }
-
-        public static Matrix4x4 zero => new Matrix4x4();
+        static Matrix4x4 zero => new Matrix4x4();
 
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
@@ -30,7 +22,7 @@ namespace UnityEngine
         }
 
         // Column-major linear index: index = row + column * 4.
-        public float this[int index]
+        float this[int index]
         {
             get
             {
@@ -94,7 +86,7 @@ namespace UnityEngine
             m10 * v.x + m11 * v.y + m12 * v.z,
             m20 * v.x + m21 * v.y + m22 * v.z);
 
-        public static Matrix4x4 Rotate(Quaternion q)
+        static Matrix4x4 Rotate(Quaternion q)
         {
             float x2 = q.x * 2f, y2 = q.y * 2f, z2 = q.z * 2f;
             float xx = q.x * x2, yy = q.y * y2, zz = q.z * z2;
@@ -124,7 +116,7 @@ namespace UnityEngine
         // General 4x4 inverse (Laplace expansion by 2x2 minors, in double precision). Singular -> zero matrix.
         public Matrix4x4 inverse => Inverse(this);
 
-        public static Matrix4x4 Inverse(Matrix4x4 m)
+        static Matrix4x4 Inverse(Matrix4x4 m)
         {
             double a00 = m.m00, a01 = m.m01, a02 = m.m02, a03 = m.m03;
             double a10 = m.m10, a11 = m.m11, a12 = m.m12, a13 = m.m13;

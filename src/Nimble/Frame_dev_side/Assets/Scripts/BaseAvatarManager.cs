@@ -2480,6 +2480,8 @@ public class BaseAvatarManager : MonoBehaviour
 	public void OnPostLoadAvatar()
 	{
 		AnimatedNormals.THIS.OnPostLoadAvatar();
+		if (CustomizationManager.THIS != null)
+			CustomizationManager.THIS.OnPostLoadAvatar();
 
 		string NewAvatarName = "Unknown";
         if (CurrentAvatar != null)
