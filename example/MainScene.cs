@@ -300,7 +300,11 @@ public static class MainScene
         Label("ProgressText", downloadLive2D.transform);
         Ui("ProgressBar", downloadLive2D.transform, typeof(Slider));
         Label("ZipTaskStatus", downloadLive2D.transform);
-        GameObject tutorial = Panel("DownloadCustomLive2DTutorialPanel", ui, false, typeof(ScrollRect), typeof(ScrollRectController));
+        GameObject tutorialHolder = Panel("DownloadCustomLive2DTutorial", ui, true);
+        Ui("LeftArrow", tutorialHolder.transform, typeof(Image));
+        Ui("RightArrow", tutorialHolder.transform, typeof(Image));
+        GameObject tutorial = Scroll("DownloadCustomLive2DTutorialPanel", tutorialHolder.transform, "TutorialContent", true).gameObject;
+        tutorial.SetActive(false);
 
         // popups and panels
         GameObject deletePopup = Panel("DeleteAssetPopup", ui, false);

@@ -91,8 +91,8 @@ public static class PlaceholderScenes
         Bone("BipLEye", head.transform, new Vector3(-0.03f, 1.65f, 0.08f));
         Bone("BipREye", head.transform, new Vector3(0.03f, 1.65f, 0.08f));
         GameObject jaw = Bone("BipJaw", head.transform, new Vector3(0f, 1.58f, 0.02f));
-        Bone("BipLCheek", head.transform, new Vector3(-0.05f, 1.55f, 0.07f));
-        Bone("BipRCheek", head.transform, new Vector3(0.05f, 1.55f, 0.07f));
+        GameObject leftCheek = Bone("BipLCheek", head.transform, new Vector3(-0.05f, 1.55f, 0.07f));
+        GameObject rightCheek = Bone("BipRCheek", head.transform, new Vector3(0.05f, 1.55f, 0.07f));
         for (int i = 0; i < 5; i++)
         {
             Bone("BipLEyebrow_" + i, head.transform, new Vector3(-0.015f - 0.0075f * i, 1.69f, 0.085f));
@@ -115,7 +115,7 @@ public static class PlaceholderScenes
         GameObject body = Make("Body", model.transform, typeof(SkinnedMeshRenderer));
         SkinnedMeshRenderer skin = body.GetComponent<SkinnedMeshRenderer>();
         skin.sharedMesh = SkinMesh();
-        skin.bones = new[] { head.transform, jaw.transform };
+        skin.bones = new[] { head.transform, jaw.transform, leftCheek.transform, rightCheek.transform };
         skin.material = Mat("Body", Color.white);
         GameObject hair = Make("Hair", model.transform, typeof(MeshFilter), typeof(MeshRenderer));
         hair.GetComponent<MeshFilter>().mesh = SkinMesh();
@@ -132,10 +132,10 @@ public static class PlaceholderScenes
         AddCustomization(model, "Hair", Customization.CustomizationType.CT_HAIR, hair.GetComponent<MeshRenderer>().sharedMaterial.GetColor("_MainColor"), hair);
         AddCustomization(model, "Eyes", Customization.CustomizationType.CT_EYES, new Color(0.2f, 0.4f, 0.8f, 1f), eyes);
 
-        // the clip named by the blended-normals config (Resources/BlendedNormals/<name>)
+        // the clip named by the blended-normals config (Resources/BlendedNormals/<name>): BipJaw slides along the head's X axis
         AnimationClip clip = new AnimationClip();
         clip.name = "Clip";
-        clip.length = 1f;
+        clip.SetCurve("Character/BipHead/BipJaw", typeof(Transform), "localPosition.x", AnimationCurve.Linear(0f, 0f, 1f, 0.01f));
         DefineAnimator(model.GetComponent<Animator>(), new[] { "Base Layer" }, new string[0], new string[0], new[] { clip });
 
         ArtistCameras(root.transform, new Vector3(0f, 1.6f, 1.2f));
@@ -177,7 +177,7 @@ public static class PlaceholderScenes
         BoneWeight[] weights = new BoneWeight[mesh.vertexCount];
         for (int i = 0; i < weights.Length; i++)
         {
-            weights[i].boneIndex0 = i < 3 ? 1 : 0;
+            weights[i].boneIndex0 = i < 3 ? 1 : i == 3 ? 2 : i == 5 ? 3 : 0;
             weights[i].weight0 = 1f;
         }
         mesh.boneWeights = weights;

@@ -1,6 +1,7 @@
-// Stand-in for Unity's animation API (Animator, RuntimeAnimatorController, AnimationClip, Animation): records values, no posing.
+// Stand-in for Unity's animation API (Animator, RuntimeAnimatorController, AnimationClip, AnimationCurve, Animation): clips pose Transform.localPosition curves, Animator records values.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 
 namespace UnityEngine
@@ -30,19 +31,66 @@ namespace UnityEngine
         public AnimationClip[] animationClips = new AnimationClip[0];
     }
 
+    public struct Keyframe
+    {
+        public float time;
+        public float value;
+
+        public Keyframe(float time, float value) { this.time = time; this.value = value; }
+    }
+
+    public class AnimationCurve
+    {
+        public Keyframe[] keys;
+
+        public AnimationCurve(params Keyframe[] keys) => this.keys = keys;
+
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
+            new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
+
+        // Linear between keys (sorted by time), held before the first and after the last.
+        public float Evaluate(float time)
+        {
+            if (keys.Length == 0) return 0f;
+            if (time <= keys[0].time) return keys[0].value;
+            for (int i = 1; i < keys.Length; i++)
+                if (time <= keys[i].time)
+                    return Mathf.LerpUnclamped(keys[i - 1].value, keys[i].value, (time - keys[i - 1].time) / (keys[i].time - keys[i - 1].time));
+            return keys[keys.Length - 1].value;
+        }
+    }
+
     public class AnimationClip : Object
     {
-        // Set by whoever builds the clip (the avatar scene), in seconds.
-        public float length;
+        static readonly string[] PositionProperties = { "localPosition.x", "localPosition.y", "localPosition.z" };
+        readonly List<(string path, int axis, AnimationCurve curve)> m_Curves = new List<(string, int, AnimationCurve)>();
+        float m_Length;
 
-        // No pose is applied; the last sample is recorded.
-        public GameObject lastSampledObject { get; private set; }
-        public float lastSampledTime { get; private set; }
+        // In seconds: as set by whoever builds the clip, else the last key time of its curves.
+        public float length
+        {
+            get => m_Length != 0f || m_Curves.Count == 0 ? m_Length : m_Curves.Max(c => c.curve.keys.Length > 0 ? c.curve.keys[^1].time : 0f);
+            set => m_Length = value;
+        }
+
+        // Only Transform "localPosition.x/.y/.z" curves; relativePath "" is the sampled object itself, "a/b" a descendant.
+        public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
+        {
+            int axis = Array.IndexOf(PositionProperties, propertyName);
+            if (type == typeof(Transform) && axis >= 0 && curve != null)
+                m_Curves.Add((relativePath, axis, curve));
+        }
 
         public void SampleAnimation(GameObject go, float time)
         {
-            lastSampledObject = go;
-            lastSampledTime = time;
+            foreach (var c in m_Curves)
+            {
+                Transform t = c.path == "" ? go.transform : go.transform.Find(c.path);
+                if (t == null) continue;
+                Vector3 p = t.localPosition;
+                float v = c.curve.Evaluate(time);
+                t.localPosition = new Vector3(c.axis == 0 ? v : p.x, c.axis == 1 ? v : p.y, c.axis == 2 ? v : p.z);
+            }
         }
     }
 
