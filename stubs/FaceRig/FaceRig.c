@@ -23,7 +23,7 @@
  *   confidence=              retargeting confidence 0..1 [1]
  *   lips=x,y,...             12 outer-lip points: left corner, 5 upper lip, right corner, 5 lower lip [0]
  *   browL=x,y,... browR=...  5 points of each eyebrow [0]
- *                            (lips and brows: offsets from the neutral face, in units of the contour's length, y up)
+ *                            (offsets from the neutral face, in units of the contour's length; lips y down as in the image, brows y up)
  *   mask0= .. mask4=         a face of the face-mask tracker: pitch,yaw,roll,mouthOpen followed by the 68 landmarks
  *                            x0,y0,...,x67,y67 (the usual 68-point order) in image units: centred, divided by half
  *                            the image's longer side, y up [face not tracked]
