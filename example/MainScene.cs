@@ -526,7 +526,7 @@ public static class MainScene
         bam.LoadingScreen = loading;
         bam.MainCamera = mainCam;
         bam.InputFilterComp = Get<InputFilter>(inputFilter);
-        bam.Live2DCustomAvatarsPath = "Live2D";
+        bam.Live2DCustomAvatarsPath = "Live2D/";
 
         rewards.loyaltyBarPanel = loyaltyBarPanel;
         rewards.loyaltyBar = loyaltyBar;

@@ -136,14 +136,14 @@ namespace UnityEngine
         }
 
         // Depth first over this object and its descendants, active objects only.
-        public T GetComponentInChildren<T>()
+        public T GetComponentInChildren<T>(bool includeInactive = false)
         {
-            if (!activeInHierarchy) return default(T);
+            if (!includeInactive && !activeInHierarchy) return default(T);
             T found = GetComponent<T>();
             if (found != null) return found;
             foreach (Transform child in transform.m_Children)
             {
-                found = child.gameObject.GetComponentInChildren<T>();
+                found = child.gameObject.GetComponentInChildren<T>(includeInactive);
                 if (found != null) return found;
             }
             return default(T);

@@ -108,7 +108,7 @@ public class ULSeeTrackerInterface : MonoBehaviour
         {
             m_lastStatus = status;
             MainScript.THIS.SetFaceDetectedState(bTracking);
-            MainScript.THIS.StartCalibrateScreenTimer(bTracking);
+            MainScript.THIS.StartCalibrateScreenTimer(!bTracking);
         }
     }
 

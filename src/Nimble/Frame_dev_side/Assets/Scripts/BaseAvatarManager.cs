@@ -2519,7 +2519,7 @@ public class BaseAvatarManager : MonoBehaviour
         Avatar avatarToDel = GetAvatar(SelectedAvatarObject.transform.parent.name);
         if (avatarToDel == null) return;
 
-		Text Title = VPUtils.FindInChildren(DeleteAssetPopup.transform, "Title").gameObject.GetComponentInChildren<Text>();
+		Text Title = VPUtils.FindInChildren(DeleteAssetPopup.transform, "Title").gameObject.GetComponentInChildren<Text>(true);
 		Title.text = LocalizationManager.THIS.GetLocalizedString("txt_deleteAvatarTitle");
 
 		Text Description = VPUtils.FindInChildren(DeleteAssetPopup.transform, "Description").gameObject.GetComponent<Text>();
