@@ -145,6 +145,8 @@ public static class MainScene
         Button calibrateButton = Btn("CalibrateButton", bottom.transform, () => main.SetCalibrateUI(true, true));
         Btn("PropsButton", bottom.transform, () => props.OnAddProp());
         Btn("CustomizeButton", bottom.transform, () => customization.Toggle());
+        Btn("OXJ_Action1", bottom.transform, () => InputFilter.THIS.TriggerSpecialAction(1));
+        Btn("OXJ_Action2", bottom.transform, () => InputFilter.THIS.TriggerSpecialAction(2));
         GameObject useInfo = Panel("AvatarUseInfo", iface.transform, false, typeof(Image));
         Label("AvatarUseInfoText", useInfo.transform);
         GameObject loyaltyBarPanel = Panel("LoyaltyBarPanel", iface.transform, false);

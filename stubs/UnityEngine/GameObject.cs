@@ -349,6 +349,17 @@ namespace UnityEngine
                 }
                 return list;
             }
+            if (engine && t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Dictionary<,>))
+            {
+                var dict = (IDictionary)Activator.CreateInstance(t);
+                map[v] = dict;
+                foreach (DictionaryEntry entry in (IDictionary)v)
+                {
+                    object e = CloneValue(entry.Value, map, engine, depth + 1);
+                    dict[entry.Key] = e == Skip ? entry.Value : e;
+                }
+                return dict;
+            }
             if (depth < 8 && (IsEngineType(t) || (!IsSystemType(t) && t.IsDefined(typeof(SerializableAttribute), false))))
             {
                 object copy = MemberwiseCloneMethod.Invoke(v, null);

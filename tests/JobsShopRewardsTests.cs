@@ -1,0 +1,184 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Runtime.InteropServices;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+// The shop, rewards, promotions and ads jobs J16-J20, driven through the start as a user does.
+public class JobsShopRewardsTests : IDisposable
+{
+	[DllImport("FaceRig")] static extern void setTimeString(string str, int rewardType);
+	[DllImport("FaceRig")] static extern void setDayCount(int count);
+	[DllImport("FaceRig")] static extern void setLoyaltyPoints(int number);
+
+	const string TimeUrl = "http://www.timeapi.org/utc/now";
+	string folder = Support.NewDataFolder();
+
+	public JobsShopRewardsTests()
+	{
+		Support.SetEnv("UNITY_URL_MAP", TimeUrl + "=file:///nonexistent/t4-time.txt");
+	}
+
+	public void Dispose()
+	{
+		Support.SetEnv("UNITY_URL_MAP", null);
+		Support.SetEnv("FACERIG_DLC_FILE", null);
+		Support.FaceRigTest_SetDlcBought("custom_live2d_and", 0);
+	}
+
+	// Boots with the store's catalogue (custom Live2D pack, one avatar), dismisses the daily login and the intro.
+	void StartApp()
+	{
+		string file = Path.Combine(folder, "catalogue.txt");
+		File.WriteAllLines(file, new[] { ShopTests.Item("custom_live2d_and", 200), ShopTests.Item("avatar05_and") });
+		Support.SetEnv("FACERIG_DLC_FILE", file);
+		Support.Boot(folder);
+		App.Command("click HideDailyLogin");
+		App.Command("tap");
+	}
+
+	static void OpenLive2DMenu()
+	{
+		App.Command("click AvatarsButton");
+		App.Command("click CategoryContent/Live2D");
+		Support.Frames(10);
+	}
+
+	static string[] Items(string window)
+	{
+		return App.Find(window + "/Viewport/Content").transform.Cast<Transform>().Select(t => t.name).ToArray();
+	}
+
+	// The locked custom-Live2D menu item opens the shop on its preview; buying it with money fails (the store answers unpaid):
+	// nothing is owned and the menu item stays locked.
+	[Fact]
+	public void J16_UnavailableItemRedirectsToItsPreviewAndBuyingFails()
+	{
+		StartApp();
+		OpenLive2DMenu();
+		App.Command("click unavailable_custom_live2d");
+		Support.Frames(12);
+		Assert.Equal(InputEventHandler.State.DlcShopPreview, InputEventHandler.THIS.GetCurrentState());
+		Assert.True(App.Find("DlcWindow").activeSelf);
+		Assert.Equal("Custom Live2D avatars", App.Find<Text>("PreviewPanel/Title").text);
+
+		App.Command("click PreviewPanel/BuyButton");
+		Support.Frames(10);
+		Assert.False(InAppPurchasesManager.IsDlcOwned("custom_live2d_and"));
+		Assert.False(InAppPurchasesManager.THIS.AreCustomLive2DAvailable());
+		Assert.Equal(new[] { "avatarlive2d01", "unavailable_custom_live2d" }, Items("Live2DWindow"));
+		Support.NoExceptions();
+	}
+
+	// Owned custom Live2D: the menu's add button opens the download panel; a file:// zip is unzipped into the Live2D folder,
+	// the menu gets the avatar, a notification tells; choosing it loads the model from the Live2D folder.
+	[Fact]
+	public void J17_CustomLive2DImportAndLoad()
+	{
+		Support.FaceRigTest_SetDlcBought("custom_live2d_and", 1);
+		StartApp();
+		string zip = Path.Combine(folder, "koi.zip");
+		using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+		{
+			foreach (string entry in new[] { "koi.model", "koi.png" })
+				using (StreamWriter w = new StreamWriter(archive.CreateEntry(entry).Open()))
+					w.Write("data of " + entry);
+		}
+		OpenLive2DMenu();
+		App.Command("click Live2DWindow/custom_live2d");
+		Assert.True(App.Find("DownloadCustomLive2DPanel").activeSelf);
+		App.Command("type UrlInput " + new Uri(zip).AbsoluteUri);
+		App.Command("click DownloadButton");
+		Text status = App.Find<Text>("ZipTaskStatus");
+		for (int i = 0; i < 200 && status.text != "Done"; i++)
+		{
+			System.Threading.Thread.Sleep(5);
+			Support.Frames(1);
+		}
+		Assert.Equal(new[] { "avatarlive2d01", "avatarlive2dkoi", "custom_live2d" }, Items("Live2DWindow"));
+		Assert.Equal("Custom Live2D Avatar downloaded", App.Find<Text>("NotificationText").text);
+
+		InAppPurchasesManager.THIS.OnDownloadCustomLive2DAvatar();
+		App.Command("click Live2DWindow/avatarlive2dkoi");
+		Support.Frames(4);
+		Assert.Equal(Path.Combine(BaseAvatarManager.THIS.Live2DAssetsPath, "avatarlive2dkoi", "koi.model"), Path.GetFullPath(App.Find<LAppModelProxy>("AvatarRoot").path));
+		Support.NoExceptions();
+	}
+
+	// First login with 200 points already: no first-time bonus (only below FirstRewardLogin), day 1 gives 10; hiding the panel
+	// gives nothing more and starts the loyalty bar, which after its fill time gives DailyLoginRewardValue once.
+	[Fact]
+	public void J18_FirstLoginWithPointsThenLoyaltyBarOnce()
+	{
+		setTimeString("0", (int)DailyReward.Login);
+		setTimeString("0", (int)DailyReward.Loyalty);
+		setDayCount(0);
+		setLoyaltyPoints(200);
+		Support.Boot(folder);
+		Assert.Equal("Day 1: collect 10 CREDS", App.Find<Text>("DayInfoText").text);
+		Assert.Equal(210, MainScript.THIS.GetLPs());
+
+		RewardsScript.THIS.fillTime = 1f;
+		App.Command("click HideDailyLogin");
+		Assert.Equal(210, MainScript.THIS.GetLPs());
+		Assert.True(App.Find("LoyaltyBarPanel").activeSelf);
+		Support.Frames(30);
+		Assert.False(App.Find("LoyaltyBarPanel").activeSelf);
+		Support.Frames(30);
+		Assert.Equal(220, MainScript.THIS.GetLPs());
+		Support.NoExceptions();
+	}
+
+	// The promo server (PromoURL mapped to a local file) badges the promoted pack in the shop and schedules the generic promo
+	// notifications: 6, every 14 days from the first multiple of 14 days after the month's start, alternating the 2 messages.
+	[Fact]
+	public void J19_PromoBadgesPackAndSchedulesNotifications()
+	{
+		string promo = Path.Combine(folder, "promo.txt");
+		File.WriteAllText(promo, "{\"productId\":\"custom_live2d\",\"loyaltyDiscount\":-50,\"moneyDiscount\":0,\"startDate\":\"2000-01-01\",\"endDate\":\"2099-12-31\"}\n");
+		Support.SetEnv("UNITY_URL_MAP", TimeUrl + "=file:///nonexistent/t4-time.txt;https://promo.example/fb/js/promo.php=" + new Uri(promo).AbsoluteUri);
+		TextWriter console = Console.Out;
+		StringWriter output = new StringWriter();
+		Console.SetOut(output);
+		try
+		{
+			StartApp();
+		}
+		finally
+		{
+			Console.SetOut(console);
+		}
+		string[] scheduled = output.ToString().Split('\n').Where(l => l.Contains("PushNotificationManager.AddLocalNotification")).ToArray();
+		DateTime start = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
+		int n = (int)((DateTime.Now - start).TotalDays / 14) + 1;
+		Assert.Equal(Enumerable.Range(n, 6).Select(k => start.AddDays(14 * k).ToString("yyyy-MM-dd HH:mm:ss") + ")"), scheduled.Select(l => l.Trim().Substring(l.Trim().Length - 20)));
+		Assert.Equal(2, scheduled.Select(l => l.Split(", ")[2]).Distinct().Count());
+
+		App.Command("click ShopButton");
+		Support.Frames(12);
+		Assert.True(App.Find("PackContentWindow/custom_live2d_and/PackPromoState").activeSelf);
+		Support.NoExceptions();
+	}
+
+	// Banner shown (150 of 1920 px): ObjectsToMove go up 2560 * 150 / 1920 = 200, ObjectsToScale start above the banner;
+	// ToggleAds(false) puts them back.
+	[Fact]
+	public void J20_AdsMoveTheUiForTheBanner()
+	{
+		StartApp();
+		RectTransform bottom = (RectTransform)App.Find("BottomSurface").transform;
+		RectTransform widget = (RectTransform)App.Find("MainRenderTargetWidget").transform;
+		Support.Frames(16);
+		Assert.Equal(new Vector2(0f, 200f), bottom.anchoredPosition);
+		Assert.Equal(new Vector2(0f, 150f / 1920f), widget.anchorMin);
+		Assert.Equal(new Vector2(0.5f, 0.5f - 0.5f * 150f / 1920f), widget.pivot);
+
+		AdsUI.THIS.ToggleAds(false);
+		Assert.Equal(Vector2.zero, bottom.anchoredPosition);
+		Assert.Equal(Vector2.zero, widget.anchorMin);
+		Support.NoExceptions();
+	}
+}
