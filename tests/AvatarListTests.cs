@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
@@ -62,5 +63,16 @@ public class AvatarListTests
 		}
 
 		Assert.Equal(expected, BaseAvatarManager.THIS.CheckIfAvailable(name, BaseAvatarManager.eLoadingType.AVATAR));
+	}
+
+	// The recent list is saved newest first and rebuilt in that order at the next start (the loaded avatar moves to the front).
+	[Fact]
+	public void RecentListKeepsItsOrderAcrossStarts()
+	{
+		string folder = Support.NewDataFolder();
+		File.WriteAllText(Path.Combine(folder, "PlayerPrefs.txt"), BaseAvatarManager.RECENTLY_LOADED_ASSETS + "\ts\tavatar02 avatarmask01 avatar01 \n");
+		Support.Boot(folder);
+		Support.Frames(5);
+		Assert.Equal(new[] { "avatar01", "avatar02", "avatarmask01" }, App.Find("RecentWindow/Viewport/Content").transform.Cast<Transform>().Select(t => t.name).ToArray());
 	}
 }

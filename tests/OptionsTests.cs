@@ -54,6 +54,12 @@ public class OptionsTests
 		Assert.True(App.Find("Interface_FaceRig").transform.localScale.x < 0f);
 		Assert.True(Check("WifiDownloadOption").IsOn);
 		Assert.True(Check("AutoSaveMediaOption").IsOn);
+
+		App.Command("click OptionsButton");
+		Support.Frames(12);
+		App.Command("click HDOption/Toggle");
+		Assert.True(Check("HDOption").IsOn);
+		Assert.Equal(MainScript.eResolutionState.RS_1_4TH, MainScript.THIS.ResolutionState);
 		Support.NoExceptions();
 	}
 

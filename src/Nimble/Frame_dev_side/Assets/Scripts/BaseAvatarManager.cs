@@ -1415,7 +1415,7 @@ public class BaseAvatarManager : MonoBehaviour
             InputEventHandler.State currentState = InputEventHandler.THIS.GetCurrentState();
 			if (currentState == InputEventHandler.State.FullscreenSelectMenu)
 			{
-				OnOpenFullscreenSelectMenu(GetCurrentSelectionMenu());
+				OnOpenFullscreenSelectMenu(null);
 			}
 
 			CloseCurrentSelectionMenu();
