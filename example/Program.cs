@@ -259,7 +259,7 @@ public static class Program
     {
         App.Boot(args.Length > 0 ? args[0] : Path.Combine(Environment.CurrentDirectory, "PersistentData"));
         string line;
-        while ((line = Console.ReadLine()) != null)
+        while (!UnityHost.QuitRequested && (line = Console.ReadLine()) != null)
             App.Command(line);
         UnityHost.Quit();
     }

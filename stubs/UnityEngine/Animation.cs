@@ -9,9 +9,7 @@ namespace UnityEngine
     public enum AnimatorControllerParameterType
     {
         Float = 1,
-        Int = 3,
-        Bool = 4,
-        Trigger = 9
+        Bool = 4
     }
 
     public class AnimatorControllerParameter
@@ -96,17 +94,9 @@ namespace UnityEngine
 
     public struct AnimatorStateInfo
     {
-        internal string m_Name;
-        internal string m_LayerName;
         internal float m_NormalizedTime;
-        internal float m_Length;
 
         public float normalizedTime => m_NormalizedTime;
-        public float length => m_Length;
-
-        // The state's name, alone or prefixed by its layer's name ("Layer.State").
-        public bool IsName(string name) =>
-            m_Name != null && (name == m_Name || (m_LayerName != null && name == m_LayerName + "." + m_Name));
     }
 
     public class Animator : Behaviour
@@ -210,9 +200,6 @@ namespace UnityEngine
             float start = s != null ? s.startNormalizedTime : 0f;
             return new AnimatorStateInfo
             {
-                m_Name = name,
-                m_LayerName = GetLayerName(layerIndex),
-                m_Length = length,
                 m_NormalizedTime = start + (Time.time - startTime) / length
             };
         }
@@ -230,11 +217,8 @@ namespace UnityEngine
 
     public class Animation : Behaviour
     {
-        public bool isPlaying { get; private set; }
-
         public bool Play()
         {
-            isPlaying = true;
             return true;
         }
     }

@@ -3,8 +3,7 @@ namespace UnityEngine
 {
 	public class HeaderAttribute : System.Attribute
 	{
-		public readonly string header;
-		public HeaderAttribute(string header) { this.header = header; }
+		public HeaderAttribute(string header) { }
 	}
 
 	public class HideInInspector : System.Attribute
@@ -13,22 +12,18 @@ namespace UnityEngine
 
 	public class RangeAttribute : System.Attribute
 	{
-		public readonly float min;
-		public readonly float max;
-		public RangeAttribute(float min, float max) { this.min = min; this.max = max; }
+		public RangeAttribute(float min, float max) { }
 	}
 
 	public class SpaceAttribute : System.Attribute
 	{
-		public readonly float height;
-		public SpaceAttribute() { height = 8f; }
-		public SpaceAttribute(float height) { this.height = height; }
+		public SpaceAttribute() { }
+		public SpaceAttribute(float height) { }
 	}
 
 	public class TooltipAttribute : System.Attribute
 	{
-		public readonly string tooltip;
-		public TooltipAttribute(string tooltip) { this.tooltip = tooltip; }
+		public TooltipAttribute(string tooltip) { }
 	}
 
 	public enum HideFlags

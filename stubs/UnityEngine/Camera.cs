@@ -107,12 +107,6 @@ namespace UnityEngine
             list.Add(buffer);
         }
 
-        public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer)
-        {
-            List<CommandBuffer> list;
-            if (m_CommandBuffers.TryGetValue(evt, out list)) list.Remove(buffer);
-        }
-
         public CommandBuffer[] GetCommandBuffers(CameraEvent evt)
         {
             List<CommandBuffer> list;
@@ -154,7 +148,6 @@ namespace UnityEngine
                 for (int i = 0; i < filters.Count; i++)
                 {
                     RenderTexture dest = i == filters.Count - 1 ? targetTexture : ImageBuffer(i + 1);
-                    if (dest != null) dest.m_Created = true;
                     if (filters[i] != null)
                         UnityHost.Invoke(filters[i], Find(filters[i].GetType(), "OnRenderImage"), new object[] { source, dest });
                     source = dest;
@@ -175,7 +168,6 @@ namespace UnityEngine
             {
                 rt = new RenderTexture(w, h, 24, RenderTextureFormat.ARGB32);
                 rt.name = name + " image " + index;
-                rt.m_Created = true;
                 m_ImageBuffers[index] = rt;
             }
             return rt;
@@ -244,7 +236,6 @@ namespace UnityEngine
         {
             RenderTexture.active = dest;
             if (dest == null) return;
-            dest.m_Created = true;
             dest.CopyFrom(source);
         }
     }

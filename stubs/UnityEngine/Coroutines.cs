@@ -73,8 +73,6 @@ namespace UnityEngine
             m_MethodName = methodName;
         }
 
-        internal MonoBehaviour Owner => m_Owner;
-
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine, string methodName)
         {
             if (routine == null) throw new NullReferenceException("routine is null");

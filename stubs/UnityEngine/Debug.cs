@@ -21,11 +21,6 @@ namespace UnityEngine
 
 		public static void LogError(object message) { Write(ToText(message), LogType.Error, new System.Diagnostics.StackTrace(1, true).ToString()); }
 
-		public static void LogException(Exception exception)
-		{
-			Write(exception.GetType().Name + ": " + exception.Message, LogType.Exception, exception.StackTrace ?? string.Empty);
-		}
-
 		public static void DrawLine(Vector3 start, Vector3 end) { }
 
 		public static void DrawLine(Vector3 start, Vector3 end, Color color) { }

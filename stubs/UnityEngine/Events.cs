@@ -31,13 +31,6 @@ namespace UnityEngine.Events
             return m_PersistentCalls[index].Target as Object;
         }
 
-        public string GetPersistentMethodName(int index)
-        {
-            if (index < 0 || index >= m_PersistentCalls.Count)
-                return "";
-            return m_PersistentCalls[index].Method.Name;
-        }
-
         // Removes the runtime listeners only; persistent calls stay, as in Unity.
         public void RemoveAllListeners()
         {
@@ -50,11 +43,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction call)
         {
             m_RuntimeCalls.Add(call);
-        }
-
-        public void RemoveListener(UnityAction call)
-        {
-            m_RuntimeCalls.RemoveAll(c => c == call);
         }
 
         // Stand-in for the editor's UnityEventTools.AddPersistentListener: the start uses it to wire what the scene file wires.

@@ -20,10 +20,6 @@ namespace UnityEngine
 
         public string tag { get; set; } = "Untagged";
 
-        public GameObject() : this("New Game Object", false)
-        {
-        }
-
         public GameObject(string name) : this(name, false)
         {
         }

@@ -5,9 +5,8 @@ namespace UnityEngine
 {
     public enum KeyCode
     {
-        None = 0,
         Escape = 27,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z
+        A = 97, P = 112, R = 114, T = 116
     }
 
     public struct Touch
@@ -26,7 +25,7 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key) => s_KeysDown.Contains(key);
 
-        // Key names as Unity has them for these keys: "a".."z", "escape".
+        // Key names as Unity has them for these keys: "a", "p", "r", "t", "escape".
         public static bool GetKeyDown(string name)
         {
             foreach (KeyCode k in s_KeysDown)

@@ -68,11 +68,6 @@ namespace UnityEngine
         {
             s_GlobalKeywords.Remove(keyword);
         }
-
-        public static bool IsKeywordEnabled(string keyword)
-        {
-            return s_GlobalKeywords.Contains(keyword);
-        }
     }
 
     public class Material : Object
@@ -83,8 +78,6 @@ namespace UnityEngine
         Dictionary<string, Vector4> m_Vectors = new Dictionary<string, Vector4>();
         Dictionary<string, Texture> m_Textures = new Dictionary<string, Texture>();
         Dictionary<string, Vector2> m_TextureScales = new Dictionary<string, Vector2>();
-        Dictionary<string, Vector2> m_TextureOffsets = new Dictionary<string, Vector2>();
-        HashSet<string> m_Keywords = new HashSet<string>();
         int m_RenderQueue = 2000;
         // The renderer whose instance this is (see Renderer.material).
         internal Object m_Owner;
@@ -103,8 +96,6 @@ namespace UnityEngine
             m_Vectors = new Dictionary<string, Vector4>(source.m_Vectors);
             m_Textures = new Dictionary<string, Texture>(source.m_Textures);
             m_TextureScales = new Dictionary<string, Vector2>(source.m_TextureScales);
-            m_TextureOffsets = new Dictionary<string, Vector2>(source.m_TextureOffsets);
-            m_Keywords = new HashSet<string>(source.m_Keywords);
             m_RenderQueue = source.m_RenderQueue;
             name = source.name;
         }
@@ -146,45 +137,22 @@ namespace UnityEngine
                    m_Textures.ContainsKey(name) || (m_Shader != null && m_Shader.DeclaredProperties.Contains(name));
         }
 
-        public bool HasProperty(int nameID) { return HasProperty(Shader.IdToName(nameID)); }
-
         public void SetFloat(string name, float value) { m_Floats[name] = value; }
-        public void SetFloat(int nameID, float value) { SetFloat(Shader.IdToName(nameID), value); }
         public float GetFloat(string name) { float v; return m_Floats.TryGetValue(name, out v) ? v : 0f; }
-        public float GetFloat(int nameID) { return GetFloat(Shader.IdToName(nameID)); }
 
         public void SetInt(string name, int value) { SetFloat(name, value); }
-        public void SetInt(int nameID, int value) { SetFloat(nameID, value); }
         public int GetInt(string name) { return (int)GetFloat(name); }
-        public int GetInt(int nameID) { return (int)GetFloat(nameID); }
 
         public void SetColor(string name, Color value) { m_Colors[name] = value; }
-        public void SetColor(int nameID, Color value) { SetColor(Shader.IdToName(nameID), value); }
         public Color GetColor(string name) { Color v; return m_Colors.TryGetValue(name, out v) ? v : default(Color); }
-        public Color GetColor(int nameID) { return GetColor(Shader.IdToName(nameID)); }
 
         public void SetVector(string name, Vector4 value) { m_Vectors[name] = value; }
-        public void SetVector(int nameID, Vector4 value) { SetVector(Shader.IdToName(nameID), value); }
         public Vector4 GetVector(string name) { Vector4 v; return m_Vectors.TryGetValue(name, out v) ? v : default(Vector4); }
-        public Vector4 GetVector(int nameID) { return GetVector(Shader.IdToName(nameID)); }
 
         public void SetTexture(string name, Texture value) { m_Textures[name] = value; }
-        public void SetTexture(int nameID, Texture value) { SetTexture(Shader.IdToName(nameID), value); }
         public Texture GetTexture(string name) { Texture v; return m_Textures.TryGetValue(name, out v) ? v : null; }
-        public Texture GetTexture(int nameID) { return GetTexture(Shader.IdToName(nameID)); }
 
         public void SetTextureScale(string name, Vector2 value) { m_TextureScales[name] = value; }
-        public void SetTextureScale(int nameID, Vector2 value) { SetTextureScale(Shader.IdToName(nameID), value); }
         public Vector2 GetTextureScale(string name) { Vector2 v; return m_TextureScales.TryGetValue(name, out v) ? v : new Vector2(1f, 1f); }
-        public Vector2 GetTextureScale(int nameID) { return GetTextureScale(Shader.IdToName(nameID)); }
-
-        public void SetTextureOffset(string name, Vector2 value) { m_TextureOffsets[name] = value; }
-        public void SetTextureOffset(int nameID, Vector2 value) { SetTextureOffset(Shader.IdToName(nameID), value); }
-        public Vector2 GetTextureOffset(string name) { Vector2 v; return m_TextureOffsets.TryGetValue(name, out v) ? v : new Vector2(0f, 0f); }
-        public Vector2 GetTextureOffset(int nameID) { return GetTextureOffset(Shader.IdToName(nameID)); }
-
-        public void EnableKeyword(string keyword) { m_Keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) { m_Keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return m_Keywords.Contains(keyword); }
     }
 }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles, Quads, Lines, LineStrip, Points }
+    public enum MeshTopology { Triangles }
 
     public struct BoneWeight
     {
@@ -13,9 +13,6 @@ namespace UnityEngine
         public int boneIndex2;
         public int boneIndex3;
         public float weight0;
-        public float weight1;
-        public float weight2;
-        public float weight3;
     }
 
     public class Mesh : Object
@@ -68,8 +65,6 @@ namespace UnityEngine
         public int vertexCount { get { return m_Vertices == null ? 0 : m_Vertices.Length; } }
 
         public Bounds bounds { get { return m_Bounds; } }
-
-        public int subMeshCount { get { return m_Indices.Count; } }
 
         // All triangle indices of every triangle sub-mesh.
         public int[] triangles
@@ -160,12 +155,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         Mesh m_Mesh;
-
-        public Mesh sharedMesh
-        {
-            get { return m_Mesh; }
-            set { m_Mesh = value; }
-        }
 
         // As Unity: the first read makes this filter its own copy of a shared mesh.
         public Mesh mesh

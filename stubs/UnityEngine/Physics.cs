@@ -4,10 +4,7 @@ namespace UnityEngine
 	public struct RaycastHit
 	{
 		public Vector3 point { get; internal set; }
-		public Vector3 normal { get; internal set; }
 		public float distance { get; internal set; }
-		public Collider collider { get; internal set; }
-		public Transform transform { get { return collider != null ? collider.transform : null; } }
 	}
 
 	public class Collider : Component
@@ -68,7 +65,7 @@ namespace UnityEngine
 					if (t < 0f || t > maxDistance || (hit && t >= hitInfo.distance))
 						continue;
 					Vector3 p = ray.origin + dir * t;
-					hitInfo = new RaycastHit { point = p, normal = r > 0f ? (p - c) / r : -dir, distance = t, collider = sphere };
+					hitInfo = new RaycastHit { point = p, distance = t };
 					hit = true;
 				}
 			}

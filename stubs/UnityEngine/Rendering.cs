@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
 {
-    public enum BuiltinRenderTextureType { CurrentActive, CameraTarget }
+    public enum BuiltinRenderTextureType { CurrentActive }
     public enum CameraEvent { AfterEverything }
     public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
     public enum ShadowCastingMode { Off, On }
@@ -30,7 +30,6 @@ namespace UnityEngine.Rendering
 
         public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) { return new RenderTargetIdentifier(type); }
         public static implicit operator RenderTargetIdentifier(int nameID) { return new RenderTargetIdentifier(nameID); }
-        public static implicit operator RenderTargetIdentifier(Texture tex) { return new RenderTargetIdentifier(tex); }
 
         public override string ToString()
         {

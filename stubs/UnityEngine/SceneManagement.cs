@@ -8,21 +8,6 @@ namespace UnityEngine.SceneManagement
 		Additive = 1
 	}
 
-	public struct Scene
-	{
-		internal Scene(string name, bool loaded)
-		{
-			this.name = name;
-			isLoaded = loaded;
-		}
-
-		public string name { get; }
-
-		public bool isLoaded { get; }
-
-		public bool IsValid() { return name != null; }
-	}
-
 	public static class SceneManager
 	{
 		static readonly List<string> Loaded = new List<string>();
@@ -63,12 +48,6 @@ namespace UnityEngine.SceneManagement
 					Object.DestroyImmediate(go);
 			}
 			return true;
-		}
-
-		public static Scene GetSceneByName(string name)
-		{
-			string key = UnityHost.SceneName(name);
-			return Loaded.Contains(key) ? new Scene(key, true) : new Scene();
 		}
 
 		internal static void ResetState()

@@ -1,4 +1,4 @@
-// Stand-in for Unity's textures (Texture, Texture2D, RenderTexture, Cubemap, Sprite): pixels kept in memory, PNG read/write, no GPU.
+// Stand-in for Unity's textures (Texture, Texture2D, RenderTexture, Cubemap, Sprite): pixels kept in memory, PNG read, no GPU.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,7 +9,7 @@ namespace UnityEngine
 {
     public enum TextureFormat { RGB24, RGBA32, ARGB32, BGRA32, RGBAFloat }
     public enum RenderTextureFormat { ARGB32 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Point, Bilinear }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum CubemapFace { PositiveX, NegativeX, PositiveY, NegativeY, PositiveZ, NegativeZ }
 
@@ -177,8 +177,6 @@ namespace UnityEngine
             SetSize(width, height);
         }
 
-        public TextureFormat format { get { return m_Format; } }
-
         internal override bool IsFloatFormat { get { return m_Format == TextureFormat.RGBAFloat; } }
         internal override bool HasAlpha { get { return m_Format != TextureFormat.RGB24; } }
 
@@ -204,16 +202,6 @@ namespace UnityEngine
         public Color[] GetPixels()
         {
             return (Color[])Pixels().Clone();
-        }
-
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            CheckBlock(x, y, blockWidth, blockHeight);
-            Color[] result = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++)
-                    result[j * blockWidth + i] = Read(x + i, y + j);
-            return result;
         }
 
         public void SetPixels(Color[] colors)
@@ -247,15 +235,6 @@ namespace UnityEngine
                 result[i] = new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
             }
             return result;
-        }
-
-        public void SetPixels32(Color32[] colors)
-        {
-            if (colors == null || colors.Length < m_Width * m_Height)
-                throw new ArgumentException("Array size must be at least width*height");
-            Color[] px = Pixels();
-            for (int i = 0; i < px.Length; i++)
-                px[i] = Store(new Color(colors[i].r / 255f, colors[i].g / 255f, colors[i].b / 255f, colors[i].a / 255f));
         }
 
         public void Apply() { }
@@ -298,51 +277,20 @@ namespace UnityEngine
                 }
             return true;
         }
-
-        public byte[] EncodeToPNG()
-        {
-            Color32[] rows = new Color32[m_Width * m_Height];
-            for (int y = 0; y < m_Height; y++)
-                for (int x = 0; x < m_Width; x++)
-                {
-                    Color c = Read(x, y);
-                    rows[(m_Height - 1 - y) * m_Width + x] = new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
-                }
-            return Png.Encode(m_Width, m_Height, rows);
-        }
     }
 
     public class RenderTexture : Texture
     {
         public static RenderTexture active;
 
-        public int depth;
-        public RenderTextureFormat format;
-        internal bool m_Created;
-
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.ARGB32) { }
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
-            this.depth = depth;
-            this.format = format;
             SetSize(width, height);
-        }
-
-        public bool Create()
-        {
-            m_Created = true;
-            return true;
-        }
-
-        public bool IsCreated()
-        {
-            return m_Created;
         }
 
         public void Release()
         {
-            m_Created = false;
             m_Pixels = null;
             m_Fill = new Color(0f, 0f, 0f, 0f);
         }
@@ -358,8 +306,6 @@ namespace UnityEngine
             m_Format = textureFormat;
             SetSize(width, width);
         }
-
-        public TextureFormat format { get { return m_Format; } }
 
         internal override bool IsFloatFormat { get { return m_Format == TextureFormat.RGBAFloat; } }
         internal override bool HasAlpha { get { return m_Format != TextureFormat.RGB24; } }
@@ -386,10 +332,7 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        Texture2D m_Texture;
         Rect m_Rect;
-        Vector2 m_Pivot;
-        float m_PixelsPerUnit;
 
         Sprite()
         {
@@ -404,22 +347,17 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
             Sprite s = new Sprite();
-            s.m_Texture = texture;
             s.m_Rect = rect;
-            s.m_Pivot = pivot;
-            s.m_PixelsPerUnit = pixelsPerUnit;
             return s;
         }
 
-        public Texture2D texture { get { return m_Texture; } }
         public Rect rect { get { return m_Rect; } }
     }
 
-    // Minimal PNG codec: decode 8-bit non-interlaced images, encode 8-bit RGBA.
+    // Minimal PNG decoder: 8-bit non-interlaced images.
     static class Png
     {
         static readonly byte[] Signature = { 137, 80, 78, 71, 13, 10, 26, 10 };
-        static uint[] s_Crc;
 
         // rows: top row first.
         internal static bool Decode(byte[] data, out int width, out int height, out bool alpha, out Color32[] rows)
@@ -549,71 +487,6 @@ namespace UnityEngine
         static uint BE(byte[] d, int o)
         {
             return ((uint)d[o] << 24) | ((uint)d[o + 1] << 16) | ((uint)d[o + 2] << 8) | d[o + 3];
-        }
-
-        internal static byte[] Encode(int width, int height, Color32[] rows)
-        {
-            MemoryStream raw = new MemoryStream();
-            using (ZLibStream z = new ZLibStream(raw, CompressionLevel.Optimal, true))
-            {
-                byte[] line = new byte[width * 4 + 1];
-                for (int y = 0; y < height; y++)
-                {
-                    line[0] = 0;
-                    for (int x = 0; x < width; x++)
-                    {
-                        Color32 c = rows[y * width + x];
-                        line[1 + x * 4] = c.r; line[2 + x * 4] = c.g; line[3 + x * 4] = c.b; line[4 + x * 4] = c.a;
-                    }
-                    z.Write(line, 0, line.Length);
-                }
-            }
-            MemoryStream png = new MemoryStream();
-            png.Write(Signature, 0, 8);
-            byte[] ihdr = new byte[13];
-            PutBE(ihdr, 0, (uint)width);
-            PutBE(ihdr, 4, (uint)height);
-            ihdr[8] = 8; ihdr[9] = 6;
-            Chunk(png, "IHDR", ihdr);
-            Chunk(png, "IDAT", raw.ToArray());
-            Chunk(png, "IEND", new byte[0]);
-            return png.ToArray();
-        }
-
-        static void PutBE(byte[] d, int o, uint v)
-        {
-            d[o] = (byte)(v >> 24); d[o + 1] = (byte)(v >> 16); d[o + 2] = (byte)(v >> 8); d[o + 3] = (byte)v;
-        }
-
-        static void Chunk(Stream s, string type, byte[] body)
-        {
-            byte[] head = new byte[8];
-            PutBE(head, 0, (uint)body.Length);
-            for (int i = 0; i < 4; i++) head[4 + i] = (byte)type[i];
-            s.Write(head, 0, 8);
-            s.Write(body, 0, body.Length);
-            uint crc = Crc(head, 4, 4, 0xFFFFFFFFu);
-            crc = Crc(body, 0, body.Length, crc) ^ 0xFFFFFFFFu;
-            byte[] tail = new byte[4];
-            PutBE(tail, 0, crc);
-            s.Write(tail, 0, 4);
-        }
-
-        static uint Crc(byte[] d, int o, int n, uint crc)
-        {
-            if (s_Crc == null)
-            {
-                uint[] t = new uint[256];
-                for (uint i = 0; i < 256; i++)
-                {
-                    uint c = i;
-                    for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1;
-                    t[i] = c;
-                }
-                s_Crc = t;
-            }
-            for (int i = 0; i < n; i++) crc = s_Crc[(crc ^ d[o + i]) & 0xFF] ^ (crc >> 8);
-            return crc;
         }
     }
 }

@@ -67,11 +67,8 @@ namespace UnityEngine.UI
     public struct ColorBlock
     {
         public Color normalColor;
-        public Color highlightedColor;
         public Color pressedColor;
         public Color disabledColor;
-        public float colorMultiplier;
-        public float fadeDuration;
     }
 
     public class Selectable : UIBehaviour
@@ -82,11 +79,8 @@ namespace UnityEngine.UI
         public ColorBlock colors = new ColorBlock
         {
             normalColor = new Color(1f, 1f, 1f, 1f),
-            highlightedColor = new Color(245f / 255f, 245f / 255f, 245f / 255f, 1f),
             pressedColor = new Color(200f / 255f, 200f / 255f, 200f / 255f, 1f),
-            disabledColor = new Color(200f / 255f, 200f / 255f, 200f / 255f, 128f / 255f),
-            colorMultiplier = 1f,
-            fadeDuration = 0.1f
+            disabledColor = new Color(200f / 255f, 200f / 255f, 200f / 255f, 128f / 255f)
         };
 
         Image m_Image;
@@ -203,16 +197,6 @@ namespace UnityEngine.UI
         {
             get { return GetNormalizedPosition(1); }
             set { SetNormalizedPosition(value, 1); }
-        }
-
-        public Vector2 normalizedPosition
-        {
-            get { return new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition); }
-            set
-            {
-                SetNormalizedPosition(value.x, 0);
-                SetNormalizedPosition(value.y, 1);
-            }
         }
 
         static float Size(Rect r, int axis)
