@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -10,10 +9,6 @@ using Xunit;
 // The shop, rewards, promotions and ads jobs J16-J20, driven through the start as a user does.
 public class JobsShopRewardsTests : IDisposable
 {
-	[DllImport("FaceRig")] static extern void setTimeString(string str, int rewardType);
-	[DllImport("FaceRig")] static extern void setDayCount(int count);
-	[DllImport("FaceRig")] static extern void setLoyaltyPoints(int number);
-
 	const string TimeUrl = "http://www.timeapi.org/utc/now";
 	string folder = Support.NewDataFolder();
 
@@ -113,10 +108,10 @@ public class JobsShopRewardsTests : IDisposable
 	[Fact]
 	public void J18_FirstLoginWithPointsThenLoyaltyBarOnce()
 	{
-		setTimeString("0", (int)DailyReward.Login);
-		setTimeString("0", (int)DailyReward.Loyalty);
-		setDayCount(0);
-		setLoyaltyPoints(200);
+		Support.setTimeString("0", (int)DailyReward.Login);
+		Support.setTimeString("0", (int)DailyReward.Loyalty);
+		Support.setDayCount(0);
+		Support.setLoyaltyPoints(200);
 		Support.Boot(folder);
 		Assert.Equal("Day 1: collect 10 CREDS", App.Find<Text>("DayInfoText").text);
 		Assert.Equal(210, MainScript.THIS.GetLPs());

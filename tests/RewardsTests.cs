@@ -1,17 +1,11 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
 public class RewardsTests : IDisposable
 {
-	// The signed-in player's savegame lives in the native stand-in: set before the start reads it.
-	[DllImport("FaceRig")] static extern void setTimeString(string str, int rewardType);
-	[DllImport("FaceRig")] static extern void setDayCount(int count);
-	[DllImport("FaceRig")] static extern void setLoyaltyPoints(int number);
-
 	const int DAY = 24 * 60 * 60;
 	const string TimeUrl = "http://www.timeapi.org/utc/now";
 	static readonly DateTime Epoch = new DateTime(1970, 1, 1);
@@ -34,11 +28,11 @@ public class RewardsTests : IDisposable
 		if (serverTime != null)
 			File.WriteAllText(file, serverTime);
 		Support.SetEnv("UNITY_URL_MAP", TimeUrl + "=" + new Uri(file).AbsoluteUri);
-		setTimeString(savedLogin.ToString(), (int)DailyReward.Login);
-		setTimeString("0", (int)DailyReward.Loyalty);
-		setTimeString("0", (int)DailyReward.Screenshot);
-		setDayCount(dayCount);
-		setLoyaltyPoints(points);
+		Support.setTimeString(savedLogin.ToString(), (int)DailyReward.Login);
+		Support.setTimeString("0", (int)DailyReward.Loyalty);
+		Support.setTimeString("0", (int)DailyReward.Screenshot);
+		Support.setDayCount(dayCount);
+		Support.setLoyaltyPoints(points);
 		Support.Boot(folder);
 		while (NotificationManager.IsShowingNotification())
 			NotificationManager.THIS.NotificationComplete();

@@ -15,6 +15,10 @@ static class Support
 	[DllImport("libc", CharSet = CharSet.Ansi)] static extern int setenv(string name, string value, int overwrite);
 	[DllImport("libc", CharSet = CharSet.Ansi)] static extern int unsetenv(string name);
 	[DllImport("FaceRig")] public static extern void FaceRigTest_SetDlcBought(string id, int bought);
+	// The signed-in player's savegame lives in the native stand-in: set before the start reads it.
+	[DllImport("FaceRig")] public static extern void setTimeString(string str, int rewardType);
+	[DllImport("FaceRig")] public static extern void setDayCount(int count);
+	[DllImport("FaceRig")] public static extern void setLoyaltyPoints(int number);
 
 	// A setting seen by .NET and by the native stand-in (which reads it with getenv).
 	public static void SetEnv(string name, string value)
