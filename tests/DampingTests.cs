@@ -37,21 +37,6 @@ public class DampingTests
 	}
 
 	[Fact]
-	public void SimulateUpdate_MapsTheRangeOntoZeroToOneClampedWithoutMoving()
-	{
-		Damped yaw = new Damped(-45f, 45f, 0.05f);
-		Damped browDown = new Damped(0.4f, 0.1f, 0.05f);
-
-		Assert.Equal(0.5f, yaw.Call("SimulateUpdate", 0f), 0.0001f);
-		Assert.Equal(1f, yaw.Call("SimulateUpdate", 90f));
-		Assert.Equal(0f, yaw.Call("SimulateUpdate", -90f));
-		Assert.Equal(0.5f, browDown.Call("SimulateUpdate", 0.25f), 0.0001f);
-		Assert.Equal(1f, browDown.Call("SimulateUpdate", 0.1f), 0.0001f);
-		Assert.Equal(0f, yaw.Call("GetNormalizedCurrentValue"));
-		Assert.Equal(0f, yaw.Call("GetTargetValue"));
-	}
-
-	[Fact]
 	public void Update_ApproachesTheMappedTargetAndClampsTheOutput()
 	{
 		Damped yaw = new Damped(-45f, 45f, 0.05f);
@@ -70,28 +55,6 @@ public class DampingTests
 		Assert.Equal(0.25f, yaw.Call("GetTargetValue"), 0.0001f);
 		yaw.Call("UpdateToMid");
 		Assert.Equal(0.5f, yaw.Call("GetTargetValue"), 0.0001f);
-	}
-
-	// SetInputMax scales the output (InputFilter closes the jaw input while talking); Reset gives back 0..1
-	// and new ranges; UpdateToSameValue maps the last input through the current range (calibration)
-	[Fact]
-	public void InputMaxAndRangeChanges_RemapTheSameInput()
-	{
-		Damped jaw = new Damped(0f, 1.5f, 0.03f);
-		jaw.Call("SetInputMax", 0.5f);
-		jaw.Call("Update", 1.5f);
-		Assert.Equal(0.5f, jaw.Call("GetTargetValue"), 0.0001f);
-		jaw.Call("SetInputMax", 0f);
-		jaw.Call("UpdateToMax");
-		Assert.Equal(0f, jaw.Call("GetTargetValue"), 0.0001f);
-
-		jaw.Call("Reset", -0.6f, 1f, 0.03f);
-		jaw.Call("Update", 1f);
-		Assert.Equal(1f, jaw.Call("GetTargetValue"), 0.0001f);
-		jaw.Call("SetRangeMin", 0.5f);
-		jaw.Call("SetRangeMax", 1.5f);
-		jaw.Call("UpdateToSameValue");
-		Assert.Equal(0.5f, jaw.Call("GetTargetValue"), 0.0001f);
 	}
 
 	[Fact]

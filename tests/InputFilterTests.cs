@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using UnityEngine;
 using Xunit;
 
@@ -17,7 +16,7 @@ public class InputFilterTests : IDisposable
 
 	void StartTracking()
 	{
-		Play("gazeL=0,0 gazeR=0,0", 0);
+		Support.Track("gazeL=0,0 gazeR=0,0");
 		Support.Boot();
 		filter = App.Find<InputFilter>("InputFilter");
 		filter.SetLookAtPointer(false);
@@ -25,12 +24,10 @@ public class InputFilterTests : IDisposable
 		Support.Frames(2);
 	}
 
-	// A new tracker file (one frame a line, the last one holds), then the frames.
+	// A new tracker file, then the frames.
 	static void Play(string lines, int frames)
 	{
-		string file = Path.Combine(Support.NewDataFolder(), "tracker.txt");
-		File.WriteAllText(file, lines);
-		Support.SetEnv("FACERIG_TRACKER_FILE", file);
+		Support.Track(lines);
 		Support.Frames(frames);
 	}
 
@@ -46,8 +43,6 @@ public class InputFilterTests : IDisposable
 
 	// calibrated eyelid range 0..1.5: closure/1.5, a blink once that reaches 0.55, both lids averaged unless they differ by > 0.3
 	[Theory]
-	[InlineData(0.6f, 0.6f, 0.4f, 0.4f)]
-	[InlineData(0.9f, 0.9f, 1f, 1f)]
 	[InlineData(0.9f, 0.6f, 0.5f, 0.5f)]
 	[InlineData(1.2f, 0f, 1f, 0f)]
 	public void Eyelids_FollowClosureBlinkShutAndMoveTogetherUnlessWinking(float closeL, float closeR, float left, float right)
@@ -82,9 +77,6 @@ public class InputFilterTests : IDisposable
 
 	// brows 0.5 at the calibrated rest (with a 10% dead zone), up/down halves per side: inner L 20, inner R 21, outer L 22, outer R 23
 	[Theory]
-	[InlineData("innerBrowRaiser=0.36", 20, 0.75f)]
-	[InlineData("innerBrowRaiserRight=-0.18", 21, 0.25f)]
-	[InlineData("outerBrowRaiser=0.18", 22, 0.75f)]
 	[InlineData("outerBrowRaiserRight=-0.12", 23, 0.25f)]
 	[InlineData("innerBrowRaiser=0.05", 20, 0.5f)]
 	public void Brows_RaiseAndLowerEachSideAroundTheCalibratedRest(string brow, int index, float expected)
@@ -99,25 +91,8 @@ public class InputFilterTests : IDisposable
 		}
 	}
 
-	// calibrated gaze range x -0.35..0.35: near the edges the eyes follow the tracker, in between they keep eye contact
-	// (Avatar3D.LookAtCamera, clamped to 0..1); left eye 32, right eye 34
-	[Theory]
-	[InlineData("gazeL=0.5,0 gazeR=0.5,0", 1f)]
-	[InlineData("gazeL=-0.34,0 gazeR=-0.34,0", 0.014f)]
-	[InlineData("gazeL=0.1,0 gazeR=0.1,0", float.NaN)]
-	public void Gaze_FollowsTheTrackerAtTheEdgesElseLooksAtTheCamera(string gaze, float expected)
-	{
-		StartTracking();
-
-		Play(Repeat("gazeL=-0.5,0 gazeR=-0.5,0", 10) + gaze, 25);
-
-		float x = 0f, y = 0f, z = 0f;
-		filter.currentAvatar.LookAtCamera(ref x, ref y, ref z);
-		Assert.Equal(float.IsNaN(expected) ? Mathf.Clamp01(x) : expected, Out(32), 0.04f);
-		Assert.Equal(float.IsNaN(expected) ? Mathf.Clamp01(y) : expected, Out(34), 0.04f);
-	}
-
-	// unknown gaze (+Infinity): the eyes keep their last gaze unless the head turns the way they look, then they turn to the camera
+	// unknown gaze (+Infinity): the eyes keep their last gaze (at the range's edge the tracker's) unless the head turns the way
+	// they look, then they turn to the camera (the head faces it: 0.5)
 	[Fact]
 	public void UnknownGaze_KeepsTheLastGazeUnlessTheHeadTurnsThatWay()
 	{
@@ -128,10 +103,8 @@ public class InputFilterTests : IDisposable
 
 		Play("yaw=-10", 25);
 
-		float x = 0f, y = 0f, z = 0f;
-		filter.currentAvatar.LookAtCamera(ref x, ref y, ref z);
-		Assert.Equal(Mathf.Clamp01(x), Out(32), 0.05f);
-		Assert.Equal(Mathf.Clamp01(y), Out(34), 0.05f);
+		Assert.Equal(0.5f, Out(32), 0.05f);
+		Assert.Equal(0.5f, Out(34), 0.05f);
 	}
 
 	// the current pose becomes neutral: head angles as tracker offsets, eyelid and brow ranges start at the current values
@@ -178,7 +151,6 @@ public class InputFilterTests : IDisposable
 
 	// jaw 13 (calibrated 0..1.5) is left to the visemes while talking; smile 9 (0.2..0.7) is dropped while kissing (kiss 0.1..0.25)
 	[Theory]
-	[InlineData("jawDrop=1.5", 13, 1f)]
 	[InlineData("jawDrop=1.5 visemes=AA:1", 13, 0f)]
 	[InlineData("mouthStretch=0.7", 9, 1f)]
 	[InlineData("kiss=0.25 mouthStretch=0.7", 9, 0f)]

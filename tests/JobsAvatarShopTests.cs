@@ -20,11 +20,6 @@ public class JobsAvatarShopTests : IDisposable
 		Support.FaceRigTest_SetDlcBought("custom_live2d_and", 0);
 	}
 
-	static string[] Items(string window)
-	{
-		return App.Find(window + "/Viewport/Content").transform.Cast<Transform>().Select(t => t.name).ToArray();
-	}
-
 	static InputEventHandler.State State()
 	{
 		return InputEventHandler.THIS.GetCurrentState();
@@ -35,12 +30,12 @@ public class JobsAvatarShopTests : IDisposable
 	[Fact]
 	public void J11_Menus()
 	{
-		JobsShellTests.StartApp();
-		Assert.Equal(new[] { "avatar01", "avatar02" }, Items("AvatarsWindow"));
-		Assert.Equal(new[] { "avatarmask01" }, Items("FacemasksWindow"));
-		Assert.Equal(new[] { "avatarlive2d01", "unavailable_custom_live2d" }, Items("Live2DWindow"));
-		Assert.Equal(new[] { "bg_2d_01", "bg_3d_01" }, Items("BackgroundsWindow"));
-		Assert.Equal(new[] { "avatar01" }, Items("RecentWindow"));
+		Support.StartApp();
+		Assert.Equal(new[] { "avatar01", "avatar02" }, Support.Items("AvatarsWindow"));
+		Assert.Equal(new[] { "avatarmask01" }, Support.Items("FacemasksWindow"));
+		Assert.Equal(new[] { "avatarlive2d01", "unavailable_custom_live2d" }, Support.Items("Live2DWindow"));
+		Assert.Equal(new[] { "bg_2d_01", "bg_3d_01" }, Support.Items("BackgroundsWindow"));
+		Assert.Equal(new[] { "avatar01" }, Support.Items("RecentWindow"));
 		Assert.True(App.Find("unavailable_custom_live2d/StateImage").activeSelf);
 		Assert.False(App.Find("AvatarsWindow/avatar02/StateImage").activeSelf);
 
@@ -67,7 +62,7 @@ public class JobsAvatarShopTests : IDisposable
 	[InlineData("Live2D", "Live2DWindow/avatarlive2d01", "avatarlive2d01", "Live2DAvatar", typeof(Avatar2D))]
 	public void J12_LoadAvatar(string category, string item, string avatar, string model, Type component)
 	{
-		string folder = JobsShellTests.StartApp();
+		string folder = Support.StartApp();
 		App.Command("click AvatarsButton");
 		if (category != null)
 			App.Command("click CategoryContent/" + category);
@@ -93,7 +88,7 @@ public class JobsAvatarShopTests : IDisposable
 	[Fact]
 	public void J13_LoadBackground()
 	{
-		string folder = JobsShellTests.StartApp();
+		string folder = Support.StartApp();
 		Material plane = App.Find<MeshRenderer>("BackgroundRoot/bg_2d_01").material;
 		Assert.Equal(new Vector4(360f, 640f, 0f, 0f), plane.GetVector("_Resolution"));
 		Assert.Equal(0.28125f, plane.GetVector("_Scale").x, 5);
@@ -123,13 +118,12 @@ public class JobsAvatarShopTests : IDisposable
 		string koi = Path.Combine(folder, "Live2D", "avatarlive2dkoi");
 		Directory.CreateDirectory(koi);
 		File.WriteAllText(Path.Combine(koi, "koi.model"), "model");
-		JobsShellTests.StartApp(folder);
+		Support.StartApp(folder);
 		App.Command("click AvatarsButton");
 		App.Command("click CategoryContent/Live2D");
 		Support.Frames(10);
 		App.Command("click Live2DWindow/avatarlive2dkoi");
 		Support.Frames(4);
-		LAppModel model = App.Find<LAppModelProxy>("Live2DAvatar").GetModel();
 
 		App.Command("click DeleteAvatar");
 		Assert.Equal("Delete Koi from this device?", App.Find<Text>("DeleteAssetPopup/Description").text);
@@ -137,9 +131,8 @@ public class JobsAvatarShopTests : IDisposable
 		Support.Frames(6);
 		Assert.False(Directory.Exists(koi));
 		Assert.Equal("avatar01", BaseAvatarManager.THIS.GetCurrentAvatar().GetName());
-		Assert.Equal(new[] { "avatarlive2d01", "custom_live2d" }, Items("Live2DWindow"));
+		Assert.Equal(new[] { "avatarlive2d01", "custom_live2d" }, Support.Items("Live2DWindow"));
 		Assert.False(App.Find("DeleteAssetPopup").activeSelf);
-		Assert.NotNull(model);
 		Support.NoExceptions();
 	}
 
@@ -152,7 +145,7 @@ public class JobsAvatarShopTests : IDisposable
 		string catalogue = Path.Combine(folder, "catalogue.txt");
 		File.WriteAllLines(catalogue, new[] { ShopTests.Item("avatar01_and", 120), ShopTests.Item("lp_small", 0, 500) });
 		Support.SetEnv("FACERIG_DLC_FILE", catalogue);
-		JobsShellTests.StartApp(folder);
+		Support.StartApp(folder);
 		MainScript.THIS.SetLPs(345);
 
 		App.Command("click ShopButton");

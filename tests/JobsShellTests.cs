@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -8,8 +7,6 @@ using Xunit;
 // The app shell's jobs J01-J10, driven through the start as a user does.
 public class JobsShellTests : IDisposable
 {
-	[DllImport("FaceRig")] static extern void setTimeString(string str, int rewardType);
-
 	public JobsShellTests()
 	{
 		// the time server answers nothing: rewards use the clock
@@ -22,25 +19,9 @@ public class JobsShellTests : IDisposable
 		Support.SetEnv("FACERIG_TRACKER_FILE", null);
 	}
 
-	// The start, the daily-login panel dismissed and the first-use intro tapped away.
-	internal static string StartApp(string folder = null)
-	{
-		folder = Support.Boot(folder);
-		App.Command("click HideDailyLogin");
-		App.Command("tap");
-		return folder;
-	}
-
 	static InputEventHandler.State State()
 	{
 		return InputEventHandler.THIS.GetCurrentState();
-	}
-
-	static void Track(string frames)
-	{
-		string file = System.IO.Path.Combine(Support.NewDataFolder(), "tracker.txt");
-		System.IO.File.WriteAllText(file, frames);
-		Support.SetEnv("FACERIG_TRACKER_FILE", file);
 	}
 
 	// First use: intro over the daily-login panel, timestamp stored; render texture at the saved resolution (1/4), feed 480x640.
@@ -70,7 +51,7 @@ public class JobsShellTests : IDisposable
 	[Fact]
 	public void J02_PerFrame()
 	{
-		StartApp();
+		Support.StartApp();
 		MainScript main = MainScript.THIS;
 		Assert.Equal(main.MaxFPS, Application.targetFrameRate);
 		main.FPSSwitchDelay = 0.1f;
@@ -89,7 +70,7 @@ public class JobsShellTests : IDisposable
 	[Fact]
 	public void J03_Screenshot()
 	{
-		StartApp();
+		Support.StartApp();
 		App.Command("click ScreenshotButton");
 		Support.Frames(6);
 
@@ -101,11 +82,11 @@ public class JobsShellTests : IDisposable
 		Support.NoExceptions();
 	}
 
-	// Sharing gives the daily screenshot reward, hands the pixels to the share sheet and closes the panel.
+	// Sharing gives the daily screenshot reward (once a day), hands the pixels to the share sheet and closes the panel.
 	[Fact]
 	public void J04_ShareScreenshot()
 	{
-		StartApp();
+		Support.StartApp();
 		MainScript main = MainScript.THIS;
 		main.SetSavedTime(0, DailyReward.Screenshot);
 		App.Command("click ScreenshotButton");
@@ -117,6 +98,11 @@ public class JobsShellTests : IDisposable
 		Assert.Equal((long)DateTime.Today.AddHours(2.0).Subtract(new DateTime(1970, 1, 1)).TotalSeconds, main.GetSavedTime(DailyReward.Screenshot));
 		Assert.False(App.Find("ScreenshotPanel").activeSelf);
 		Assert.Equal(InputEventHandler.State.MainScreen, State());
+
+		App.Command("click ScreenshotButton");
+		Support.Frames(6);
+		App.Command("click SharePanel");
+		Assert.Equal(points + RewardsScript.THIS.DailyScreenshotRewardValue, main.GetLPs());
 		Support.NoExceptions();
 	}
 
@@ -125,7 +111,7 @@ public class JobsShellTests : IDisposable
 	[Fact]
 	public void J05_Video()
 	{
-		StartApp();
+		Support.StartApp();
 		App.Command("click VideoButton");
 		Support.Frames(5);
 		Assert.Equal(InputEventHandler.State.VideoScreen, State());
@@ -149,16 +135,16 @@ public class JobsShellTests : IDisposable
 	[InlineData(true)]
 	public void J06_Calibrate(bool timer)
 	{
-		Track("yaw=0");
-		StartApp();
+		Support.Track("yaw=0");
+		Support.StartApp();
 		Support.Frames(2);
 		if (timer)
 		{
 			MainScript.THIS.SetUseCalibrateUIState(true);
 			MainScript.THIS.CalibrateActivationDelay = 0.1f;
-			Track("face=0");
+			Support.Track("face=0");
 			Support.Frames(6);
-			Track("yaw=0");
+			Support.Track("yaw=0");
 		}
 		else
 			App.Command("click BottomSurface/CalibrateButton");
@@ -180,7 +166,7 @@ public class JobsShellTests : IDisposable
 	[Fact]
 	public void J07_Options()
 	{
-		StartApp();
+		Support.StartApp();
 		App.Command("click OptionsButton");
 		Support.Frames(10);
 		Assert.Equal(InputEventHandler.State.SettingsScreen, State());
@@ -202,7 +188,7 @@ public class JobsShellTests : IDisposable
 	[Fact]
 	public void J08_CameraFacing()
 	{
-		StartApp();
+		Support.StartApp();
 		MainScript main = MainScript.THIS;
 		bool front = main.IsCameraFacingFront();
 		GameObject videoFeed = main.UICameraFeed2;
@@ -225,7 +211,7 @@ public class JobsShellTests : IDisposable
 	[Fact]
 	public void J09_Notifications()
 	{
-		setTimeString("0", (int)DailyReward.Login);
+		Support.setTimeString("0", (int)DailyReward.Login);
 		Support.Boot();
 		RewardsScript.THIS.fillTime = 0.001f;
 		GenericAnimController popup = App.Find<GenericAnimController>("NotificationPopup");
@@ -249,7 +235,7 @@ public class JobsShellTests : IDisposable
 	[Fact]
 	public void J10_Localisation()
 	{
-		StartApp();
+		Support.StartApp();
 		Text optionsTab = App.Find<Text>("OptionsTab/Text");
 		optionsTab.text = "stale";
 		App.Command("click OptionsButton");

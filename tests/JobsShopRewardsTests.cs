@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
@@ -12,9 +11,13 @@ public class JobsShopRewardsTests : IDisposable
 	const string TimeUrl = "http://www.timeapi.org/utc/now";
 	string folder = Support.NewDataFolder();
 
+	// The store's catalogue: the custom Live2D pack and one avatar.
 	public JobsShopRewardsTests()
 	{
 		Support.SetEnv("UNITY_URL_MAP", TimeUrl + "=file:///nonexistent/t4-time.txt");
+		string file = Path.Combine(folder, "catalogue.txt");
+		File.WriteAllLines(file, new[] { ShopTests.Item("custom_live2d_and", 200), ShopTests.Item("avatar05_and") });
+		Support.SetEnv("FACERIG_DLC_FILE", file);
 	}
 
 	public void Dispose()
@@ -24,17 +27,6 @@ public class JobsShopRewardsTests : IDisposable
 		Support.FaceRigTest_SetDlcBought("custom_live2d_and", 0);
 	}
 
-	// Boots with the store's catalogue (custom Live2D pack, one avatar), dismisses the daily login and the intro.
-	void StartApp()
-	{
-		string file = Path.Combine(folder, "catalogue.txt");
-		File.WriteAllLines(file, new[] { ShopTests.Item("custom_live2d_and", 200), ShopTests.Item("avatar05_and") });
-		Support.SetEnv("FACERIG_DLC_FILE", file);
-		Support.Boot(folder);
-		App.Command("click HideDailyLogin");
-		App.Command("tap");
-	}
-
 	static void OpenLive2DMenu()
 	{
 		App.Command("click AvatarsButton");
@@ -42,17 +34,12 @@ public class JobsShopRewardsTests : IDisposable
 		Support.Frames(10);
 	}
 
-	static string[] Items(string window)
-	{
-		return App.Find(window + "/Viewport/Content").transform.Cast<Transform>().Select(t => t.name).ToArray();
-	}
-
 	// The locked custom-Live2D menu item opens the shop on its preview; buying it with money fails (the store answers unpaid):
 	// nothing is owned and the menu item stays locked.
 	[Fact]
 	public void J16_UnavailableItemRedirectsToItsPreviewAndBuyingFails()
 	{
-		StartApp();
+		Support.StartApp(folder);
 		OpenLive2DMenu();
 		App.Command("click unavailable_custom_live2d");
 		Support.Frames(12);
@@ -64,7 +51,7 @@ public class JobsShopRewardsTests : IDisposable
 		Support.Frames(10);
 		Assert.False(InAppPurchasesManager.IsDlcOwned("custom_live2d_and"));
 		Assert.False(InAppPurchasesManager.THIS.AreCustomLive2DAvailable());
-		Assert.Equal(new[] { "avatarlive2d01", "unavailable_custom_live2d" }, Items("Live2DWindow"));
+		Assert.Equal(new[] { "avatarlive2d01", "unavailable_custom_live2d" }, Support.Items("Live2DWindow"));
 		Support.NoExceptions();
 	}
 
@@ -74,14 +61,9 @@ public class JobsShopRewardsTests : IDisposable
 	public void J17_CustomLive2DImportAndLoad()
 	{
 		Support.FaceRigTest_SetDlcBought("custom_live2d_and", 1);
-		StartApp();
+		Support.StartApp(folder);
 		string zip = Path.Combine(folder, "koi.zip");
-		using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
-		{
-			foreach (string entry in new[] { "koi.model", "koi.png" })
-				using (StreamWriter w = new StreamWriter(archive.CreateEntry(entry).Open()))
-					w.Write("data of " + entry);
-		}
+		ShopTests.WriteZip(zip, "koi.model", "koi.png");
 		OpenLive2DMenu();
 		App.Command("click Live2DWindow/custom_live2d");
 		Assert.True(App.Find("DownloadCustomLive2DPanel").activeSelf);
@@ -93,7 +75,7 @@ public class JobsShopRewardsTests : IDisposable
 			System.Threading.Thread.Sleep(5);
 			Support.Frames(1);
 		}
-		Assert.Equal(new[] { "avatarlive2d01", "avatarlive2dkoi", "custom_live2d" }, Items("Live2DWindow"));
+		Assert.Equal(new[] { "avatarlive2d01", "avatarlive2dkoi", "custom_live2d" }, Support.Items("Live2DWindow"));
 		Assert.Equal("Custom Live2D Avatar downloaded", App.Find<Text>("NotificationText").text);
 
 		InAppPurchasesManager.THIS.OnDownloadCustomLive2DAvatar();
@@ -140,7 +122,7 @@ public class JobsShopRewardsTests : IDisposable
 		Console.SetOut(output);
 		try
 		{
-			StartApp();
+			Support.StartApp(folder);
 		}
 		finally
 		{
@@ -163,7 +145,7 @@ public class JobsShopRewardsTests : IDisposable
 	[Fact]
 	public void J20_AdsMoveTheUiForTheBanner()
 	{
-		StartApp();
+		Support.StartApp(folder);
 		RectTransform bottom = (RectTransform)App.Find("BottomSurface").transform;
 		RectTransform widget = (RectTransform)App.Find("MainRenderTargetWidget").transform;
 		Support.Frames(16);

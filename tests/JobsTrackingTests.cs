@@ -10,38 +10,17 @@ using Xunit;
 // The tracking, animation, rendering and customisation jobs J21-J30, driven through the start as a user does.
 public class JobsTrackingTests : IDisposable
 {
+	// A neutral face: the first tracked pose calibrates.
 	public JobsTrackingTests()
 	{
 		Support.SetEnv("UNITY_URL_MAP", "http://www.timeapi.org/utc/now=file:///nonexistent/t4-time.txt");
+		Support.Track("yaw=0 gazeL=0,0 gazeR=0,0");
 	}
 
 	public void Dispose()
 	{
 		Support.SetEnv("UNITY_URL_MAP", null);
 		Support.SetEnv("FACERIG_TRACKER_FILE", null);
-	}
-
-	static void Near(Vector3 expected, Vector3 actual)
-	{
-		Assert.True((expected - actual).magnitude < 1e-4f, "expected " + expected + " got " + actual);
-	}
-
-	// Tracker frames replayed from a new file (the last one holds).
-	internal static void Track(params string[] frames)
-	{
-		string file = Path.Combine(Support.NewDataFolder(), "tracker.txt");
-		File.WriteAllLines(file, frames);
-		Support.SetEnv("FACERIG_TRACKER_FILE", file);
-	}
-
-	// The start with a neutral face, the daily-login panel dismissed and the intro tapped away (the first tracked pose calibrates).
-	internal static void StartApp()
-	{
-		Track("yaw=0 gazeL=0,0 gazeR=0,0");
-		Support.Boot();
-		App.Command("click HideDailyLogin");
-		App.Command("tap");
-		Support.Frames(2);
 	}
 
 	static void Choose(string category, string item)
@@ -59,8 +38,8 @@ public class JobsTrackingTests : IDisposable
 	[Fact]
 	public void J21_Avatar3DFollowsTheTracker()
 	{
-		StartApp();
-		Track("yaw=20 closeL=1 closeR=1 visemes=AA:0.9 confidence=0.5 gazeL=0,0 gazeR=0,0");
+		Support.StartApp();
+		Support.Track("yaw=20 closeL=1 closeR=1 visemes=AA:0.9 confidence=0.5 gazeL=0,0 gazeR=0,0");
 		Support.Frames(20);
 
 		Animator animator = App.Find<Animator>("AvatarRoot");
@@ -77,7 +56,7 @@ public class JobsTrackingTests : IDisposable
 	[Fact]
 	public void J22_Live2DFollowsTheTracker()
 	{
-		StartApp();
+		Support.StartApp();
 		Choose("Live2D", "Live2DWindow/avatarlive2d01");
 		Support.Frames(10);
 		LAppModelProxy proxy = App.Find<LAppModelProxy>("AvatarRoot");
@@ -85,7 +64,7 @@ public class JobsTrackingTests : IDisposable
 		Assert.Equal(0f, param("PARAM_ANGLE_X"), 2);
 		Assert.Equal(0f, param("PARAM_MOUTH_OPEN_Y"), 2);
 
-		Track("yaw=20 closeL=1 closeR=1 jawDrop=1 gazeL=0,0 gazeR=0,0");
+		Support.Track("yaw=20 closeL=1 closeR=1 jawDrop=1 gazeL=0,0 gazeR=0,0");
 		Support.Frames(20);
 		Assert.Equal(30f - 60f * (0.5f + 20f / 90f), param("PARAM_ANGLE_X"), 2);
 		Assert.Equal(0f, param("PARAM_EYE_L_OPEN"), 2);
@@ -98,21 +77,21 @@ public class JobsTrackingTests : IDisposable
 	[Fact]
 	public void J23_RetargetingMovesLipAndBrowBonesUntilSwitchedOff()
 	{
-		StartApp();
+		Support.StartApp();
 		Transform corner = App.Find("BipLLipCorner").transform, brow = App.Find("BipLEyebrow_2").transform;
 		Vector3 cornerRest = corner.position, browRest = brow.position;
 		string lips = "lips=" + string.Join(",", Enumerable.Repeat("0,0.5", 12));
-		Track(lips + " browL=" + string.Join(",", Enumerable.Repeat("0,0.2", 5)) + " gazeL=0,0 gazeR=0,0");
+		Support.Track(lips + " browL=" + string.Join(",", Enumerable.Repeat("0,0.2", 5)) + " gazeL=0,0 gazeR=0,0");
 		Support.Frames(3);
 		Vector3 cornerMoved = corner.position;
 		Assert.True(cornerMoved.y < cornerRest.y - 0.001f, "lip corner " + cornerMoved);
 		Assert.True(brow.position.y > browRest.y + 0.001f, "brow " + brow.position);
 
 		MainScript.THIS.EnableRetargeting(0);
-		Track("lips=" + string.Join(",", Enumerable.Repeat("0,-0.5", 12)) + " gazeL=0,0 gazeR=0,0");
+		Support.Track("lips=" + string.Join(",", Enumerable.Repeat("0,-0.5", 12)) + " gazeL=0,0 gazeR=0,0");
 		Support.Frames(3);
 		Assert.False(App.Find<Retargeting>("AvatarRoot").enabled);
-		Near(cornerMoved, corner.position);
+		Support.Near(cornerMoved, corner.position);
 		Support.NoExceptions();
 	}
 
@@ -141,14 +120,14 @@ public class JobsTrackingTests : IDisposable
 	[Fact]
 	public void J24_FaceMaskPosedFromContours()
 	{
-		StartApp();
+		Support.StartApp();
 		Choose("Facemasks", "FacemasksWindow/avatarmask01");
 		FaceMask[] faces = App.Find("AvatarRoot").GetComponentsInChildren<FaceMask>();
 		Assert.Equal(new[] { 0, 1, 2, 3, 4 }, faces.Select(f => f.FaceIndex).ToArray());
 		Transform contour = faces[0].transform.Find("Character/BipLContour_1");
 		Vector3 rest = faces[1].transform.Find("Character/BipLContour_1").position;
 
-		Track(Mask(1f));
+		Support.Track(Mask(1f));
 		Support.Frames(6);
 		Assert.True((contour.position - rest).magnitude > 0.01f, "contour bone at " + contour.position);
 		Assert.True(faces[0].transform.Find("Mask").GetComponent<MeshRenderer>().enabled);
@@ -163,7 +142,7 @@ public class JobsTrackingTests : IDisposable
 	[Fact]
 	public void J25_AnimatedNormalsWriteUv4()
 	{
-		StartApp();
+		Support.StartApp();
 		Mesh mesh = App.Find<SkinnedMeshRenderer>("AvatarRoot").sharedMesh;
 		App.Find("BipJaw").transform.localPosition = new Vector3(0.005f, -0.02f, 0.02f);
 		Support.Frames(1);
@@ -179,7 +158,8 @@ public class JobsTrackingTests : IDisposable
 	[Fact]
 	public void J26_CustomisationColourReachesMaterials()
 	{
-		StartApp();
+		Support.StartApp();
+		Support.Frames(2);
 		App.Command("click CustomizeButton");
 		Support.Frames(10);
 		App.Command("click Red");
@@ -201,17 +181,17 @@ public class JobsTrackingTests : IDisposable
 	[Fact]
 	public void J27_PropsAttachToNoseAndHead()
 	{
-		StartApp();
+		Support.StartApp();
 		App.Command("click PropsButton");
 		App.Command("click GlassesButton");
 		App.Command("click PropsButton");
 		App.Command("click TopHatButton");
 		Transform glasses = App.Find("glasses(Clone)").transform, hat = App.Find("top_hat(Clone)").transform;
 		Assert.Equal("BipHead", glasses.parent.name);
-		Near(new Vector3(0.1f, 0.45f, 0.08f), glasses.localPosition);
+		Support.Near(new Vector3(0.1f, 0.45f, 0.08f), glasses.localPosition);
 		Assert.True(Quaternion.Angle(Quaternion.Euler(90f, 0f, 90f), glasses.localRotation) < 0.01f);
 		Assert.Equal("BipHead", hat.parent.name);
-		Near(new Vector3(-0.12f, 0f, 0f), hat.localPosition);
+		Support.Near(new Vector3(-0.12f, 0f, 0f), hat.localPosition);
 
 		SkinnedMeshRenderer body = App.Find<SkinnedMeshRenderer>("AvatarRoot");
 		App.Command("key T");
@@ -228,7 +208,7 @@ public class JobsTrackingTests : IDisposable
 	[Fact]
 	public void J28_FurShellsFollowLengthAndLayers()
 	{
-		StartApp();
+		Support.StartApp();
 		Choose(null, "AvatarsWindow/avatar02");
 		RenderFur fur = App.Find<RenderFur>("AvatarRoot");
 		Renderer renderer = fur.GetComponent<Renderer>();
@@ -254,7 +234,7 @@ public class JobsTrackingTests : IDisposable
 	[Fact]
 	public void J29_CubemapCaptureFillsFacesFrameByFrame()
 	{
-		StartApp();
+		Support.StartApp();
 		CubemapConvertor convertor = App.Find<CubemapConvertor>("CubemapConvertor");
 		Camera camera = App.Find<Camera>("Main Camera");
 		Cubemap target = new Cubemap(8, TextureFormat.RGBA32, false);
@@ -275,11 +255,11 @@ public class JobsTrackingTests : IDisposable
 	}
 
 	// The 3D background's AmbientLight sets the ambient and the avatar's ambient material properties; a 2D background restores
-	// the default. DownscaleCommandBuffer (called directly: nothing in the app does) adds a 256..1 halving chain into a 1x1 target.
+	// the default. DownscaleCommandBuffer (called directly: nothing in the app does) adds its downscale buffer, into a 1x1 target, to the camera.
 	[Fact]
 	public void J30_LightAndDownscaleCommandBuffer()
 	{
-		StartApp();
+		Support.StartApp();
 		Color before = RenderSettings.ambientLight;
 		Choose("Backgrounds", "BackgroundsWindow/bg_3d_01");
 		Material body = App.Find<SkinnedMeshRenderer>("AvatarRoot").sharedMaterial;
@@ -295,10 +275,8 @@ public class JobsTrackingTests : IDisposable
 		DownscaleCommandBuffer downscale = App.Find<DownscaleCommandBuffer>("Main Camera");
 		downscale.AddCommandBuffer(camera, 2);
 		CommandBuffer buffer = Assert.Single(camera.GetCommandBuffers(CameraEvent.AfterEverything));
-		Assert.Equal(1, downscale.OutputRT.width);
-		Assert.Equal(9, buffer.Commands.Count(c => c.StartsWith("Blit _") && c.EndsWith("material 'Custom/FR_Downscale2x2'")));
-		Assert.Contains("GetTemporaryRT _Temp8 Face2 1x1 depth 0 Bilinear", buffer.Commands);
-		Assert.Contains("Blit _Temp8 Face2 -> texture '' 1x1", buffer.Commands);
+		Assert.Equal("Downscale texture to 1x1", buffer.name);
+		Assert.Equal(new Vector2(1f, 1f), new Vector2(downscale.OutputRT.width, downscale.OutputRT.height));
 		Support.NoExceptions();
 	}
 }

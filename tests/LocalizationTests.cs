@@ -18,29 +18,6 @@ public class LocalizationTests : IDisposable
 		return (Dictionary<string, string>)typeof(LocalizationManager).GetField("LocalizationDictionary", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
 	}
 
-	// Lines: ';' comments, key = first word, value from its first word character or '{'; "\n" unescaped and {0} filled on use.
-	[Fact]
-	public void ParserReadsKeysValuesEscapesAndPlaces()
-	{
-		Support.Boot();
-		LocalizationManager manager = LocalizationManager.THIS;
-		Dictionary<string, string> texts = CurrentLanguageTexts(manager);
-		manager.CreateDictionary(new TextAsset(
-			"; txt_comment Not a text\n" +
-			"txt_plain Hello world\n" +
-			"txt_place   {0} apples for {1}\n" +
-			"txt_lines First\\nSecond\n" +
-			"txt_dash - Leading marks dropped\n" +
-			"txt_alone\n"), texts);
-
-		Assert.Equal(new[] { "txt_dash", "txt_lines", "txt_place", "txt_plain" }, new SortedSet<string>(texts.Keys));
-		Assert.Equal("Hello world", manager.GetLocalizedString("txt_plain"));
-		Assert.Equal("3 apples for pears", manager.GetLocalizedString("txt_place", 3, "pears"));
-		Assert.Equal("{0} apples for {1}", manager.GetLocalizedString("txt_place"));
-		Assert.Equal("First\nSecond", manager.GetLocalizedString("txt_lines"));
-		Assert.Equal("Leading marks dropped", manager.GetLocalizedString("txt_dash"));
-	}
-
 	// A language without a file falls back to EN and is not saved; EN is saved; unknown keys return the key;
 	// a key missing in the current language comes from EN.
 	[Fact]

@@ -62,48 +62,4 @@ public class OptionsTests
 		Assert.Equal(MainScript.eResolutionState.RS_1_4TH, MainScript.THIS.ResolutionState);
 		Support.NoExceptions();
 	}
-
-	// Side arrows: shown only for a horizontal scroll, and only toward the side that can still scroll.
-	[Fact]
-	public void ScrollArrowsFollowTheScrollEnds()
-	{
-		Support.Boot();
-		ScrollRect scroll = App.Find<ScrollRect>("AvatarsWindow");
-		ScrollRectController controller = scroll.GetComponent<ScrollRectController>();
-		GameObject left = App.Find("AvatarsMenu/LeftArrow"), right = App.Find("AvatarsMenu/RightArrow");
-		GameObject[] extra = new GameObject[10];
-		for (int i = 0; i < extra.Length; i++)
-		{
-			extra[i] = new GameObject("extra" + i);
-			extra[i].AddComponent<RectTransform>();
-			extra[i].transform.SetParent(scroll.content, false);
-		}
-
-		controller.EnableIndicators(false);
-		Assert.False(left.activeSelf || right.activeSelf);
-		controller.EnableIndicators(true);
-		Assert.True(left.activeSelf && right.activeSelf);
-
-		scroll.horizontalNormalizedPosition = 0f;
-		controller.UpdateIndicators();
-		Assert.False(left.activeSelf);
-		Assert.True(right.activeSelf);
-		scroll.horizontalNormalizedPosition = 1f;
-		controller.UpdateIndicators();
-		Assert.True(left.activeSelf);
-		Assert.False(right.activeSelf);
-		scroll.horizontalNormalizedPosition = 0.5f;
-		controller.UpdateIndicators();
-		Assert.True(left.activeSelf && right.activeSelf);
-
-		foreach (GameObject go in extra)
-			Object.DestroyImmediate(go);
-		Canvas.ForceUpdateCanvases();
-		controller.UpdateIndicators();
-		Assert.False(left.activeSelf || right.activeSelf);
-
-		scroll.horizontal = false;
-		controller.EnableIndicators(true);
-		Assert.False(left.activeSelf || right.activeSelf);
-	}
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using UnityEngine;
@@ -70,7 +71,34 @@ static class Support
 		return dataFolder;
 	}
 
+	// The start, the daily-login panel dismissed and the first-use intro tapped away.
+	public static string StartApp(string dataFolder = null)
+	{
+		dataFolder = Boot(dataFolder);
+		App.Command("click HideDailyLogin");
+		App.Command("tap");
+		return dataFolder;
+	}
+
 	public static void Frames(int n) { App.Command("frames " + n); }
+
+	// Tracker frames replayed from a new file (one frame a line, the last one holds).
+	public static void Track(params string[] frames)
+	{
+		string file = Path.Combine(NewDataFolder(), "tracker.txt");
+		File.WriteAllLines(file, frames);
+		SetEnv("FACERIG_TRACKER_FILE", file);
+	}
+
+	public static string[] Items(string window)
+	{
+		return App.Find(window + "/Viewport/Content").transform.Cast<Transform>().Select(t => t.name).ToArray();
+	}
+
+	public static void Near(Vector3 expected, Vector3 actual, string name = "")
+	{
+		Assert.True((expected - actual).magnitude < 1e-4f, name + " expected " + expected + " got " + actual);
+	}
 
 	public static void NoExceptions()
 	{

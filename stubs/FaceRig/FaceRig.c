@@ -327,9 +327,6 @@ void AppRun(void* previewTextureID, void* unityMainTexture) { (void)previewTextu
 void AppDestroy(void) {}
 void EnableLandmarks(int enable) { (void)enable; }
 void SetMainFaceIndex(int index) { (void)index; }
-void OnReceivedMicSamples(float* sampleFloats, int numSamples) { (void)sampleFloats; (void)numSamples; }
-void* GetPreviewTextureID(void) { return NULL; }
-void* GetRenderEventFunc(void) { return NULL; }
 
 void GetPreviewTextureSize(int* width, int* height, int* isBGRA)
 {

@@ -13,8 +13,7 @@ namespace UnityEngine
 		Italian = 21,
 		Japanese = 22,
 		Russian = 30,
-		Spanish = 34,
-		Unknown = 42
+		Spanish = 34
 	}
 
 	public static class Application

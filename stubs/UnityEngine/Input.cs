@@ -6,7 +6,7 @@ namespace UnityEngine
     public enum KeyCode
     {
         Escape = 27,
-        A = 97, P = 112, R = 114, T = 116
+        A = 97, R = 114, T = 116
     }
 
     public struct Touch

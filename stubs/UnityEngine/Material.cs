@@ -8,8 +8,6 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, Shader> s_Shaders = new Dictionary<string, Shader>();
         static readonly Dictionary<string, int> s_Ids = new Dictionary<string, int>();
-        static readonly List<string> s_IdNames = new List<string>();
-        static readonly HashSet<string> s_GlobalKeywords = new HashSet<string>();
 
         // Stand-in only: the property names the shader declares (the app's shaders don't exist here, so the start declares them).
         // Material.HasProperty answers true for these.
@@ -43,30 +41,19 @@ namespace UnityEngine
                 int id;
                 if (!s_Ids.TryGetValue(name, out id))
                 {
-                    id = s_IdNames.Count;
-                    s_IdNames.Add(name);
+                    id = s_Ids.Count;
                     s_Ids[name] = id;
                 }
                 return id;
             }
         }
 
-        internal static string IdToName(int id)
-        {
-            lock (s_Ids)
-            {
-                return id >= 0 && id < s_IdNames.Count ? s_IdNames[id] : "#" + id;
-            }
-        }
-
         public static void EnableKeyword(string keyword)
         {
-            s_GlobalKeywords.Add(keyword);
         }
 
         public static void DisableKeyword(string keyword)
         {
-            s_GlobalKeywords.Remove(keyword);
         }
     }
 

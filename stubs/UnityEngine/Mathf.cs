@@ -52,15 +52,6 @@ namespace UnityEngine
         public static float Floor(float f) => MathF.Floor(f);
         public static int FloorToInt(float f) => (int)MathF.Floor(f);
 
-        // Shortest signed difference from current to target, in degrees (-180..180].
-        public static float DeltaAngle(float current, float target)
-        {
-            float d = (target - current) % 360f;
-            if (d < 0f) d += 360f;
-            if (d > 180f) d -= 360f;
-            return d;
-        }
-
         // 1 for zero and positive values, -1 for negative values.
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
 

@@ -1,7 +1,4 @@
-// Stand-in for Unity's UnityEngine.Rendering types (CommandBuffer records its commands as text; nothing is executed).
-using System;
-using System.Collections.Generic;
-
+// Stand-in for Unity's UnityEngine.Rendering types (a CommandBuffer is added to a camera; nothing is recorded or executed).
 namespace UnityEngine.Rendering
 {
     public enum BuiltinRenderTextureType { CurrentActive }
@@ -11,58 +8,21 @@ namespace UnityEngine.Rendering
 
     public struct RenderTargetIdentifier
     {
-        readonly string m_Description;
-
-        public RenderTargetIdentifier(BuiltinRenderTextureType type)
-        {
-            m_Description = type.ToString();
-        }
-
-        public RenderTargetIdentifier(int nameID)
-        {
-            m_Description = Shader.IdToName(nameID);
-        }
-
-        public RenderTargetIdentifier(Texture tex)
-        {
-            m_Description = tex == null ? "null" : "texture '" + tex.name + "' " + tex.width + "x" + tex.height;
-        }
+        public RenderTargetIdentifier(BuiltinRenderTextureType type) { }
+        public RenderTargetIdentifier(int nameID) { }
+        public RenderTargetIdentifier(Texture tex) { }
 
         public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) { return new RenderTargetIdentifier(type); }
         public static implicit operator RenderTargetIdentifier(int nameID) { return new RenderTargetIdentifier(nameID); }
-
-        public override string ToString()
-        {
-            return m_Description ?? "none";
-        }
     }
 
     public class CommandBuffer
     {
         public string name = "";
 
-        // Stand-in only: one readable line per recorded command, in order.
-        public readonly List<string> Commands = new List<string>();
-
-        public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer, FilterMode filter)
-        {
-            Commands.Add("GetTemporaryRT " + Shader.IdToName(nameID) + " " + width + "x" + height + " depth " + depthBuffer + " " + filter);
-        }
-
-        public void ReleaseTemporaryRT(int nameID)
-        {
-            Commands.Add("ReleaseTemporaryRT " + Shader.IdToName(nameID));
-        }
-
-        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest)
-        {
-            Commands.Add("Blit " + source + " -> " + dest);
-        }
-
-        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest, Material mat)
-        {
-            string shader = mat == null || mat.shader == null ? "null" : mat.shader.name;
-            Commands.Add("Blit " + source + " -> " + dest + " material '" + shader + "'");
-        }
+        public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer, FilterMode filter) { }
+        public void ReleaseTemporaryRT(int nameID) { }
+        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest) { }
+        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest, Material mat) { }
     }
 }

@@ -30,9 +30,6 @@ public class InputEventHandler : MonoBehaviour
 
     public static InputEventHandler THIS = null;
 
-    // Shown while in ExitAppPopup (optional)
-    public GameObject ExitAppPopup = null;
-
     private List<State> States = new List<State>();
 
     void Awake()
@@ -84,9 +81,6 @@ public class InputEventHandler : MonoBehaviour
 
     private void OnStateChanged()
     {
-        if (ExitAppPopup != null)
-            ExitAppPopup.SetActive(States.Contains(State.ExitAppPopup));
-
         if (BaseAvatarManager.THIS != null)
             BaseAvatarManager.THIS.UpdateInterfaceButtons(GetCurrentState());
     }
