@@ -47,8 +47,8 @@ public class JobsShopRewardsTests : IDisposable
 		return App.Find(window + "/Viewport/Content").transform.Cast<Transform>().Select(t => t.name).ToArray();
 	}
 
-	// The locked custom-Live2D menu item opens the shop on its preview; buying it with money fails (the store answers unpaid):
-	// nothing is owned and the menu item stays locked.
+	// The locked custom-Live2D menu item opens the shop on its preview; buying it with money or unlocking it with CREDS fails
+	// (the store answers unpaid): nothing is owned and the menu item stays locked.
 	[Fact]
 	public void J16_UnavailableItemRedirectsToItsPreviewAndBuyingFails()
 	{
@@ -62,6 +62,11 @@ public class JobsShopRewardsTests : IDisposable
 
 		App.Command("click PreviewPanel/BuyButton");
 		Support.Frames(10);
+		MainScript.THIS.SetLPs(1000);
+		App.Command("click PreviewPanel/UnlockButton");
+		App.Command("click PopupPanel/YesButton");
+		Support.Frames(10);
+		Assert.Equal("ico_custom_live2d", App.Find<Image>("PreviewAvatarPanel").sprite.name);
 		Assert.False(InAppPurchasesManager.IsDlcOwned("custom_live2d_and"));
 		Assert.False(InAppPurchasesManager.THIS.AreCustomLive2DAvailable());
 		Assert.Equal(new[] { "avatarlive2d01", "unavailable_custom_live2d" }, Items("Live2DWindow"));
