@@ -262,6 +262,12 @@ public class JobsShellTests : IDisposable
 		Assert.Equal("Options", optionsTab.text);
 		Assert.False(App.Find("LanguageListPanel").activeSelf);
 		Assert.Equal(InputEventHandler.State.SettingsScreen, State());
+
+		App.Command("click LanguageButton");
+		App.Command("click LanguageListPanel/FR");
+		Assert.Equal("FR", PlayerPrefs.GetString(LocalizationManager.USER_LANGUAGE_PLAYER_PREF));
+		Assert.Equal("Résolution HD", App.Find<Text>("HDOption/Label").text);
+		Assert.Equal("À propos", App.Find<Text>("AboutTab/Text").text);
 		Support.NoExceptions();
 	}
 }

@@ -12,7 +12,7 @@ public class LocalizationTests : IDisposable
 		Support.SetEnv("UNITY_SYSTEM_LANGUAGE", null);
 	}
 
-	// The texts of the current (non-EN) language: only reachable through the private dictionary, as only EN ships.
+	// The texts of the current (non-EN) language: a private dictionary.
 	static Dictionary<string, string> CurrentLanguageTexts(LocalizationManager manager)
 	{
 		return (Dictionary<string, string>)typeof(LocalizationManager).GetField("LocalizationDictionary", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
@@ -46,14 +46,13 @@ public class LocalizationTests : IDisposable
 	[Fact]
 	public void FallbacksToEnglishAndToTheKey()
 	{
-		Support.SetEnv("UNITY_SYSTEM_LANGUAGE", "French");
 		Support.Boot();
 		LocalizationManager manager = LocalizationManager.THIS;
 		Assert.Equal("EN", manager.GetCurrentLanguage());
 		Assert.Equal("HD resolution", App.Find<Text>("HDOption/Label").text);
 		Assert.Equal("Options", App.Find<Text>("OptionsTab/Text").text);
 
-		manager.OnSelectedLanguage("DE");
+		manager.OnSelectedLanguage("PT");
 		Assert.Equal("EN", manager.GetCurrentLanguage());
 		Assert.False(PlayerPrefs.HasKey(LocalizationManager.USER_LANGUAGE_PLAYER_PREF));
 		manager.OnSelectedLanguage("EN");
