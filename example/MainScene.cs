@@ -67,9 +67,9 @@ public static class MainScene
     static ScrollRect Scroll(string name, Transform parent, string contentName, bool horizontal, bool controller = true)
     {
         GameObject go = Panel(name, parent, true, typeof(ScrollRect));
-        if (controller)
-            go.AddComponent<ScrollRectController>();
         ScrollRect scroll = go.GetComponent<ScrollRect>();
+        if (controller)
+            scroll.onValueChanged.AddVoidPersistentListener(go.AddComponent<ScrollRectController>().UpdateIndicators);
         scroll.viewport = (RectTransform)Panel("Viewport", go.transform, true).transform;
         GameObject content = Ui(contentName, scroll.viewport, typeof(GridLayoutGroup));
         RectTransform rt = (RectTransform)content.transform;

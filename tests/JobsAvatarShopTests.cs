@@ -31,11 +31,16 @@ public class JobsAvatarShopTests : IDisposable
 	}
 
 	// Menus built from the list files (locked items named unavailable_ with their state image on); the avatars button opens the
-	// current avatar's category, a category button switches menus, the back key closes them.
+	// current avatar's category, a category button switches menus, the back key closes them; scroll arrows only where items don't fit.
 	[Fact]
 	public void J11_Menus()
 	{
-		JobsShellTests.StartApp();
+		void Arrows(string menu, bool left, bool right)
+		{
+			Assert.Equal((left, right), (App.Find(menu + "/LeftArrow").activeSelf, App.Find(menu + "/RightArrow").activeSelf));
+		}
+
+		string folder = JobsShellTests.StartApp();
 		Assert.Equal(new[] { "avatar01", "avatar02" }, Items("AvatarsWindow"));
 		Assert.Equal(new[] { "avatarmask01" }, Items("FacemasksWindow"));
 		Assert.Equal(new[] { "avatarlive2d01", "unavailable_custom_live2d" }, Items("Live2DWindow"));
@@ -46,6 +51,7 @@ public class JobsAvatarShopTests : IDisposable
 
 		App.Command("click AvatarsButton");
 		Assert.Equal(InputEventHandler.State.AvatarsSelect, State());
+		Arrows("AvatarsMenu", false, false);
 		App.Command("click CategoryContent/Live2D");
 		Support.Frames(10);
 		Assert.Equal(InputEventHandler.State.Live2DSelect, State());
@@ -57,6 +63,24 @@ public class JobsAvatarShopTests : IDisposable
 		Assert.Equal(InputEventHandler.State.MainScreen, State());
 		Assert.False(App.Find("CategoryMenu").activeSelf);
 		Assert.False(App.Find("Live2DMenu").activeSelf);
+
+		// eight Live2D items overflow the strip: right arrow, at its end the left one; again so after a fullscreen round trip
+		Support.FaceRigTest_SetDlcBought("custom_live2d_and", 1);
+		for (int i = 0; i < 6; i++)
+			Directory.CreateDirectory(Path.Combine(folder, "Live2D", "avatarlive2d" + i));
+		UnityHost.Quit();
+		Support.Boot(folder);
+		App.Command("click AvatarsButton");
+		App.Command("click CategoryContent/Live2D");
+		Arrows("Live2DMenu", false, true);
+		App.Find<ScrollRect>("Live2DWindow").horizontalNormalizedPosition = 1f;
+		Support.Frames(1);
+		Arrows("Live2DMenu", true, false);
+		App.Command("click Live2DMenu/OpenFullscreenMenu");
+		Support.Frames(30);
+		App.Command("click Live2DMenu/OpenFullscreenMenu");
+		Support.Frames(30);
+		Arrows("Live2DMenu", false, true);
 		Support.NoExceptions();
 	}
 

@@ -60,4 +60,19 @@ namespace UnityEngine.Events
                 call();
         }
     }
+
+    public class UnityEvent<T0> : UnityEventBase
+    {
+        // Stand-in for the editor's UnityEventTools.AddVoidPersistentListener: a persistent call that takes no argument.
+        public void AddVoidPersistentListener(UnityAction call)
+        {
+            m_PersistentCalls.Add(call);
+        }
+
+        public void Invoke(T0 arg0)
+        {
+            foreach (UnityAction call in new List<UnityAction>(m_PersistentCalls))
+                call();
+        }
+    }
 }

@@ -181,6 +181,16 @@ namespace UnityEngine.UI
         public Scrollbar horizontalScrollbar;
         public Scrollbar verticalScrollbar;
 
+        public class ScrollRectEvent : UnityEvent<Vector2>
+        {
+        }
+
+        public ScrollRectEvent onValueChanged = new ScrollRectEvent();
+
+        bool m_HasBounds;
+        Rect m_PrevView;
+        Rect m_PrevContent;
+
         // The visible area: the viewport, or the ScrollRect's own rect when there is none.
         RectTransform viewRect
         {
@@ -244,6 +254,23 @@ namespace UnityEngine.UI
             if (contentSize <= viewSize)
                 return viewMin > contentMin ? 1f : 0f;
             return (viewMin - contentMin) / (contentSize - viewSize);
+        }
+
+        // As Unity's LateUpdate: onValueChanged when the view or the content (after its layout) moved or changed size since the last time.
+        void LateUpdate()
+        {
+            float viewMinX, viewSizeX, contentMinX, contentSizeX, viewMinY, viewSizeY, contentMinY, contentSizeY;
+            if (!GetBounds(0, out viewMinX, out viewSizeX, out contentMinX, out contentSizeX)
+                || !GetBounds(1, out viewMinY, out viewSizeY, out contentMinY, out contentSizeY))
+                return;
+            Rect view = new Rect(viewMinX, viewMinY, viewSizeX, viewSizeY);
+            Rect contentBounds = new Rect(contentMinX, contentMinY, contentSizeX, contentSizeY);
+            if (m_HasBounds && view == m_PrevView && contentBounds == m_PrevContent)
+                return;
+            m_HasBounds = true;
+            m_PrevView = view;
+            m_PrevContent = contentBounds;
+            onValueChanged.Invoke(new Vector2(GetNormalizedPosition(0), GetNormalizedPosition(1)));
         }
 
         // Moves content.anchoredPosition so that the given fraction of the hidden part lies before the view (0 = left/bottom, 1 = right/top).
