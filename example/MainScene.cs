@@ -211,7 +211,7 @@ public static class MainScene
         ScrollRect optionsScroll = Scroll("OptionsScroll", optionsStrip.transform, "OptionsContent", false, false);
         Get<GridLayoutGroup>(optionsScroll.content.gameObject).constraintCount = 1;
         List<CheckBox> checkBoxes = new List<CheckBox>();
-        void Option(string name, CheckBox.CheckBoxType type, string textId)
+        CheckBox Option(string name, CheckBox.CheckBoxType type, string textId)
         {
             GameObject option = Ui(name, optionsScroll.content, typeof(CheckBox));
             CheckBox check = Get<CheckBox>(option);
@@ -220,10 +220,11 @@ public static class MainScene
             check.ToggleButton = Btn("Toggle", option.transform);
             check.ToggleText = Label("Label", option.transform, textId);
             checkBoxes.Add(check);
+            return check;
         }
         Option("HDOption", CheckBox.CheckBoxType.CBT_CHANGE_RES, "txt_optionHD");
         Option("RetargetingOption", CheckBox.CheckBoxType.CBT_RETARGETING, "txt_optionRetargeting");
-        Option("CalibrateUIOption", CheckBox.CheckBoxType.CBT_USE_CALIBRATE_UI, "txt_optionCalibrateUI");
+        Option("CalibrateUIOption", CheckBox.CheckBoxType.CBT_USE_CALIBRATE_UI, "txt_optionCalibrateUI").IsOn = true;
         Option("PreviewCropOption", CheckBox.CheckBoxType.CBT_PREVIEW_CROP, "txt_optionPreviewCrop");
         Option("LeftHandedOption", CheckBox.CheckBoxType.CBT_LEFT_HANDED, "txt_optionLeftHanded");
         Option("WifiDownloadOption", CheckBox.CheckBoxType.CBT_WIFI_DOWNLOAD, "txt_optionWifiDownload");

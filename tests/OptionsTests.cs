@@ -18,6 +18,7 @@ public class OptionsTests
 		string folder = Support.Boot();
 		Assert.True(Check("HDOption").IsOn);
 		Assert.Equal("false", PlayerPrefs.GetString(CheckBox.WIFI_DOWNLOAD));
+		Assert.Equal("true", PlayerPrefs.GetString(CheckBox.CALIBRATE_UI));
 		App.Command("click OptionsButton");
 		Support.Frames(12);
 		foreach (string option in Options)
@@ -28,8 +29,8 @@ public class OptionsTests
 		Assert.Equal(MainScript.eResolutionState.RS_1_16TH, MainScript.THIS.ResolutionState);
 		Assert.Equal("true", PlayerPrefs.GetString(CheckBox.RETARGETING));
 		Assert.True(App.Find<Avatar3D>("InputFilter").m_bRetargetingEnabled);
-		Assert.Equal("true", PlayerPrefs.GetString(CheckBox.CALIBRATE_UI));
-		Assert.True(MainScript.THIS.UseCalibrateUI);
+		Assert.Equal("false", PlayerPrefs.GetString(CheckBox.CALIBRATE_UI));
+		Assert.False(MainScript.THIS.UseCalibrateUI);
 		Assert.Equal("true", PlayerPrefs.GetString(CheckBox.PREVIEW_CROP));
 		Assert.Equal(0.75f, App.Find<AspectRatioFitter>("PreviewImage").aspectRatio);
 		Assert.Equal("true", PlayerPrefs.GetString(CheckBox.LEFT_HANDED));
@@ -46,8 +47,8 @@ public class OptionsTests
 		Support.Boot(folder);
 		Assert.False(Check("HDOption").IsOn);
 		Assert.Equal(MainScript.eResolutionState.RS_1_16TH, MainScript.THIS.ResolutionState);
-		Assert.True(Check("CalibrateUIOption").IsOn);
-		Assert.True(MainScript.THIS.UseCalibrateUI);
+		Assert.False(Check("CalibrateUIOption").IsOn);
+		Assert.False(MainScript.THIS.UseCalibrateUI);
 		Assert.True(Check("PreviewCropOption").IsOn);
 		Assert.Equal(0.75f, App.Find<AspectRatioFitter>("PreviewImage").aspectRatio);
 		Assert.True(Check("LeftHandedOption").IsOn);
