@@ -142,19 +142,21 @@ public class JobsShellTests : IDisposable
 		Support.NoExceptions();
 	}
 
-	// The calibration panel opens from the button or from the calibrate timer once the face is lost; the tracked face sets
-	// the title and enables Calibrate; calibrating closes it and shows the calibration notification.
+	// The calibration panel opens from the button or from the calibrate timer (on by default) once the face is lost; no face yet:
+	// it says so and Calibrate is off; the tracked face sets the title and enables Calibrate; calibrating closes it and shows
+	// the calibration notification.
 	[Theory]
 	[InlineData(false)]
 	[InlineData(true)]
 	public void J06_Calibrate(bool timer)
 	{
-		Track("yaw=0");
 		StartApp();
+		Assert.Equal("No face detected", App.Find<Text>("NewFaceDetected/Title").text);
+		Assert.False(App.Find<Button>("NewFaceDetected/CalibrateButton").interactable);
+		Track("yaw=0");
 		Support.Frames(2);
 		if (timer)
 		{
-			MainScript.THIS.SetUseCalibrateUIState(true);
 			MainScript.THIS.CalibrateActivationDelay = 0.1f;
 			Track("face=0");
 			Support.Frames(6);

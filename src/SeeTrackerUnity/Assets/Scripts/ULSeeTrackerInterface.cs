@@ -33,6 +33,7 @@ public class ULSeeTrackerInterface : MonoBehaviour
 
     private tTrackerInfo m_info = new tTrackerInfo();
     private Status m_lastStatus = Status.NoFaces;
+    private bool m_statusReported = false;
 
     private float[] m_values = new float[NUM_TRACKER_VALUES];
     private float[] m_retargetOffsets = new float[2 * (NUM_LIPS_POINTS + 2 * NUM_EYEBROW_POINTS)];
@@ -104,11 +105,13 @@ public class ULSeeTrackerInterface : MonoBehaviour
         }
 
         Status status = bTracking ? Status.FaceTracked : Status.NoFaces;
-        if (status != m_lastStatus)
+        if (status != m_lastStatus || !m_statusReported)
         {
-            m_lastStatus = status;
             MainScript.THIS.SetFaceDetectedState(bTracking);
-            MainScript.THIS.StartCalibrateScreenTimer(!bTracking);
+            if (status != m_lastStatus)
+                MainScript.THIS.StartCalibrateScreenTimer(!bTracking);
+            m_lastStatus = status;
+            m_statusReported = true;
         }
     }
 
