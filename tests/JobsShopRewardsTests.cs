@@ -21,6 +21,7 @@ public class JobsShopRewardsTests : IDisposable
 	{
 		Support.SetEnv("UNITY_URL_MAP", null);
 		Support.SetEnv("FACERIG_DLC_FILE", null);
+		Support.SetEnv("FACERIG_SAVEGAME_FILE", null);
 		Support.FaceRigTest_SetDlcBought("custom_live2d_and", 0);
 	}
 
@@ -103,27 +104,35 @@ public class JobsShopRewardsTests : IDisposable
 		Support.NoExceptions();
 	}
 
-	// First login with 200 points already: no first-time bonus (only below FirstRewardLogin), day 1 gives 10; hiding the panel
-	// gives nothing more and starts the loyalty bar, which after its fill time gives DailyLoginRewardValue once.
+	// First login of a new savegame file: first-time bonus 150 and day 1 gives 10; hiding the panel gives nothing more and
+	// starts the loyalty bar, which after its fill time gives DailyLoginRewardValue once. A start a day later, reading the
+	// file this one wrote: day 2 gives 15, no first-time bonus again.
 	[Fact]
-	public void J18_FirstLoginWithPointsThenLoyaltyBarOnce()
+	public void J18_FirstLoginThenLoyaltyBarOnceThenDay2()
 	{
-		Support.setTimeString("0", (int)DailyReward.Login);
-		Support.setTimeString("0", (int)DailyReward.Loyalty);
-		Support.setDayCount(0);
-		Support.setLoyaltyPoints(200);
+		string save = Path.Combine(folder, "savegame.txt");
+		Support.SetEnv("FACERIG_SAVEGAME_FILE", save);
 		Support.Boot(folder);
 		Assert.Equal("Day 1: collect 10 CREDS", App.Find<Text>("DayInfoText").text);
-		Assert.Equal(210, MainScript.THIS.GetLPs());
+		Assert.Equal(160, MainScript.THIS.GetLPs());
 
 		RewardsScript.THIS.fillTime = 1f;
 		App.Command("click HideDailyLogin");
-		Assert.Equal(210, MainScript.THIS.GetLPs());
+		Assert.Equal(160, MainScript.THIS.GetLPs());
 		Assert.True(App.Find("LoyaltyBarPanel").activeSelf);
 		Support.Frames(30);
 		Assert.False(App.Find("LoyaltyBarPanel").activeSelf);
 		Support.Frames(30);
-		Assert.Equal(220, MainScript.THIS.GetLPs());
+		Assert.Equal(170, MainScript.THIS.GetLPs());
+
+		string time = Path.Combine(folder, "time.txt");
+		File.WriteAllText(time, DateTime.Today.AddDays(1).AddHours(12).ToUniversalTime().ToString("s") + "Z");
+		Support.SetEnv("UNITY_URL_MAP", TimeUrl + "=" + new Uri(time).AbsoluteUri);
+		File.Copy(save, save + ".next");
+		Support.SetEnv("FACERIG_SAVEGAME_FILE", save + ".next");
+		Support.Boot(folder);
+		Assert.Equal("Day 2: collect 15 CREDS", App.Find<Text>("DayInfoText").text);
+		Assert.Equal(185, MainScript.THIS.GetLPs());
 		Support.NoExceptions();
 	}
 

@@ -5,6 +5,10 @@
  * Settings (environment variables of the process, read when first needed and again whenever their value changes):
  *   FACERIG_TRACKER_FILE  text file of tracker frames replayed by the tracker entry points; no file: no face.
  *   FACERIG_DLC_FILE      the store's catalogue: one JSON DLC item a line (InAppPurchasesManager.DLCItem); no file: empty.
+ *   FACERIG_SAVEGAME_FILE the savegame, written on each change; no file yet: a new player's; no setting: in memory for the run.
+ *
+ * Savegame file: one value a line, "name value": loyaltyPoints, dayCount, and the reward times (unix seconds, as the app
+ * sets them) loginTime, loyaltyTime, screenshotTime.
  *
  * Tracker file: one frame a line. Empty lines and lines starting with '#' are skipped. Each GetTrackerResults call
  * (once a frame, by ULSeeTrackerInterface) moves to the next frame; the last frame then holds.
@@ -469,25 +473,83 @@ void RedeemCode(const char* code) { SAY("redeem code %s: nothing to unlock", cod
 void RestorePurchases(void) { SAY("restore purchases: nothing bought"); }
 int areDlcQueueUpdatesAvailable(void) { return 0; }
 
-/* ---------------------------------------------------------------- sign-in and savegame (in memory for the run) */
+/* ---------------------------------------------------------------- sign-in and savegame (in memory, or in FACERIG_SAVEGAME_FILE) */
 
 static int s_loyaltyPoints = 0;
 static int s_dayCount = 0;
 static char s_rewardTimes[3][32] = {"0", "0", "0"};
+static const char* s_rewardTimeNames[3] = {"loginTime", "loyaltyTime", "screenshotTime"};
+static char* s_savegamePath = NULL;
+
+/* (re)reads the savegame file when the setting's value changed */
+static void LoadSavegame(void)
+{
+    const char* path = getenv("FACERIG_SAVEGAME_FILE");
+    if (path != NULL && path[0] == '\0')
+        path = NULL;
+    if ((path == NULL && s_savegamePath == NULL) || (path != NULL && s_savegamePath != NULL && strcmp(path, s_savegamePath) == 0))
+        return;
+
+    free(s_savegamePath);
+    s_savegamePath = path != NULL ? strdup(path) : NULL;
+    if (path == NULL)
+        return;
+
+    s_loyaltyPoints = 0;
+    s_dayCount = 0;
+    for (int i = 0; i < 3; i++)
+        strcpy(s_rewardTimes[i], "0");
+    FILE* file = fopen(path, "r");
+    if (file == NULL)
+        return;
+    char name[32];
+    char value[32];
+    while (fscanf(file, "%31s %31s", name, value) == 2)
+    {
+        if (strcmp(name, "loyaltyPoints") == 0)
+            s_loyaltyPoints = atoi(value);
+        else if (strcmp(name, "dayCount") == 0)
+            s_dayCount = atoi(value);
+        for (int i = 0; i < 3; i++)
+        {
+            if (strcmp(name, s_rewardTimeNames[i]) == 0)
+                strcpy(s_rewardTimes[i], value);
+        }
+    }
+    fclose(file);
+}
+
+static void SaveSavegame(void)
+{
+    if (s_savegamePath == NULL)
+        return;
+    FILE* file = fopen(s_savegamePath, "w");
+    if (file == NULL)
+    {
+        fprintf(stderr, "FaceRig: cannot write FACERIG_SAVEGAME_FILE=%s\n", s_savegamePath);
+        return;
+    }
+    fprintf(file, "loyaltyPoints %d\ndayCount %d\n", s_loyaltyPoints, s_dayCount);
+    for (int i = 0; i < 3; i++)
+        fprintf(file, "%s %s\n", s_rewardTimeNames[i], s_rewardTimes[i]);
+    fclose(file);
+}
 
 int isSavegameAvailable(void) { return 1; }
-void addLoyaltyPoints(int number) { s_loyaltyPoints += number; }
-void setLoyaltyPoints(int number) { s_loyaltyPoints = number; }
-int getLoyaltyPoints(void) { return s_loyaltyPoints; }
-void setDayCount(int count) { s_dayCount = count; }
-int getDayCount(void) { return s_dayCount; }
+void addLoyaltyPoints(int number) { LoadSavegame(); s_loyaltyPoints += number; SaveSavegame(); }
+void setLoyaltyPoints(int number) { LoadSavegame(); s_loyaltyPoints = number; SaveSavegame(); }
+int getLoyaltyPoints(void) { LoadSavegame(); return s_loyaltyPoints; }
+void setDayCount(int count) { LoadSavegame(); s_dayCount = count; SaveSavegame(); }
+int getDayCount(void) { LoadSavegame(); return s_dayCount; }
 
 void setTimeString(const char* str, int rewardType)
 {
     if (rewardType < 0 || rewardType >= 3 || str == NULL)
         return;
+    LoadSavegame();
     strncpy(s_rewardTimes[rewardType], str, sizeof(s_rewardTimes[0]) - 1);
     s_rewardTimes[rewardType][sizeof(s_rewardTimes[0]) - 1] = '\0';
+    SaveSavegame();
 }
 
 void getTimeString(char* dest, const char* src, int n, int rewardType)
@@ -495,6 +557,7 @@ void getTimeString(char* dest, const char* src, int n, int rewardType)
     (void)src;
     if (n <= 0)
         return;
+    LoadSavegame();
     const char* value = (rewardType >= 0 && rewardType < 3) ? s_rewardTimes[rewardType] : "0";
     strncpy(dest, value, n - 1);
     dest[n - 1] = '\0';
