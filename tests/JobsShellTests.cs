@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using UnityEngine;
@@ -121,7 +122,7 @@ public class JobsShellTests : IDisposable
 	}
 
 	// Recording: video canvases up, input controllers on the video widget, one frame recorded per frame;
-	// stop: main canvas back, controllers removed, the video preview (play button) left on screen.
+	// stop: main canvas back, controllers removed, the video preview (play button) left on screen; play shows the recorded file.
 	[Fact]
 	public void J05_Video()
 	{
@@ -139,6 +140,21 @@ public class JobsShellTests : IDisposable
 		Assert.False(App.Find("VideoCanvas").activeSelf);
 		Assert.Null(App.Find("VideoRenderWidget").GetComponent<PinchZoom>());
 		Assert.True(App.Find("ScreenshotPanel/PlayButton").activeSelf);
+
+		TextWriter console = Console.Out;
+		StringWriter output = new StringWriter();
+		Console.SetOut(output);
+		try
+		{
+			App.Command("click PlayButton");
+		}
+		finally
+		{
+			Console.SetOut(console);
+		}
+		string played = output.ToString().Split('\n')[0];
+		Assert.StartsWith("Handheld.PlayFullScreenMovie ", played);
+		Assert.StartsWith("frames=6 ", File.ReadAllText(played.Substring("Handheld.PlayFullScreenMovie ".Length)));
 		Support.NoExceptions();
 	}
 

@@ -1,5 +1,5 @@
 /* Stand-in for the app's native library "FaceRig" (camera and face tracker, video recorder, share sheet,
- * app store, ads, sign-in/savegame, game server, analytics): plain answers, nothing is rendered, recorded,
+ * app store, ads, sign-in/savegame, game server, analytics): plain answers, nothing is rendered, encoded,
  * shared or bought. encryptBytesAES/decryptBytesAES do NOT encrypt or decrypt: they copy the bytes unchanged.
  *
  * Settings (environment variables of the process, read when first needed and again whenever their value changes):
@@ -9,6 +9,9 @@
  *
  * Savegame file: one value a line, "name value": loyaltyPoints, dayCount, and the reward times (unix seconds, as the app
  * sets them) loginTime, loyaltyTime, screenshotTime.
+ *
+ * Video: when a recording stops, a plain text file "frames=N width=W height=H" (the frames appended and the last size
+ * asked) is written to the temp folder ($TMPDIR or /tmp); getVideoString answers its path, empty before any recording.
  *
  * Tracker file: one frame a line. Empty lines and lines starting with '#' are skipped. Each GetTrackerResults call
  * (once a frame, by ULSeeTrackerInterface) moves to the next frame; the last frame then holds.
@@ -39,6 +42,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+#include <unistd.h>
 
 #define NUM_TRACKER_VALUES 26
 #define NUM_VISEMES 3
@@ -351,6 +355,26 @@ void setFrontFacingCamera(int state) { s_frontFacing = state; }
 
 static int s_recording = 0;
 static int s_recordedFrames = 0;
+static int s_videoWidth = 0;
+static int s_videoHeight = 0;
+static int s_videoCount = 0;
+static char s_videoPath[4096] = "";
+
+static void WriteVideoFile(void)
+{
+    const char* tmp = getenv("TMPDIR");
+    char path[sizeof(s_videoPath)];
+    snprintf(path, sizeof(path), "%s/facerig-video-%d-%d.txt", tmp != NULL && tmp[0] != '\0' ? tmp : "/tmp", (int)getpid(), ++s_videoCount);
+    FILE* file = fopen(path, "w");
+    if (file == NULL)
+    {
+        fprintf(stderr, "FaceRig: cannot write %s\n", path);
+        return;
+    }
+    fprintf(file, "frames=%d width=%d height=%d\n", s_recordedFrames, s_videoWidth, s_videoHeight);
+    fclose(file);
+    strcpy(s_videoPath, path);
+}
 
 void StartStopVideoRecording(int mustBe3By4)
 {
@@ -358,28 +382,38 @@ void StartStopVideoRecording(int mustBe3By4)
     if (s_recording)
     {
         s_recordedFrames = 0;
+        s_videoWidth = s_videoHeight = 0;
         SAY("video recording started%s", mustBe3By4 ? " (3:4)" : "");
     }
     else
-        SAY("video recording stopped, %d frames recorded, no video file", s_recordedFrames);
+    {
+        WriteVideoFile();
+        SAY("video recording stopped, %d frames recorded, video file %s", s_recordedFrames, s_videoPath);
+    }
 }
 
 void AppendVideoFrame(void* pixels, int width, int height)
 {
-    (void)pixels; (void)width; (void)height;
+    (void)pixels;
     if (s_recording)
+    {
         s_recordedFrames++;
+        s_videoWidth = width;
+        s_videoHeight = height;
+    }
 }
 
-int getVideoStringLength(void) { return 0; }
+int getVideoStringLength(void) { return (int)strlen(s_videoPath); }
 
 void getVideoString(char* dest, int strlen_)
 {
-    if (strlen_ > 0)
-        dest[0] = '\0';
+    if (strlen_ <= 0)
+        return;
+    strncpy(dest, s_videoPath, strlen_ - 1);
+    dest[strlen_ - 1] = '\0';
 }
 
-void ShareVideo(void) { SAY("share video (%d recorded frames, no video file)", s_recordedFrames); }
+void ShareVideo(void) { SAY("share video %s (%d recorded frames)", s_videoPath, s_recordedFrames); }
 
 void ShareScreenshot(void* pixels, int width, int height)
 {
