@@ -1,10 +1,17 @@
 /* Stand-in for the app's native library "FaceRig" (camera and face tracker, video recorder, share sheet,
- * app store, ads, sign-in/savegame, game server, analytics): plain answers, nothing is rendered, recorded,
+ * app store, ads, sign-in/savegame, game server, analytics): plain answers, nothing is rendered, encoded,
  * shared or bought. encryptBytesAES/decryptBytesAES do NOT encrypt or decrypt: they copy the bytes unchanged.
  *
  * Settings (environment variables of the process, read when first needed and again whenever their value changes):
  *   FACERIG_TRACKER_FILE  text file of tracker frames replayed by the tracker entry points; no file: no face.
  *   FACERIG_DLC_FILE      the store's catalogue: one JSON DLC item a line (InAppPurchasesManager.DLCItem); no file: empty.
+ *   FACERIG_SAVEGAME_FILE the savegame, written on each change; no file yet: a new player's; no setting: in memory for the run.
+ *
+ * Savegame file: one value a line, "name value": loyaltyPoints, dayCount, and the reward times (unix seconds, as the app
+ * sets them) loginTime, loyaltyTime, screenshotTime.
+ *
+ * Video: when a recording stops, a plain text file "frames=N width=W height=H" (the frames appended and the last size
+ * asked) is written to the temp folder ($TMPDIR or /tmp); getVideoString answers its path, empty before any recording.
  *
  * Tracker file: one frame a line. Empty lines and lines starting with '#' are skipped. Each GetTrackerResults call
  * (once a frame, by ULSeeTrackerInterface) moves to the next frame; the last frame then holds.
@@ -35,6 +42,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+#include <unistd.h>
 
 #define NUM_TRACKER_VALUES 26
 #define NUM_VISEMES 3
@@ -344,6 +352,26 @@ void setFrontFacingCamera(int state) { s_frontFacing = state; }
 
 static int s_recording = 0;
 static int s_recordedFrames = 0;
+static int s_videoWidth = 0;
+static int s_videoHeight = 0;
+static int s_videoCount = 0;
+static char s_videoPath[4096] = "";
+
+static void WriteVideoFile(void)
+{
+    const char* tmp = getenv("TMPDIR");
+    char path[sizeof(s_videoPath)];
+    snprintf(path, sizeof(path), "%s/facerig-video-%d-%d.txt", tmp != NULL && tmp[0] != '\0' ? tmp : "/tmp", (int)getpid(), ++s_videoCount);
+    FILE* file = fopen(path, "w");
+    if (file == NULL)
+    {
+        fprintf(stderr, "FaceRig: cannot write %s\n", path);
+        return;
+    }
+    fprintf(file, "frames=%d width=%d height=%d\n", s_recordedFrames, s_videoWidth, s_videoHeight);
+    fclose(file);
+    strcpy(s_videoPath, path);
+}
 
 void StartStopVideoRecording(int mustBe3By4)
 {
@@ -351,28 +379,38 @@ void StartStopVideoRecording(int mustBe3By4)
     if (s_recording)
     {
         s_recordedFrames = 0;
+        s_videoWidth = s_videoHeight = 0;
         SAY("video recording started%s", mustBe3By4 ? " (3:4)" : "");
     }
     else
-        SAY("video recording stopped, %d frames recorded, no video file", s_recordedFrames);
+    {
+        WriteVideoFile();
+        SAY("video recording stopped, %d frames recorded, video file %s", s_recordedFrames, s_videoPath);
+    }
 }
 
 void AppendVideoFrame(void* pixels, int width, int height)
 {
-    (void)pixels; (void)width; (void)height;
+    (void)pixels;
     if (s_recording)
+    {
         s_recordedFrames++;
+        s_videoWidth = width;
+        s_videoHeight = height;
+    }
 }
 
-int getVideoStringLength(void) { return 0; }
+int getVideoStringLength(void) { return (int)strlen(s_videoPath); }
 
 void getVideoString(char* dest, int strlen_)
 {
-    if (strlen_ > 0)
-        dest[0] = '\0';
+    if (strlen_ <= 0)
+        return;
+    strncpy(dest, s_videoPath, strlen_ - 1);
+    dest[strlen_ - 1] = '\0';
 }
 
-void ShareVideo(void) { SAY("share video (%d recorded frames, no video file)", s_recordedFrames); }
+void ShareVideo(void) { SAY("share video %s (%d recorded frames)", s_videoPath, s_recordedFrames); }
 
 void ShareScreenshot(void* pixels, int width, int height)
 {
@@ -466,25 +504,83 @@ void RedeemCode(const char* code) { SAY("redeem code %s: nothing to unlock", cod
 void RestorePurchases(void) { SAY("restore purchases: nothing bought"); }
 int areDlcQueueUpdatesAvailable(void) { return 0; }
 
-/* ---------------------------------------------------------------- sign-in and savegame (in memory for the run) */
+/* ---------------------------------------------------------------- sign-in and savegame (in memory, or in FACERIG_SAVEGAME_FILE) */
 
 static int s_loyaltyPoints = 0;
 static int s_dayCount = 0;
 static char s_rewardTimes[3][32] = {"0", "0", "0"};
+static const char* s_rewardTimeNames[3] = {"loginTime", "loyaltyTime", "screenshotTime"};
+static char* s_savegamePath = NULL;
+
+/* (re)reads the savegame file when the setting's value changed */
+static void LoadSavegame(void)
+{
+    const char* path = getenv("FACERIG_SAVEGAME_FILE");
+    if (path != NULL && path[0] == '\0')
+        path = NULL;
+    if ((path == NULL && s_savegamePath == NULL) || (path != NULL && s_savegamePath != NULL && strcmp(path, s_savegamePath) == 0))
+        return;
+
+    free(s_savegamePath);
+    s_savegamePath = path != NULL ? strdup(path) : NULL;
+    if (path == NULL)
+        return;
+
+    s_loyaltyPoints = 0;
+    s_dayCount = 0;
+    for (int i = 0; i < 3; i++)
+        strcpy(s_rewardTimes[i], "0");
+    FILE* file = fopen(path, "r");
+    if (file == NULL)
+        return;
+    char name[32];
+    char value[32];
+    while (fscanf(file, "%31s %31s", name, value) == 2)
+    {
+        if (strcmp(name, "loyaltyPoints") == 0)
+            s_loyaltyPoints = atoi(value);
+        else if (strcmp(name, "dayCount") == 0)
+            s_dayCount = atoi(value);
+        for (int i = 0; i < 3; i++)
+        {
+            if (strcmp(name, s_rewardTimeNames[i]) == 0)
+                strcpy(s_rewardTimes[i], value);
+        }
+    }
+    fclose(file);
+}
+
+static void SaveSavegame(void)
+{
+    if (s_savegamePath == NULL)
+        return;
+    FILE* file = fopen(s_savegamePath, "w");
+    if (file == NULL)
+    {
+        fprintf(stderr, "FaceRig: cannot write FACERIG_SAVEGAME_FILE=%s\n", s_savegamePath);
+        return;
+    }
+    fprintf(file, "loyaltyPoints %d\ndayCount %d\n", s_loyaltyPoints, s_dayCount);
+    for (int i = 0; i < 3; i++)
+        fprintf(file, "%s %s\n", s_rewardTimeNames[i], s_rewardTimes[i]);
+    fclose(file);
+}
 
 int isSavegameAvailable(void) { return 1; }
-void addLoyaltyPoints(int number) { s_loyaltyPoints += number; }
-void setLoyaltyPoints(int number) { s_loyaltyPoints = number; }
-int getLoyaltyPoints(void) { return s_loyaltyPoints; }
-void setDayCount(int count) { s_dayCount = count; }
-int getDayCount(void) { return s_dayCount; }
+void addLoyaltyPoints(int number) { LoadSavegame(); s_loyaltyPoints += number; SaveSavegame(); }
+void setLoyaltyPoints(int number) { LoadSavegame(); s_loyaltyPoints = number; SaveSavegame(); }
+int getLoyaltyPoints(void) { LoadSavegame(); return s_loyaltyPoints; }
+void setDayCount(int count) { LoadSavegame(); s_dayCount = count; SaveSavegame(); }
+int getDayCount(void) { LoadSavegame(); return s_dayCount; }
 
 void setTimeString(const char* str, int rewardType)
 {
     if (rewardType < 0 || rewardType >= 3 || str == NULL)
         return;
+    LoadSavegame();
     strncpy(s_rewardTimes[rewardType], str, sizeof(s_rewardTimes[0]) - 1);
     s_rewardTimes[rewardType][sizeof(s_rewardTimes[0]) - 1] = '\0';
+    SaveSavegame();
 }
 
 void getTimeString(char* dest, const char* src, int n, int rewardType)
@@ -492,6 +588,7 @@ void getTimeString(char* dest, const char* src, int n, int rewardType)
     (void)src;
     if (n <= 0)
         return;
+    LoadSavegame();
     const char* value = (rewardType >= 0 && rewardType < 3) ? s_rewardTimes[rewardType] : "0";
     strncpy(dest, value, n - 1);
     dest[n - 1] = '\0';
