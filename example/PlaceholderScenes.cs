@@ -85,7 +85,9 @@ public static class PlaceholderScenes
 
         GameObject model = Make(name, root.transform, typeof(Animator), typeof(Retargeting));
         GameObject character = Make("Character", model.transform);
+        // the head looks along its -z (AvatarAnimCompBase): turned to face the artist camera; the bones below keep their world places
         GameObject head = Bone("BipHead", character.transform, new Vector3(0f, 1.6f, 0f));
+        head.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
         SphereCollider headCollider = head.AddComponent<SphereCollider>();
         headCollider.radius = 0.12f;
         Bone("BipLEye", head.transform, new Vector3(-0.03f, 1.65f, 0.08f));

@@ -55,7 +55,8 @@ public class JobsTrackingTests : IDisposable
 	}
 
 	// InputFilter (head angles less the calibrated pose, yaw range +-45 degrees) -> Avatar3D: parameters, eye closure, the viseme's layer
-	// and the mouth layers weighted by the retargeting confidence (retargeting is on for avatar01).
+	// and the mouth layers weighted by the retargeting confidence (retargeting is on for avatar01); a centred gaze looks at the
+	// camera (eyes centred), a far gaze turns both eyes.
 	[Fact]
 	public void J21_Avatar3DFollowsTheTracker()
 	{
@@ -64,12 +65,18 @@ public class JobsTrackingTests : IDisposable
 		Support.Frames(20);
 
 		Animator animator = App.Find<Animator>("AvatarRoot");
+		Assert.InRange(animator.GetFloat("left_eye_lr"), 0.45f, 0.55f);
+		Assert.InRange(animator.GetFloat("right_eye_lr"), 0.45f, 0.55f);
 		Assert.Equal(0.5f + 20f / 90f, animator.GetFloat("yaw"), 3);
 		Assert.Equal(0.5f, animator.GetFloat("roll"), 3);
 		Assert.Equal(1f, Avatar3D.THIS.trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU45_BlinkClosed_Left], 2);
 		Assert.Equal(1f, animator.GetLayerWeight(animator.GetLayerIndex("Viseme_AA")), 2);
 		Assert.Equal(0f, animator.GetLayerWeight(animator.GetLayerIndex("Viseme_AH")));
 		Assert.Equal(0.5f, animator.GetLayerWeight(animator.GetLayerIndex("Kiss")), 3);
+
+		Track("gazeL=0.5,0 gazeR=0.5,0");
+		Support.Frames(20);
+		Assert.True(animator.GetFloat("left_eye_lr") > 0.9f && animator.GetFloat("right_eye_lr") > 0.9f);
 		Support.NoExceptions();
 	}
 
@@ -208,7 +215,7 @@ public class JobsTrackingTests : IDisposable
 		App.Command("click TopHatButton");
 		Transform glasses = App.Find("glasses(Clone)").transform, hat = App.Find("top_hat(Clone)").transform;
 		Assert.Equal("BipHead", glasses.parent.name);
-		Near(new Vector3(0.1f, 0.45f, 0.08f), glasses.localPosition);
+		Near(new Vector3(0.1f, 0.45f, -0.08f), glasses.localPosition);
 		Assert.True(Quaternion.Angle(Quaternion.Euler(90f, 0f, 90f), glasses.localRotation) < 0.01f);
 		Assert.Equal("BipHead", hat.parent.name);
 		Near(new Vector3(-0.12f, 0f, 0f), hat.localPosition);

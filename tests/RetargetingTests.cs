@@ -110,7 +110,7 @@ public class RetargetingTests : IDisposable
 
 	// the jaw turns by the angle between the rest and current jaw-to-lower-lip directions; moving down, the vertical
 	// component is kept at its rest value (shear guard), so the lip (0,-0.07,0.07) from the jaw going 1 cm down turns it
-	// 2.04 degrees (open) while 1 cm up turns it the full 4.40 degrees (closed)
+	// 2.04 degrees (open) while 1 cm up turns it the full 4.40 degrees (closed); the jaw faces along its -z, as the head does
 	[Theory]
 	[InlineData(-0.01f, 2.04f, -1)]
 	[InlineData(0.01f, 4.40f, 1)]
@@ -122,7 +122,7 @@ public class RetargetingTests : IDisposable
 
 		Transform jaw = Bone("BipJaw");
 		Assert.Equal(degrees, Quaternion.Angle(Bone("BipHead").rotation, jaw.rotation), 0.1f);
-		Assert.Equal(tipDirection, Math.Sign(jaw.forward.y));
+		Assert.Equal(tipDirection, Math.Sign(-jaw.forward.y));
 		Near(rest["Bip_LipDown"] + new Vector3(0f, lipMoveY, 0f), Bone("Bip_LipDown").position, "Bip_LipDown");
 	}
 }
