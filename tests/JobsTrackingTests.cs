@@ -80,7 +80,8 @@ public class JobsTrackingTests : IDisposable
 		Support.NoExceptions();
 	}
 
-	// Avatar2D.UpdateModel -> Live2D parameters: head angle remapped to 30..-30, eyes closed, mouth open.
+	// Avatar2D.UpdateModel -> Live2D parameters: head angle remapped to 30..-30, a wink closes one eye (open eyes keep the model
+	// file's 1), mouth open.
 	[Fact]
 	public void J22_Live2DFollowsTheTracker()
 	{
@@ -91,11 +92,14 @@ public class JobsTrackingTests : IDisposable
 		Func<string, float> param = name => proxy.GetModel().getLive2DModel().getParamFloat(proxy.GetModel().getLive2DModel().getParamIndex(name));
 		Assert.Equal(0f, param("PARAM_ANGLE_X"), 2);
 		Assert.Equal(0f, param("PARAM_MOUTH_OPEN_Y"), 2);
+		Assert.Equal(1f, param("PARAM_EYE_L_OPEN"));
+		Assert.Equal(1f, param("PARAM_EYE_R_OPEN"));
 
-		Track("yaw=20 closeL=1 closeR=1 jawDrop=1 gazeL=0,0 gazeR=0,0");
+		Track("yaw=20 closeL=1 jawDrop=1 gazeL=0,0 gazeR=0,0");
 		Support.Frames(20);
 		Assert.Equal(30f - 60f * (0.5f + 20f / 90f), param("PARAM_ANGLE_X"), 2);
 		Assert.Equal(0f, param("PARAM_EYE_L_OPEN"), 2);
+		Assert.Equal(1f, param("PARAM_EYE_R_OPEN"));
 		Assert.True(param("PARAM_MOUTH_OPEN_Y") > 0.5f);
 		Support.NoExceptions();
 	}
