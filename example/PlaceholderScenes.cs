@@ -134,10 +134,10 @@ public static class PlaceholderScenes
         AddCustomization(model, "Hair", Customization.CustomizationType.CT_HAIR, hair.GetComponent<MeshRenderer>().sharedMaterial.GetColor("_MainColor"), hair);
         AddCustomization(model, "Eyes", Customization.CustomizationType.CT_EYES, new Color(0.2f, 0.4f, 0.8f, 1f), eyes);
 
-        // the clip named by the blended-normals config (Resources/BlendedNormals/<name>): BipJaw slides along the head's X axis
+        // the clip named by the blended-normals config (Resources/BlendedNormals/<name>): the lower lip drops 1 cm from its rest place
         AnimationClip clip = new AnimationClip();
         clip.name = "Clip";
-        clip.SetCurve("Character/BipHead/BipJaw", typeof(Transform), "localPosition.x", AnimationCurve.Linear(0f, 0f, 1f, 0.01f));
+        clip.SetCurve("Character/BipHead/BipJaw/Bip_LipDown", typeof(Transform), "localPosition.y", AnimationCurve.Linear(0f, -0.07f, 1f, -0.08f));
         DefineAnimator(model.GetComponent<Animator>(), new[] { "Base Layer" }, new string[0], new string[0], new[] { clip });
 
         ArtistCameras(root.transform, new Vector3(0f, 1.6f, 1.2f));

@@ -249,6 +249,8 @@ public static class App
             }
             s.Append(']');
         }
+        if (renderer is SkinnedMeshRenderer skin && skin.sharedMesh != null && skin.sharedMesh.uv4.Length > 0)
+            s.Append(" uv4.x=").Append(string.Join(",", skin.sharedMesh.uv4.Select(v => v.x.ToString("0.###"))));
         return s.ToString();
     }
 }

@@ -168,20 +168,21 @@ public class JobsTrackingTests : IDisposable
 		Support.NoExceptions();
 	}
 
-	// avatar01's config: BipJaw's -x in BipHead, over the clip's range (jaw x 0..0.01 over 1 s, (int)(1 / (1/60f)) = 59 samples
-	// at 1/60 s: min -0.01 * 58/60, max 0),
-	// weight = 1 - (value - min) / range, written to uv4.x of the vertices skinned to the cheeks (3 and 5).
+	// avatar01's config: Bip_LipDown's height in BipHead, over the clip's range (the lip drops 0.01 over 1 s, (int)(1 / (1/60f)) = 59
+	// samples at 1/60 s: from the rest height down 0.01 * 58/60), weight = 1 - (value - min) / range, written to uv4.x of the
+	// vertices skinned to the cheeks (3 and 5): 0 with the mouth closed, more once Retargeting drops the lower lip.
 	[Fact]
 	public void J25_AnimatedNormalsWriteUv4()
 	{
 		StartApp();
 		Mesh mesh = App.Find<SkinnedMeshRenderer>("AvatarRoot").sharedMesh;
-		App.Find("BipJaw").transform.localPosition = new Vector3(0.005f, -0.02f, 0.02f);
-		Support.Frames(1);
+		Assert.Equal(new double[9], mesh.uv4.Select(v => Math.Round(v.x, 3)));
+		Track("lips=" + string.Join(",", Enumerable.Repeat("0,0", 7).Concat(Enumerable.Repeat("0,0.5", 5))) + " gazeL=0,0 gazeR=0,0");
+		Support.Frames(3);
 
-		float min = -0.01f * 58f / 60f;
-		float weight = 1f - (-0.005f - min) / -min;
-		Assert.Equal(new[] { 0f, 0f, 0f, weight, 0f, weight, 0f, 0f, 0f }.Select(w => Math.Round(w, 3)), mesh.uv4.Select(v => Math.Round(v.x, 3)));
+		float weight = mesh.uv4[3].x;
+		Assert.InRange(weight, 0.3f, 0.6f);
+		Assert.Equal(new[] { 0f, 0f, 0f, weight, 0f, weight, 0f, 0f, 0f }, mesh.uv4.Select(v => v.x));
 		Support.NoExceptions();
 	}
 
