@@ -287,7 +287,8 @@ public class JobsTrackingTests : IDisposable
 	}
 
 	// The 3D background's AmbientLight sets the ambient and the avatar's ambient material properties; a 2D background restores
-	// the default. DownscaleCommandBuffer (called directly: nothing in the app does) adds a 256..1 halving chain into a 1x1 target.
+	// the default on both, the 3D background again its light. DownscaleCommandBuffer (called directly: nothing in the app does)
+	// adds a 256..1 halving chain into a 1x1 target.
 	[Fact]
 	public void J30_LightAndDownscaleCommandBuffer()
 	{
@@ -302,6 +303,10 @@ public class JobsTrackingTests : IDisposable
 		App.Command("click BackgroundsWindow/bg_2d_01");
 		Support.Frames(4);
 		Assert.Equal(before, RenderSettings.ambientLight);
+		Assert.Equal(before, body.GetColor("_AmbientDiffuse"));
+		App.Command("click BackgroundsWindow/bg_3d_01");
+		Support.Frames(4);
+		Assert.Equal(diffuse, body.GetColor("_AmbientDiffuse"));
 
 		Camera camera = App.Find<Camera>("Main Camera");
 		DownscaleCommandBuffer downscale = App.Find<DownscaleCommandBuffer>("Main Camera");

@@ -23,7 +23,7 @@ public class LightManager : MonoBehaviour
         Initialized = false;
     }
 
-    // Register the AmbientLight of the loaded scenes and apply it to the ambient and to the materials
+    // Register the AmbientLight of the loaded scenes and apply it (without one, the default ambient) to the ambient and to the materials
     public void Initialize(bool force)
     {
         if (Initialized && !force)
@@ -37,14 +37,8 @@ public class LightManager : MonoBehaviour
         }
         Initialized = true;
 
-        if (Lights.Count == 0)
-        {
-            RenderSettings.ambientLight = DefaultAmbientLight;
-            return;
-        }
-
-        AmbientLight ambient = Lights[0];
-        Color diffuse = ambient.Diffuse * ambient.DiffuseIntensity;
+        AmbientLight ambient = Lights.Count > 0 ? Lights[0] : null;
+        Color diffuse = ambient != null ? ambient.Diffuse * ambient.DiffuseIntensity : DefaultAmbientLight;
         RenderSettings.ambientLight = diffuse;
 
         if (BaseAvatarManager.THIS == null)
@@ -65,6 +59,8 @@ public class LightManager : MonoBehaviour
             {
                 if (material.HasProperty("_AmbientDiffuse"))
                     material.SetColor("_AmbientDiffuse", diffuse);
+                if (ambient == null)
+                    continue;
                 if (material.HasProperty("_AmbientSpecular"))
                     material.SetColor("_AmbientSpecular", ambient.Specular);
                 if (ambient.BlurryCube != null && material.HasProperty("_BlurryCube"))
