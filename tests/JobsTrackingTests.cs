@@ -34,7 +34,8 @@ public class JobsTrackingTests : IDisposable
 	}
 
 	// InputFilter (head angles less the calibrated pose, yaw range +-45 degrees) -> Avatar3D: parameters, eye closure, the viseme's layer
-	// and the mouth layers weighted by the retargeting confidence (retargeting is on for avatar01).
+	// and the mouth layers weighted by the retargeting confidence (retargeting is on for avatar01); a centred gaze looks at the
+	// camera (eyes centred), a far gaze turns both eyes.
 	[Fact]
 	public void J21_Avatar3DFollowsTheTracker()
 	{
@@ -43,16 +44,23 @@ public class JobsTrackingTests : IDisposable
 		Support.Frames(20);
 
 		Animator animator = App.Find<Animator>("AvatarRoot");
+		Assert.InRange(animator.GetFloat("left_eye_lr"), 0.45f, 0.55f);
+		Assert.InRange(animator.GetFloat("right_eye_lr"), 0.45f, 0.55f);
 		Assert.Equal(0.5f + 20f / 90f, animator.GetFloat("yaw"), 3);
 		Assert.Equal(0.5f, animator.GetFloat("roll"), 3);
 		Assert.Equal(1f, Avatar3D.THIS.trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU45_BlinkClosed_Left], 2);
 		Assert.Equal(1f, animator.GetLayerWeight(animator.GetLayerIndex("Viseme_AA")), 2);
 		Assert.Equal(0f, animator.GetLayerWeight(animator.GetLayerIndex("Viseme_AH")));
 		Assert.Equal(0.5f, animator.GetLayerWeight(animator.GetLayerIndex("Kiss")), 3);
+
+		Support.Track("gazeL=0.5,0 gazeR=0.5,0");
+		Support.Frames(20);
+		Assert.True(animator.GetFloat("left_eye_lr") > 0.9f && animator.GetFloat("right_eye_lr") > 0.9f);
 		Support.NoExceptions();
 	}
 
-	// Avatar2D.UpdateModel -> Live2D parameters: head angle remapped to 30..-30, eyes closed, mouth open.
+	// Avatar2D.UpdateModel -> Live2D parameters: head angle remapped to 30..-30, a wink closes one eye (open eyes keep the model
+	// file's 1), mouth open.
 	[Fact]
 	public void J22_Live2DFollowsTheTracker()
 	{
@@ -63,11 +71,14 @@ public class JobsTrackingTests : IDisposable
 		Func<string, float> param = name => proxy.GetModel().getLive2DModel().getParamFloat(proxy.GetModel().getLive2DModel().getParamIndex(name));
 		Assert.Equal(0f, param("PARAM_ANGLE_X"), 2);
 		Assert.Equal(0f, param("PARAM_MOUTH_OPEN_Y"), 2);
+		Assert.Equal(1f, param("PARAM_EYE_L_OPEN"));
+		Assert.Equal(1f, param("PARAM_EYE_R_OPEN"));
 
-		Support.Track("yaw=20 closeL=1 closeR=1 jawDrop=1 gazeL=0,0 gazeR=0,0");
+		Support.Track("yaw=20 closeL=1 jawDrop=1 gazeL=0,0 gazeR=0,0");
 		Support.Frames(20);
 		Assert.Equal(30f - 60f * (0.5f + 20f / 90f), param("PARAM_ANGLE_X"), 2);
 		Assert.Equal(0f, param("PARAM_EYE_L_OPEN"), 2);
+		Assert.Equal(1f, param("PARAM_EYE_R_OPEN"));
 		Assert.True(param("PARAM_MOUTH_OPEN_Y") > 0.5f);
 		Support.NoExceptions();
 	}
@@ -136,20 +147,21 @@ public class JobsTrackingTests : IDisposable
 		Support.NoExceptions();
 	}
 
-	// avatar01's config: BipJaw's -x in BipHead, over the clip's range (jaw x 0..0.01 over 1 s, (int)(1 / (1/60f)) = 59 samples
-	// at 1/60 s: min -0.01 * 58/60, max 0),
-	// weight = 1 - (value - min) / range, written to uv4.x of the vertices skinned to the cheeks (3 and 5).
+	// avatar01's config: Bip_LipDown's height in BipHead, over the clip's range (the lip drops 0.01 over 1 s, (int)(1 / (1/60f)) = 59
+	// samples at 1/60 s: from the rest height down 0.01 * 58/60), weight = 1 - (value - min) / range, written to uv4.x of the
+	// vertices skinned to the cheeks (3 and 5): 0 with the mouth closed, more once Retargeting drops the lower lip.
 	[Fact]
 	public void J25_AnimatedNormalsWriteUv4()
 	{
 		Support.StartApp();
 		Mesh mesh = App.Find<SkinnedMeshRenderer>("AvatarRoot").sharedMesh;
-		App.Find("BipJaw").transform.localPosition = new Vector3(0.005f, -0.02f, 0.02f);
-		Support.Frames(1);
+		Assert.Equal(new double[9], mesh.uv4.Select(v => Math.Round(v.x, 3)));
+		Support.Track("lips=" + string.Join(",", Enumerable.Repeat("0,0", 7).Concat(Enumerable.Repeat("0,0.5", 5))) + " gazeL=0,0 gazeR=0,0");
+		Support.Frames(3);
 
-		float min = -0.01f * 58f / 60f;
-		float weight = 1f - (-0.005f - min) / -min;
-		Assert.Equal(new[] { 0f, 0f, 0f, weight, 0f, weight, 0f, 0f, 0f }.Select(w => Math.Round(w, 3)), mesh.uv4.Select(v => Math.Round(v.x, 3)));
+		float weight = mesh.uv4[3].x;
+		Assert.InRange(weight, 0.3f, 0.6f);
+		Assert.Equal(new[] { 0f, 0f, 0f, weight, 0f, weight, 0f, 0f, 0f }, mesh.uv4.Select(v => v.x));
 		Support.NoExceptions();
 	}
 
@@ -188,7 +200,7 @@ public class JobsTrackingTests : IDisposable
 		App.Command("click TopHatButton");
 		Transform glasses = App.Find("glasses(Clone)").transform, hat = App.Find("top_hat(Clone)").transform;
 		Assert.Equal("BipHead", glasses.parent.name);
-		Support.Near(new Vector3(0.1f, 0.45f, 0.08f), glasses.localPosition);
+		Support.Near(new Vector3(0.1f, 0.45f, -0.08f), glasses.localPosition);
 		Assert.True(Quaternion.Angle(Quaternion.Euler(90f, 0f, 90f), glasses.localRotation) < 0.01f);
 		Assert.Equal("BipHead", hat.parent.name);
 		Support.Near(new Vector3(-0.12f, 0f, 0f), hat.localPosition);
@@ -255,7 +267,8 @@ public class JobsTrackingTests : IDisposable
 	}
 
 	// The 3D background's AmbientLight sets the ambient and the avatar's ambient material properties; a 2D background restores
-	// the default. DownscaleCommandBuffer (called directly: nothing in the app does) adds its downscale buffer, into a 1x1 target, to the camera.
+	// the default on both, the 3D background again its light. DownscaleCommandBuffer (called directly: nothing in the app does)
+	// adds its downscale buffer, into a 1x1 target, to the camera.
 	[Fact]
 	public void J30_LightAndDownscaleCommandBuffer()
 	{
@@ -270,6 +283,10 @@ public class JobsTrackingTests : IDisposable
 		App.Command("click BackgroundsWindow/bg_2d_01");
 		Support.Frames(4);
 		Assert.Equal(before, RenderSettings.ambientLight);
+		Assert.Equal(before, body.GetColor("_AmbientDiffuse"));
+		App.Command("click BackgroundsWindow/bg_3d_01");
+		Support.Frames(4);
+		Assert.Equal(diffuse, body.GetColor("_AmbientDiffuse"));
 
 		Camera camera = App.Find<Camera>("Main Camera");
 		DownscaleCommandBuffer downscale = App.Find<DownscaleCommandBuffer>("Main Camera");

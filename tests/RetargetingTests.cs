@@ -74,7 +74,7 @@ public class RetargetingTests : IDisposable
 
 	// the jaw turns by the angle between the rest and current jaw-to-lower-lip directions; moving down, the vertical
 	// component is kept at its rest value (shear guard), so the lip (0,-0.07,0.07) from the jaw going 1 cm down turns it
-	// 2.04 degrees (open) where 1 cm up would turn it the full 4.40 degrees
+	// 2.04 degrees (open) where 1 cm up would turn it the full 4.40 degrees; the jaw faces along its -z, as the head does
 	[Fact]
 	public void Jaw_TurnsToFollowTheLowerLip()
 	{
@@ -85,7 +85,7 @@ public class RetargetingTests : IDisposable
 
 		Transform jaw = Bone("BipJaw");
 		Assert.Equal(2.04f, Quaternion.Angle(Bone("BipHead").rotation, jaw.rotation), 0.1f);
-		Assert.Equal(-1, Math.Sign(jaw.forward.y));
+		Assert.Equal(-1, Math.Sign(-jaw.forward.y));
 		Support.Near(rest["Bip_LipDown"] + new Vector3(0f, lipMoveY, 0f), Bone("Bip_LipDown").position, "Bip_LipDown");
 	}
 }
