@@ -69,7 +69,7 @@ public static class MainScene
         GameObject go = Panel(name, parent, true, typeof(ScrollRect));
         ScrollRect scroll = go.GetComponent<ScrollRect>();
         if (controller)
-            scroll.onValueChanged.AddVoidPersistentListener(go.AddComponent<ScrollRectController>().UpdateIndicators);
+            scroll.onValueChanged.AddPersistentListener(go.AddComponent<ScrollRectController>().UpdateIndicators);
         scroll.viewport = (RectTransform)Panel("Viewport", go.transform, true).transform;
         GameObject content = Ui(contentName, scroll.viewport, typeof(GridLayoutGroup));
         RectTransform rt = (RectTransform)content.transform;

@@ -127,18 +127,7 @@ public class JobsShellTests : IDisposable
 		Assert.Null(App.Find("VideoRenderWidget").GetComponent<PinchZoom>());
 		Assert.True(App.Find("ScreenshotPanel/PlayButton").activeSelf);
 
-		TextWriter console = Console.Out;
-		StringWriter output = new StringWriter();
-		Console.SetOut(output);
-		try
-		{
-			App.Command("click PlayButton");
-		}
-		finally
-		{
-			Console.SetOut(console);
-		}
-		string played = output.ToString().Split('\n')[0];
+		string played = Support.Output(() => App.Command("click PlayButton"))[0];
 		Assert.StartsWith("Handheld.PlayFullScreenMovie ", played);
 		Assert.StartsWith("frames=6 ", File.ReadAllText(played.Substring("Handheld.PlayFullScreenMovie ".Length)));
 		Support.NoExceptions();

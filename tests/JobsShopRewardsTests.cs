@@ -131,18 +131,7 @@ public class JobsShopRewardsTests : IDisposable
 		string promo = Path.Combine(folder, "promo.txt");
 		File.WriteAllText(promo, "{\"productId\":\"custom_live2d\",\"loyaltyDiscount\":-50,\"moneyDiscount\":0,\"startDate\":\"2000-01-01\",\"endDate\":\"2099-12-31\"}\n");
 		Support.SetEnv("UNITY_URL_MAP", TimeUrl + "=file:///nonexistent/t4-time.txt;https://promo.example/fb/js/promo.php=" + new Uri(promo).AbsoluteUri);
-		TextWriter console = Console.Out;
-		StringWriter output = new StringWriter();
-		Console.SetOut(output);
-		try
-		{
-			Support.StartApp(folder);
-		}
-		finally
-		{
-			Console.SetOut(console);
-		}
-		string[] scheduled = output.ToString().Split('\n').Where(l => l.Contains("PushNotificationManager.AddLocalNotification")).ToArray();
+		string[] scheduled = Support.Output(() => Support.StartApp(folder)).Where(l => l.Contains("PushNotificationManager.AddLocalNotification")).ToArray();
 		DateTime start = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
 		int n = (int)((DateTime.Now - start).TotalDays / 14) + 1;
 		Assert.Equal(Enumerable.Range(n, 6).Select(k => start.AddDays(14 * k).ToString("yyyy-MM-dd HH:mm:ss") + ")"), scheduled.Select(l => l.Trim().Substring(l.Trim().Length - 20)));

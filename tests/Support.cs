@@ -90,6 +90,23 @@ static class Support
 		SetEnv("FACERIG_TRACKER_FILE", file);
 	}
 
+	// The lines the program printed while it ran.
+	public static string[] Output(Action run)
+	{
+		TextWriter console = Console.Out;
+		StringWriter output = new StringWriter();
+		Console.SetOut(output);
+		try
+		{
+			run();
+		}
+		finally
+		{
+			Console.SetOut(console);
+		}
+		return output.ToString().Split('\n');
+	}
+
 	public static string[] Items(string window)
 	{
 		return App.Find(window + "/Viewport/Content").transform.Cast<Transform>().Select(t => t.name).ToArray();

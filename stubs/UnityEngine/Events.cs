@@ -61,18 +61,12 @@ namespace UnityEngine.Events
         }
     }
 
-    public class UnityEvent<T0> : UnityEventBase
+    // The argument is not handed on: the scene wires argument-less calls (the start: AddPersistentListener).
+    public class UnityEvent<T0> : UnityEvent
     {
-        // Stand-in for the editor's UnityEventTools.AddVoidPersistentListener: a persistent call that takes no argument.
-        public void AddVoidPersistentListener(UnityAction call)
-        {
-            m_PersistentCalls.Add(call);
-        }
-
         public void Invoke(T0 arg0)
         {
-            foreach (UnityAction call in new List<UnityAction>(m_PersistentCalls))
-                call();
+            Invoke();
         }
     }
 }
