@@ -309,7 +309,10 @@ public class PromoManager:MonoBehaviour
         {
             statusTransform.gameObject.SetActive(false);
         }
-        promoState.gameObject.SetActive(true);
+        if (promoState != null)
+        {
+            promoState.gameObject.SetActive(true);
+        }
 
         Text message = messageContainer.GetComponent<Text>();
         bool usesLoyaltyPoints = Mathf.Abs(promo.moneyDiscount) < 0.001f;

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -39,5 +40,20 @@ public class AvatarListTests
 		Support.Boot(folder);
 		Support.Frames(5);
 		Assert.Equal(new[] { "avatar01", "avatar02", "avatarmask01" }, App.Find("RecentWindow/Viewport/Content").transform.Cast<Transform>().Select(t => t.name).ToArray());
+	}
+
+	// A list file ending in a newline (an empty last line) adds no nameless avatar, and the menu builds.
+	[Fact]
+	public void ListFileEndingInANewLineAddsNoAvatar()
+	{
+		Support.Boot();
+		BaseAvatarManager manager = BaseAvatarManager.THIS;
+		manager.AvatarListTxt = new TextAsset(manager.AvatarListTxt.text + "\n");
+		manager.Avatars.Clear();
+		typeof(BaseAvatarManager).GetMethod("ParseAssetsLists", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(manager, null);
+		manager.GenerateMenu(BaseAvatarManager.eLoadingType.AVATAR);
+		Support.Frames(1);
+		Assert.Equal(new[] { "avatar01", "avatar02" }, Support.Items("AvatarsWindow"));
+		Support.NoExceptions();
 	}
 }

@@ -47,6 +47,7 @@ public class OptionsTests
 		Support.Boot(folder);
 		Assert.False(Check("HDOption").IsOn);
 		Assert.Equal(MainScript.eResolutionState.RS_1_16TH, MainScript.THIS.ResolutionState);
+		Assert.True(Check("RetargetingOption").IsOn);
 		Assert.False(Check("CalibrateUIOption").IsOn);
 		Assert.False(MainScript.THIS.UseCalibrateUI);
 		Assert.True(Check("PreviewCropOption").IsOn);

@@ -17,7 +17,7 @@ public class RewardsTests : IDisposable
 
 	static long TodayRewardTime()
 	{
-		return (long)DateTime.Today.AddHours(2.0).Subtract(Epoch).TotalSeconds;
+		return (long)DateTime.Today.AddHours(2.0).ToUniversalTime().Subtract(Epoch).TotalSeconds;
 	}
 
 	// Boots with the time server answering serverTime (null: unreachable, the clock is used) and the savegame given.

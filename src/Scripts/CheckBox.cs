@@ -92,6 +92,15 @@ public class CheckBox : MonoBehaviour
         
             SetButtonState(IsOn);
         }
+        else if ( Type == CheckBoxType.CBT_RETARGETING )
+        {
+            if ( PlayerPrefs.HasKey(RETARGETING) )
+            {
+                string result = PlayerPrefs.GetString (RETARGETING);
+                IsOn = ("true".Equals (result)) ? true : false;
+            }
+            SetButtonState(IsOn);
+        }
         else if ( Type == CheckBoxType.CBT_WIFI_DOWNLOAD )
         {
             if ( PlayerPrefs.HasKey(WIFI_DOWNLOAD) )

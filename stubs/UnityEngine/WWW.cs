@@ -20,7 +20,7 @@ namespace UnityEngine
 		}
 	}
 
-	public class WWW : CustomYieldInstruction
+	public class WWW : CustomYieldInstruction, IDisposable
 	{
 		static readonly HttpClient Client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
 
@@ -67,6 +67,12 @@ namespace UnityEngine
 		}
 
 		public override bool keepWaiting { get { return !done; } }
+
+		// Frees the downloaded data.
+		public void Dispose()
+		{
+			data = null;
+		}
 
 		void ReadFile(string target)
 		{

@@ -605,6 +605,8 @@ public class MainScript : MonoBehaviour
         
         for (int i = 0; i < uiFeedTextures.Length; i++)
         {
+            if (uiFeedTextures[i] != null)
+                Destroy(uiFeedTextures[i]);
             uiFeedTextures[i] = new Texture2D(Width, Height, TheTextureFormat, false);
             uiFeedTextures[i].filterMode = FilterMode.Bilinear;
             uiFeedTextures[i].wrapMode = TextureWrapMode.Clamp;
@@ -1733,6 +1735,7 @@ public class MainScript : MonoBehaviour
         if (MainRenderTexture != null)
         {
             MainRenderTexture.Release();
+            Destroy(MainRenderTexture);
         }
 
         MainRenderTexture = new RenderTexture(x, y, 24, RenderTextureFormat.ARGB32);
@@ -1767,7 +1770,7 @@ public class MainScript : MonoBehaviour
 
             Shader.EnableKeyword("HD_MODE_OFF");
             Shader.DisableKeyword("HD_MODE_ON");
-            setUserOption("StablePose", "Off");
+            SetUserOption("StablePose", "Off");
         }
         else
         {
@@ -1777,7 +1780,7 @@ public class MainScript : MonoBehaviour
 
             Shader.EnableKeyword("HD_MODE_ON");
             Shader.DisableKeyword("HD_MODE_OFF");
-            setUserOption("StablePose", "On");
+            SetUserOption("StablePose", "On");
         }
     }
 
@@ -2032,6 +2035,8 @@ public class MainScript : MonoBehaviour
             cropHeight = ScreenshotRenderTexture.height;
         }
 
+        if (ScreenshotTexture != null)
+            Destroy(ScreenshotTexture);
         ScreenshotTexture = new Texture2D(cropWidth, cropHeight, TextureFormat.ARGB32, false);
         ScreenshotTexture.ReadPixels(new Rect(cropX, cropY, cropWidth, cropHeight), 0, 0);
         ScreenshotTexture.Apply();

@@ -538,11 +538,13 @@ public class InAppPurchasesManager : MonoBehaviour
         {
             zipTaskText.text = www.error;
             isDownloadingCustomLive2D = false;
+            www.Dispose();
             yield break;
         }
 
         zipTaskText.text = LocalizationManager.THIS.GetLocalizedString("txt_unzippingArchive");
         ZipTask zipTask = new ZipTask(www.bytes, BaseAvatarManager.THIS.Live2DAssetsPath);
+        www.Dispose();
         Thread thread = new Thread(zipTask.Unzip);
         thread.Start();
         yield return new WaitUntil(() => !thread.IsAlive);
@@ -1710,6 +1712,7 @@ public class InAppPurchasesManager : MonoBehaviour
             MemoryStream stream = new MemoryStream(InputBytes);
             try
             {
+                error = null;
                 ZipFile zip = null;
                 try
                 {
@@ -1829,8 +1832,6 @@ public class InAppPurchasesManager : MonoBehaviour
                     zip.ExtractAll(targetPath, ExtractExistingFileAction.OverwriteSilently);
                     VPUtils.ChangeDirectoryPermissions(targetPath);
                 }
-
-                error = null;
             }
             catch (Exception e)
             {

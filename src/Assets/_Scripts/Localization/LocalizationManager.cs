@@ -181,7 +181,7 @@ public class LocalizationManager : MonoBehaviour {
         // ;  = comment start char
 
         Regex keyRegex = new Regex(@"\b\w+\b");
-        Regex translationRegex = new Regex(@"(\b|{|})\w+.*$");
+        Regex translationRegex = new Regex(@"\S.*$");
 
         foreach (string line in lines) {
             if(line.StartsWith(";")) {
@@ -202,7 +202,7 @@ public class LocalizationManager : MonoBehaviour {
             }
 
             if (key != null && translation != null) {
-                dictionary.Add(key, translation);
+                dictionary[key] = translation;
             }
         }
     }

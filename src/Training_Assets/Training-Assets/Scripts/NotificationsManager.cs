@@ -83,6 +83,11 @@ public class NotificationManager : MonoBehaviour {
                                         newType = NotificationManager.NotificationType.Media;
                                         break;
                                     }
+                                case 5:
+                                    {
+                                        newType = NotificationManager.NotificationType.Calibration;
+                                        break;
+                                    }
                                 default:
                                     {
                                         newType = NotificationManager.NotificationType.Download;

@@ -95,12 +95,14 @@ public class RewardsScript : MonoBehaviour {
             catch( System.Exception e)
             {
                 Debug.Log( e.ToString());
+                currentTime = VPUtils.UnixTimeStampUTC();
             }
         }
         else
         {
             currentTime = VPUtils.UnixTimeStampUTC();
         }
+        www.Dispose();
 
 
         if (MainScript.THIS.IsSavegameSetup() == 1)
@@ -186,7 +188,7 @@ public class RewardsScript : MonoBehaviour {
         }
 
         System.TimeSpan diff;
-        System.DateTime tomBegin = System.DateTime.Today.AddHours(2.0f);
+        System.DateTime tomBegin = System.DateTime.Today.AddHours(2.0f).ToUniversalTime();
         System.DateTime unixEpoch = new System.DateTime(1970, 1, 1);
         diff = tomBegin.Subtract(unixEpoch);
 
@@ -231,6 +233,7 @@ public class RewardsScript : MonoBehaviour {
         if (isLoyaltyRewardAvailable)
         {
             isFilling = true;
+            deltaTime = 0.0f;
         }
 
         MainScript.THIS.EnableAvatarDraw(true, false);

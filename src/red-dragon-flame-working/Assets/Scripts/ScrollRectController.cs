@@ -138,9 +138,9 @@ public class ScrollRectController : MonoBehaviour
 		{
 			if (!targetObject)
 			{
-				scrollRect.verticalNormalizedPosition = 0;
+				scrollRect.verticalNormalizedPosition = 1;
 			} else {
-				scrollRect.verticalNormalizedPosition = (float)targetObject.GetSiblingIndex () / (float)scrollRect.content.childCount;
+				scrollRect.verticalNormalizedPosition = 1f - (float)targetObject.GetSiblingIndex () / (float)scrollRect.content.childCount;
 				float step = targetObject.GetComponent<RectTransform> ().rect.height / scrollRect.content.rect.height;
 				scrollRect.verticalNormalizedPosition = Mathf.Clamp01 (scrollRect.verticalNormalizedPosition + step * ((scrollRect.verticalNormalizedPosition > 0.5f) ? 1 : -1));
 			}

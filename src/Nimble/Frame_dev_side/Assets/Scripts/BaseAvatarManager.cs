@@ -84,6 +84,7 @@ public class BaseAvatarManager : MonoBehaviour
 		public Background(eBackgroundType pType, string pScene)
 		{
 			Type = pType;
+            SceneName = pScene;
             Root = null;
         }
 
@@ -938,7 +939,7 @@ public class BaseAvatarManager : MonoBehaviour
 
 		foreach (string _line in _lines)
 		{
-			if (_line.StartsWith("#") || _line.StartsWith("//"))
+			if (_line.StartsWith("#") || _line.StartsWith("//") || _line.Trim().Length == 0)
 			{
 				continue;
 			}
@@ -1415,7 +1416,7 @@ public class BaseAvatarManager : MonoBehaviour
             InputEventHandler.State currentState = InputEventHandler.THIS.GetCurrentState();
 			if (currentState == InputEventHandler.State.FullscreenSelectMenu)
 			{
-				OnOpenFullscreenSelectMenu(null);
+				OnOpenFullscreenSelectMenu(GetCurrentSelectionMenu());
 			}
 
 			CloseCurrentSelectionMenu();
@@ -2856,7 +2857,7 @@ public class BaseAvatarManager : MonoBehaviour
             MainScript.AnalyticsEvent("Selected Background ", false, "Background", PrevBackgroundName);
 		}
 
-        MainScript.AnalyticsEvent("Selected Background ", false, "Background", CurrentBackground.GetName());
+        MainScript.AnalyticsEvent("Selected Background ", true, "Background", CurrentBackground.GetName());
 	}
 
 	void ApplyRotationAroundAvatar(Transform T, float X, float Y)
