@@ -166,7 +166,7 @@ public class JobsTrackingTests : IDisposable
 	}
 
 	// The customisation menu selects the first customisation (hair, shader kept); the picker's colour reaches the selected
-	// customisation's materials; eyes get the customisation shader with type 0.
+	// customisation's materials; eyes get the customisation shader with type 0. An avatar without customisations opens it too.
 	[Fact]
 	public void J26_CustomisationColourReachesMaterials()
 	{
@@ -185,6 +185,13 @@ public class JobsTrackingTests : IDisposable
 		Assert.Equal(new Color(0f, 0f, 1f, 1f), eyes.GetColor("_MainColor"));
 		Assert.Equal("Custom/FR_Standard_Customization", eyes.shader.name);
 		Assert.Equal(0, eyes.GetInt("_CustomizationType"));
+
+		// an avatar without customisations (Live2D): the menu opens with nothing selected
+		Choose("Live2D", "Live2DWindow/avatarlive2d01");
+		Support.Frames(20);
+		App.Command("click CustomizeButton");
+		Support.Frames(10);
+		Assert.True(App.Find("CustomizationMenu").activeSelf);
 		Support.NoExceptions();
 	}
 

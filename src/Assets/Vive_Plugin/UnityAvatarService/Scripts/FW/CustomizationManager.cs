@@ -58,7 +58,7 @@ public class CustomizationManager : MonoBehaviour
 
         if(Show)
         {
-            if(CurrentCustomization == null)//By default we select first customization for display
+            if(CurrentCustomization == null && Customizations != null && Customizations.Count > 0)//By default we select first customization for display
             {
                 CurrentCustomization = Customizations[0];
                 Button mButton = CurrentCustomization.GetButton();
@@ -271,7 +271,7 @@ public class CustomizationManager : MonoBehaviour
             }
 
             //Add each customization to menu
-            for (i = 0; i < Customizations.Count; i++)
+            for (i = 0; i < Customizations.Count && i < MaxCustomizations; i++)
             {
                 Customization mCustomization = Customizations[i];
                 if (CustomizationContentRoot == null)
