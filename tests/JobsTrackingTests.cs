@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UI;
@@ -163,6 +165,32 @@ public class JobsTrackingTests : IDisposable
 		Assert.InRange(weight, 0.3f, 0.6f);
 		Assert.Equal(new[] { 0f, 0f, 0f, weight, 0f, weight, 0f, 0f, 0f }, mesh.uv4.Select(v => v.x));
 		Support.NoExceptions();
+	}
+
+	// A modifier of a blended-normals config as ReadModifierData reads it: fractional distances, the axis as a number (0 X, 1 Y,
+	// 2 Z), affected bones only from its own array (an empty one takes none of the next modifier's).
+	[Fact]
+	public void J25_BlendedNormalsConfigReadsNumbersAndItsOwnBones()
+	{
+		Support.StartApp();
+		string config = "m_arrModifiers(0)=(m_strReferenceBoneName=\"BipHead\",m_nReferenceAxis=1,m_strBoneName=\"Bip_LipDown\",m_nAffectedComponent=0,"
+			+ "m_fValueDistanceMin=0.25,m_fValueDistanceMax=1.5,m_arrAffectedBones=())\nm_arrModifiers(1)=(m_strReferenceBoneName=\"BipHead\","
+			+ "m_nReferenceAxis=Z,m_strBoneName=\"BipJaw\",m_nAffectedComponent=0,m_fValueDistanceMin=0,m_fValueDistanceMax=1,"
+			+ "m_arrAffectedBones=((m_strBoneName=\"BipLCheek\")))";
+		BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
+		Type type = typeof(AnimatedNormals).GetNestedType("Modifier", BindingFlags.NonPublic);
+		Func<int, object> read = start =>
+		{
+			object modifier = Activator.CreateInstance(type);
+			typeof(AnimatedNormals).GetMethod("ReadModifierData", flags).Invoke(AnimatedNormals.THIS, new object[] { config, modifier, start });
+			return modifier;
+		};
+		object first = read(0), second = read(config.IndexOf("m_arrModifiers(1)"));
+		Assert.Equal(0.25f, type.GetField("ValueDistanceMin").GetValue(first));
+		Assert.Equal(1.5f, type.GetField("ValueDistanceMax").GetValue(first));
+		Assert.Equal("Y", type.GetField("EvaluationAxis", flags).GetValue(first).ToString());
+		Assert.Empty((List<GameObject>)type.GetField("AffectedBoneList").GetValue(first));
+		Assert.Equal(new[] { "BipLCheek" }, ((List<GameObject>)type.GetField("AffectedBoneList").GetValue(second)).Select(g => g.name));
 	}
 
 	// The customisation menu selects the first customisation (hair, shader kept); the picker's colour reaches the selected

@@ -123,9 +123,9 @@ public class AnimatedNormals: MonoBehaviour
 		
 		public static eReferenceAxis GetReferenceAxis(string Name)
 		{
-			if (Name.Equals("X"))
+			if (Name.Equals("X") || Name.Equals("0"))
 				return eReferenceAxis.X;
-			if (Name.Equals("Y"))
+			if (Name.Equals("Y") || Name.Equals("1"))
 				return eReferenceAxis.Y;
 			else
 				return eReferenceAxis.Z;
@@ -405,6 +405,9 @@ public class AnimatedNormals: MonoBehaviour
 		int p = 0;
 		while (p < ArrayEndPos)
 		{
+			int NextBonePos = S.IndexOf("m_strBoneName=\"", StartPos);
+			if (NextBonePos == -1 || NextBonePos > ArrayEndPos)
+				break;
 			string AffectedBoneName = GetModifierStringProperty(S, "m_strBoneName", StartPos, ref p, true);
 			p ++;
 			if (AffectedBoneName != null && AffectedBoneName.Length > 0)
@@ -440,8 +443,8 @@ public class AnimatedNormals: MonoBehaviour
 		
 		Modif.AffectedComponent = Convert.ToInt32( ComponentStr );
 		
-		Modif.ValueDistanceMin = Convert.ToInt32( MinStr );
-		Modif.ValueDistanceMax = Convert.ToInt32( MaxStr );
+		Modif.ValueDistanceMin = Convert.ToSingle( MinStr, System.Globalization.CultureInfo.InvariantCulture );
+		Modif.ValueDistanceMax = Convert.ToSingle( MaxStr, System.Globalization.CultureInfo.InvariantCulture );
 
 		for (int i = 0; i < AffectedBoneList.Count; i++)
 		{
