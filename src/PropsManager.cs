@@ -157,7 +157,7 @@ public class PropsManager : MonoBehaviour
 		Matrix4x4 Mat;
 		Mat = new Matrix4x4();
 		Mat.SetTRS( Vector3.zero, Trans.rotation, Vector3.one );
-		Vector4 Row = Mat.GetRow( index );
+		Vector4 Row = Mat.GetColumn( index );
 		return new Vector3( Row.x, Row.y, Row.z );
 	}
 
@@ -326,7 +326,8 @@ public class PropsManager : MonoBehaviour
             Sphere.transform.position = Item.transform.position;
             float Scale = 0.05f;
             Sphere.transform.parent = Item.transform;
-            Sphere.transform.lossyScale.Set( Scale, Scale, Scale );
+            Vector3 ParentScale = Item.transform.lossyScale;
+            Sphere.transform.localScale = new Vector3( Scale / ParentScale.x, Scale / ParentScale.y, Scale / ParentScale.z );
         }
     }
 

@@ -224,7 +224,7 @@ public class JobsTrackingTests : IDisposable
 	}
 
 	// Glasses on the nose (between the eyes, offset 0.1, 0.4), the hat where the ray hits the head's collider (radius 0.12);
-	// key T: transparent avatar with a sphere on every bone, key R: shaders back and spheres gone.
+	// key T: transparent avatar with a sphere (world scale 0.05) on every bone, key R: shaders back and spheres gone.
 	[Fact]
 	public void J27_PropsAttachToNoseAndHead()
 	{
@@ -244,6 +244,7 @@ public class JobsTrackingTests : IDisposable
 		App.Command("key T");
 		Assert.Equal("Custom/FRStandardTransparent", body.sharedMaterial.shader.name);
 		Assert.Contains(UnityHost.AllObjects(), g => g.name.StartsWith("BoneSphere") && g.transform.parent.name == "BipJaw");
+		Support.Near(new Vector3(0.05f, 0.05f, 0.05f), UnityHost.AllObjects().First(g => g.name.StartsWith("BoneSphere")).transform.lossyScale);
 		App.Command("key R");
 		Assert.Equal("Custom/FR_Standard", body.sharedMaterial.shader.name);
 		Assert.DoesNotContain(UnityHost.AllObjects(), g => g.name.StartsWith("BoneSphere"));
