@@ -23,6 +23,7 @@ public class JobsTrackingTests : IDisposable
 	{
 		Support.SetEnv("UNITY_URL_MAP", null);
 		Support.SetEnv("FACERIG_TRACKER_FILE", null);
+		Support.FaceRigTest_SetDlcBought("custom_live2d_and", 0);
 	}
 
 	static void Choose(string category, string item)
@@ -62,11 +63,15 @@ public class JobsTrackingTests : IDisposable
 	}
 
 	// Avatar2D.UpdateModel -> Live2D parameters: head angle remapped to 30..-30, a wink closes one eye (open eyes keep the model
-	// file's 1), mouth open.
+	// file's 1), mouth open, a head roll leans the body; a custom model named shizuku gets its own parameters.
 	[Fact]
 	public void J22_Live2DFollowsTheTracker()
 	{
-		Support.StartApp();
+		Support.FaceRigTest_SetDlcBought("custom_live2d_and", 1);
+		string folder = Support.NewDataFolder(), shizuku = Path.Combine(folder, "Live2D", "avatarlive2dshizuku");
+		Directory.CreateDirectory(shizuku);
+		File.WriteAllText(Path.Combine(shizuku, "shizuku.model"), "model");
+		Support.StartApp(folder);
 		Choose("Live2D", "Live2DWindow/avatarlive2d01");
 		Support.Frames(10);
 		LAppModelProxy proxy = App.Find<LAppModelProxy>("AvatarRoot");
@@ -82,6 +87,15 @@ public class JobsTrackingTests : IDisposable
 		Assert.Equal(0f, param("PARAM_EYE_L_OPEN"), 2);
 		Assert.Equal(1f, param("PARAM_EYE_R_OPEN"));
 		Assert.True(param("PARAM_MOUTH_OPEN_Y") > 0.5f);
+		Support.Track("roll=20 gazeL=0,0 gazeR=0,0");
+		Support.Frames(20);
+		Assert.NotEqual(0f, param("PARAM_BODY_ANGLE_Z"));
+
+		// the model named shizuku turns its body with PARAM_BODY_X and has no PARAM_BODY_ANGLE_Z to lean
+		App.Command("click Live2DWindow/avatarlive2dshizuku");
+		Support.Frames(20);
+		proxy = App.Find<LAppModelProxy>("AvatarRoot");
+		Assert.Equal(0f, param("PARAM_BODY_ANGLE_Z"));
 		Support.NoExceptions();
 	}
 

@@ -206,7 +206,7 @@ public class Avatar2D : AvatarAnimCompBase {
 
     public override void InitAvatarComponent() {
 
-        m_strAvatarName = string.Empty;
+        m_strAvatarName = BaseAvatarManager.THIS.GetCurrentAvatar().GetName().Replace("avatarlive2D", string.Empty).Replace("avatarlive2d", string.Empty);
 
         m_bIsTalking = false;
 
