@@ -78,4 +78,16 @@ public class DampingTests
 		Assert.InRange(Step(new cCriticallyDampedValue(0f, 0f, 0.5f), 1f), 0.0001f, first - 0.01f);
 		Assert.Equal(1f, Step(new cCriticallyDampedValue(0.9995f, 0f, 10f), 1f));
 	}
+
+	// SlowValue (FaceMask's animation speed, Retargeting's viseme fade) rests at its initial value until given a target.
+	[Fact]
+	public void SlowValue_RestsAtItsInitialValueUntilGivenATarget()
+	{
+		SlowValue value = new SlowValue(1f, 2f);
+		value.Update(0.1f);
+		Assert.Equal(1f, value.Value);
+		value.Target = 2f;
+		value.Update(0.1f);
+		Assert.Equal(1.2f, value.Value, 4);
+	}
 }

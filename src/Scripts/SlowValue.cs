@@ -7,7 +7,7 @@ public class SlowValue {
 	public float Speed = 1f;
 
 	public SlowValue(float fInitialValue = 0f, float fSpeed = 1f) {
-		Value = fInitialValue;
+		Value = Target = fInitialValue;
 		Speed = fSpeed;
 	}
 	public void Update(float fDeltaTime) {
