@@ -38,7 +38,7 @@ public class JobsTrackingTests : IDisposable
 
 	// InputFilter (head angles less the calibrated pose, yaw range +-45 degrees) -> Avatar3D: parameters, eye closure, the viseme's layer
 	// and the mouth layers weighted by the retargeting confidence (retargeting is on for avatar01); a centred gaze looks at the
-	// camera (eyes centred), a far gaze turns both eyes.
+	// camera (eyes centred), a far gaze turns both eyes. Without the tracker interface InputFilter runs on.
 	[Fact]
 	public void J21_Avatar3DFollowsTheTracker()
 	{
@@ -59,6 +59,10 @@ public class JobsTrackingTests : IDisposable
 		Support.Track("gazeL=0.5,0 gazeR=0.5,0");
 		Support.Frames(20);
 		Assert.True(animator.GetFloat("left_eye_lr") > 0.9f && animator.GetFloat("right_eye_lr") > 0.9f);
+
+		// without the tracker interface InputFilter keeps to the default inputs
+		UnityEngine.Object.Destroy(App.Find<ULSeeTrackerInterface>("MainCamera"));
+		Support.Frames(3);
 		Support.NoExceptions();
 	}
 

@@ -1462,8 +1462,8 @@ public class InputFilter : MonoBehaviour
             return;
         }
 
-        float fLeft = m_fEyeCloseLeft.SimulateUpdate(info.eyeLeftClosure);
-        float fRight = m_fEyeCloseRight.SimulateUpdate(info.eyeRightClosure);
+        float fLeft = m_fEyeCloseLeft.SimulateUpdate(info != null ? info.eyeLeftClosure : 0f);
+        float fRight = m_fEyeCloseRight.SimulateUpdate(info != null ? info.eyeRightClosure : 0f);
         float fDelta = Mathf.Abs(fLeft - fRight);
 
         if (fDelta > m_fLinkedEyeLidsThresh)
