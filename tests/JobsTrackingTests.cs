@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -38,7 +39,8 @@ public class JobsTrackingTests : IDisposable
 
 	// InputFilter (head angles less the calibrated pose, yaw range +-45 degrees) -> Avatar3D: parameters, eye closure, the viseme's layer
 	// and the mouth layers weighted by the retargeting confidence (retargeting is on for avatar01); a centred gaze looks at the
-	// camera (eyes centred), a far gaze turns both eyes. Without the tracker interface InputFilter runs on.
+	// camera (eyes centred), a far gaze turns both eyes; the look-at pitch in degrees, a touch's height against the eyes' height.
+	// Without the tracker interface InputFilter runs on.
 	[Fact]
 	public void J21_Avatar3DFollowsTheTracker()
 	{
@@ -59,6 +61,19 @@ public class JobsTrackingTests : IDisposable
 		Support.Track("gazeL=0.5,0 gazeR=0.5,0");
 		Support.Frames(20);
 		Assert.True(animator.GetFloat("left_eye_lr") > 0.9f && animator.GetFloat("right_eye_lr") > 0.9f);
+
+		// the pitch to a point 45 degrees above or below the eyes; a touch on the eyes' screen point gets no
+		// vertical correction (below the middle: 0.5..0.3 of the height -> 0.5..0)
+		Vector3 eyes = (Avatar3D.THIS.bipLEye.position + Avatar3D.THIS.bipREye.position) / 2f, screen = Camera.main.WorldToScreenPoint(eyes);
+		float x1 = 0f, x2 = 0f, y1 = 0f;
+		Avatar3D.THIS.LookAtPoint(eyes + new Vector3(0f, 1f, 1f), ref x1, ref x2, ref y1);
+		Assert.Equal(45f, y1, 2);
+		Avatar3D.THIS.LookAtPoint(eyes + new Vector3(0f, -1f, 1f), ref x1, ref x2, ref y1);
+		Assert.Equal(-45f, y1, 2);
+		IEnumerator Touch() { yield return null; Avatar3D.THIS.LookAtMouse(ref x1, ref x2, ref y1); }
+		MainScript.THIS.StartCoroutine(Touch());
+		App.Command(string.Format(CultureInfo.InvariantCulture, "tap {0} {1}", screen.x, screen.y));
+		Assert.Equal(VPUtils.LinearFunc(0.5f, 0.5f, 0.3f, 0f, screen.y / Screen.height), y1, 3);
 
 		// without the tracker interface InputFilter keeps to the default inputs
 		UnityEngine.Object.Destroy(App.Find<ULSeeTrackerInterface>("MainCamera"));

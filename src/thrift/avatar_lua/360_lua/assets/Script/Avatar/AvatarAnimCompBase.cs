@@ -103,7 +103,7 @@ public class AvatarAnimCompBase : MonoBehaviour {
 		
 		Vector3 vCross_YX= Vector3.Cross(vTargetYX.normalized, vHeadLookLRYZ.normalized * 0.5f + vHeadLookUDYZ.normalized * 0.5f);
 		
-		float sinPitch = Mathf.Sin (vCross_YX.x) * Vector3.Angle (vTargetYX.normalized, vHeadLookLRYZ.normalized * 0.5f + vHeadLookUDYZ.normalized * 0.5f);
+		float sinPitch = Mathf.Sign (vCross_YX.x) * Vector3.Angle (vTargetYX.normalized, vHeadLookLRYZ.normalized * 0.5f + vHeadLookUDYZ.normalized * 0.5f);
 		
 		x1 = sinRoll_LR;
 		x2 = sinRoll_UD;
@@ -144,8 +144,8 @@ public class AvatarAnimCompBase : MonoBehaviour {
 		Vector3 vEyeRPos = new Vector3();
 		ComputeEyeLRPos(ref vEyeLPos, ref vEyeRPos);
 		Vector3 vScreenEyePos = Camera.main.WorldToScreenPoint((vEyeLPos) * 0.5f + (vEyeRPos) * 0.5f);
-		float eyeNormScreenX = vScreenEyePos.x * 2.0f / Screen.width;
-		float eyeNormScreenY = vScreenEyePos.y * 2.0f / Screen.height;
+		float eyeNormScreenX = vScreenEyePos.x / Screen.width;
+		float eyeNormScreenY = vScreenEyePos.y / Screen.height;
 
 		x2 = xNorm;
 		x1 = xNorm;
