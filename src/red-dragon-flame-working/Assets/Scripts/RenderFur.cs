@@ -37,13 +37,13 @@ public class RenderFur : MonoBehaviour
 
     void Start()
     {
+        FurLength *= 0.6f; //Match new shader fur length
         InitializeFur();
     }
 
     void InitializeFur()
     {
         PreviousFurLayers = FurLayers;
-        FurLength *= 0.6f; //Match new shader fur length
         GameObject go = gameObject;
         if (go)
         {
@@ -72,7 +72,7 @@ public class RenderFur : MonoBehaviour
                 if (isUsingCustomSSSShadersForRWROX)
                 {
                     var simpleLitShader = Shader.Find("Custom/FR_Simple_D+N+S+L");
-                    rend.materials[0] = new Material(simpleLitShader);
+                    rend.material = new Material(simpleLitShader);
                     rend.materials[0].name = "BaseMaterial";
                     rend.materials[0].shader = simpleLitShader;
                     rend.materials[0].SetTexture("_MainTex", m.GetTexture("_MainTex"));
