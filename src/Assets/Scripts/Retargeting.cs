@@ -763,13 +763,14 @@ public class Retargeting : MonoBehaviour {
         scale_y *= contour.initial_length;
 
         Vector3 scaled_up = head.localToWorldMatrix * m_headUp * scale_y;
+        Vector3 scaled_right = head.localToWorldMatrix * m_headRight * scale_x;
         float t = 0f;
         float step = 1f / (contour.bones.Count - 1);
 
         for (int i = 0; i < contour.bones.Count; ++i) {
             Vector2 offset = SampleClamp(offsets, t);
             Vector3 pos = VPUtils.ExtractTranslationFromMatrix(ref contour.base_tm[i]);
-            contour.current_position[i] = head.TransformPoint(pos) + scaled_up * offset.y;
+            contour.current_position[i] = head.TransformPoint(pos) + scaled_right * offset.x + scaled_up * offset.y;
 
             t += step;
         }
