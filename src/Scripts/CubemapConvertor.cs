@@ -124,8 +124,10 @@ public class CubemapConvertor : MonoBehaviour
                 MainRenderTexture = new RenderTexture(ActiveTargetCubeMap.width, ActiveTargetCubeMap.height, 32, RenderTextureFormat.ARGB32);
 
                 //Setup empty texture2d to store rendertexture pixel colors
+                Destroy(StagingTexture);
                 StagingTexture = new Texture2D(ActiveTargetCubeMap.width, ActiveTargetCubeMap.height, TextureFormat.ARGB32, true);
 
+                Destroy(CubeFace);
                 CubeFace = new Texture2D(ActiveSourceCubeMap.width, ActiveSourceCubeMap.height, TextureFormat.RGBAFloat, true);
 
                 CopyOutputWithUIComp.CustomDestination = MainRenderTexture;
