@@ -145,6 +145,8 @@ public class Customization : MonoBehaviour
             for (int i = 0; i < Targets.Count; i++)
             {
                 GameObject target = Targets[i];
+                if ( target == null )
+                    continue;
 
                 Material[] materialArray = VPUtils.GetMaterials(target);
                 Material material = materialArray[0];
