@@ -1,7 +1,10 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UI;
@@ -21,6 +24,7 @@ public class JobsTrackingTests : IDisposable
 	{
 		Support.SetEnv("UNITY_URL_MAP", null);
 		Support.SetEnv("FACERIG_TRACKER_FILE", null);
+		Support.FaceRigTest_SetDlcBought("custom_live2d_and", 0);
 	}
 
 	static void Choose(string category, string item)
@@ -35,7 +39,8 @@ public class JobsTrackingTests : IDisposable
 
 	// InputFilter (head angles less the calibrated pose, yaw range +-45 degrees) -> Avatar3D: parameters, eye closure, the viseme's layer
 	// and the mouth layers weighted by the retargeting confidence (retargeting is on for avatar01); a centred gaze looks at the
-	// camera (eyes centred), a far gaze turns both eyes.
+	// camera (eyes centred), a far gaze turns both eyes; the look-at pitch in degrees, a touch's height against the eyes' height.
+	// Without the tracker interface InputFilter runs on.
 	[Fact]
 	public void J21_Avatar3DFollowsTheTracker()
 	{
@@ -56,15 +61,36 @@ public class JobsTrackingTests : IDisposable
 		Support.Track("gazeL=0.5,0 gazeR=0.5,0");
 		Support.Frames(20);
 		Assert.True(animator.GetFloat("left_eye_lr") > 0.9f && animator.GetFloat("right_eye_lr") > 0.9f);
+
+		// the pitch to a point 45 degrees above or below the eyes; a touch on the eyes' screen point gets no
+		// vertical correction (below the middle: 0.5..0.3 of the height -> 0.5..0)
+		Vector3 eyes = (Avatar3D.THIS.bipLEye.position + Avatar3D.THIS.bipREye.position) / 2f, screen = Camera.main.WorldToScreenPoint(eyes);
+		float x1 = 0f, x2 = 0f, y1 = 0f;
+		Avatar3D.THIS.LookAtPoint(eyes + new Vector3(0f, 1f, 1f), ref x1, ref x2, ref y1);
+		Assert.Equal(45f, y1, 2);
+		Avatar3D.THIS.LookAtPoint(eyes + new Vector3(0f, -1f, 1f), ref x1, ref x2, ref y1);
+		Assert.Equal(-45f, y1, 2);
+		IEnumerator Touch() { yield return null; Avatar3D.THIS.LookAtMouse(ref x1, ref x2, ref y1); }
+		MainScript.THIS.StartCoroutine(Touch());
+		App.Command(string.Format(CultureInfo.InvariantCulture, "tap {0} {1}", screen.x, screen.y));
+		Assert.Equal(VPUtils.LinearFunc(0.5f, 0.5f, 0.3f, 0f, screen.y / Screen.height), y1, 3);
+
+		// without the tracker interface InputFilter keeps to the default inputs
+		UnityEngine.Object.Destroy(App.Find<ULSeeTrackerInterface>("MainCamera"));
+		Support.Frames(3);
 		Support.NoExceptions();
 	}
 
 	// Avatar2D.UpdateModel -> Live2D parameters: head angle remapped to 30..-30, a wink closes one eye (open eyes keep the model
-	// file's 1), mouth open.
+	// file's 1), mouth open, a head roll leans the body; a custom model named shizuku gets its own parameters.
 	[Fact]
 	public void J22_Live2DFollowsTheTracker()
 	{
-		Support.StartApp();
+		Support.FaceRigTest_SetDlcBought("custom_live2d_and", 1);
+		string folder = Support.NewDataFolder(), shizuku = Path.Combine(folder, "Live2D", "avatarlive2dshizuku");
+		Directory.CreateDirectory(shizuku);
+		File.WriteAllText(Path.Combine(shizuku, "shizuku.model"), "model");
+		Support.StartApp(folder);
 		Choose("Live2D", "Live2DWindow/avatarlive2d01");
 		Support.Frames(10);
 		LAppModelProxy proxy = App.Find<LAppModelProxy>("AvatarRoot");
@@ -80,6 +106,15 @@ public class JobsTrackingTests : IDisposable
 		Assert.Equal(0f, param("PARAM_EYE_L_OPEN"), 2);
 		Assert.Equal(1f, param("PARAM_EYE_R_OPEN"));
 		Assert.True(param("PARAM_MOUTH_OPEN_Y") > 0.5f);
+		Support.Track("roll=20 gazeL=0,0 gazeR=0,0");
+		Support.Frames(20);
+		Assert.NotEqual(0f, param("PARAM_BODY_ANGLE_Z"));
+
+		// the model named shizuku turns its body with PARAM_BODY_X and has no PARAM_BODY_ANGLE_Z to lean
+		App.Command("click Live2DWindow/avatarlive2dshizuku");
+		Support.Frames(20);
+		proxy = App.Find<LAppModelProxy>("AvatarRoot");
+		Assert.Equal(0f, param("PARAM_BODY_ANGLE_Z"));
 		Support.NoExceptions();
 	}
 
@@ -165,8 +200,34 @@ public class JobsTrackingTests : IDisposable
 		Support.NoExceptions();
 	}
 
+	// A modifier of a blended-normals config as ReadModifierData reads it: fractional distances, the axis as a number (0 X, 1 Y,
+	// 2 Z), affected bones only from its own array (an empty one takes none of the next modifier's).
+	[Fact]
+	public void J25_BlendedNormalsConfigReadsNumbersAndItsOwnBones()
+	{
+		Support.StartApp();
+		string config = "m_arrModifiers(0)=(m_strReferenceBoneName=\"BipHead\",m_nReferenceAxis=1,m_strBoneName=\"Bip_LipDown\",m_nAffectedComponent=0,"
+			+ "m_fValueDistanceMin=0.25,m_fValueDistanceMax=1.5,m_arrAffectedBones=())\nm_arrModifiers(1)=(m_strReferenceBoneName=\"BipHead\","
+			+ "m_nReferenceAxis=Z,m_strBoneName=\"BipJaw\",m_nAffectedComponent=0,m_fValueDistanceMin=0,m_fValueDistanceMax=1,"
+			+ "m_arrAffectedBones=((m_strBoneName=\"BipLCheek\")))";
+		BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
+		Type type = typeof(AnimatedNormals).GetNestedType("Modifier", BindingFlags.NonPublic);
+		Func<int, object> read = start =>
+		{
+			object modifier = Activator.CreateInstance(type);
+			typeof(AnimatedNormals).GetMethod("ReadModifierData", flags).Invoke(AnimatedNormals.THIS, new object[] { config, modifier, start });
+			return modifier;
+		};
+		object first = read(0), second = read(config.IndexOf("m_arrModifiers(1)"));
+		Assert.Equal(0.25f, type.GetField("ValueDistanceMin").GetValue(first));
+		Assert.Equal(1.5f, type.GetField("ValueDistanceMax").GetValue(first));
+		Assert.Equal("Y", type.GetField("EvaluationAxis", flags).GetValue(first).ToString());
+		Assert.Empty((List<GameObject>)type.GetField("AffectedBoneList").GetValue(first));
+		Assert.Equal(new[] { "BipLCheek" }, ((List<GameObject>)type.GetField("AffectedBoneList").GetValue(second)).Select(g => g.name));
+	}
+
 	// The customisation menu selects the first customisation (hair, shader kept); the picker's colour reaches the selected
-	// customisation's materials; eyes get the customisation shader with type 0.
+	// customisation's materials; eyes get the customisation shader with type 0. An avatar without customisations opens it too.
 	[Fact]
 	public void J26_CustomisationColourReachesMaterials()
 	{
@@ -185,11 +246,18 @@ public class JobsTrackingTests : IDisposable
 		Assert.Equal(new Color(0f, 0f, 1f, 1f), eyes.GetColor("_MainColor"));
 		Assert.Equal("Custom/FR_Standard_Customization", eyes.shader.name);
 		Assert.Equal(0, eyes.GetInt("_CustomizationType"));
+
+		// an avatar without customisations (Live2D): the menu opens with nothing selected
+		Choose("Live2D", "Live2DWindow/avatarlive2d01");
+		Support.Frames(20);
+		App.Command("click CustomizeButton");
+		Support.Frames(10);
+		Assert.True(App.Find("CustomizationMenu").activeSelf);
 		Support.NoExceptions();
 	}
 
 	// Glasses on the nose (between the eyes, offset 0.1, 0.4), the hat where the ray hits the head's collider (radius 0.12);
-	// key T: transparent avatar with a sphere on every bone, key R: shaders back and spheres gone.
+	// key T: transparent avatar with a sphere (world scale 0.05) on every bone, key R: shaders back and spheres gone.
 	[Fact]
 	public void J27_PropsAttachToNoseAndHead()
 	{
@@ -209,6 +277,7 @@ public class JobsTrackingTests : IDisposable
 		App.Command("key T");
 		Assert.Equal("Custom/FRStandardTransparent", body.sharedMaterial.shader.name);
 		Assert.Contains(UnityHost.AllObjects(), g => g.name.StartsWith("BoneSphere") && g.transform.parent.name == "BipJaw");
+		Support.Near(new Vector3(0.05f, 0.05f, 0.05f), UnityHost.AllObjects().First(g => g.name.StartsWith("BoneSphere")).transform.lossyScale);
 		App.Command("key R");
 		Assert.Equal("Custom/FR_Standard", body.sharedMaterial.shader.name);
 		Assert.DoesNotContain(UnityHost.AllObjects(), g => g.name.StartsWith("BoneSphere"));
