@@ -24,13 +24,11 @@ public class PropsManager : MonoBehaviour
 		}
 		public string GetName()
 		{
-			string Temp = string.Empty;
 			char[] Chars = Prefab.ToCharArray();
 			for( int i = 0; i < Chars.Length; i++ )
 			{
 				if( Chars[i] == '/' )
 				{
-					Temp += Chars[i];
 					return Prefab.Substring( i + 1 );
 				}
 			}
@@ -52,7 +50,7 @@ public class PropsManager : MonoBehaviour
 		new Prop( PropType.PT_HEAD, "Props/top_hat" ),
 	};
 
-	private Prop[] AttachedProps = new Prop[3];
+	private Prop[] AttachedProps = new Prop[(int)PropType.MAX_PROP_TYPES];
 
 	private Hashtable OriginalShaderTable = new Hashtable();
 	private List<GameObject> BoneVisualizations = new List<GameObject>();
@@ -154,8 +152,7 @@ public class PropsManager : MonoBehaviour
 
 	private Vector3 AXE( Transform Trans, int index )
 	{
-		Matrix4x4 Mat;
-		Mat = new Matrix4x4();
+		Matrix4x4 Mat = new Matrix4x4();
 		Mat.SetTRS( Vector3.zero, Trans.rotation, Vector3.one );
 		Vector4 Row = Mat.GetColumn( index );
 		return new Vector3( Row.x, Row.y, Row.z );
@@ -369,8 +366,8 @@ public class PropsManager : MonoBehaviour
     {
         float ClosestDistance = 0;
         int ClosestIndex = -1;
-        float InverseColorMax = 0.19607843f;
-        var RegularColor = new Color( InverseColorMax, InverseColorMax, InverseColorMax, 1 );
+        float RegularGray = 0.19607843f;
+        var RegularColor = new Color( RegularGray, RegularGray, RegularGray, 1 );
         var HighLightColor = new Color( 1, 0, 0, 1 );
         for( int i = 0; i < BoneVisualizations.Count; i++ )
         {

@@ -83,7 +83,7 @@ public class CheckBox : MonoBehaviour
             if ( PlayerPrefs.HasKey(RESOLUTION_STATE) ) //Are we starting this lab in 1/4th mode?
             {
                 int result = PlayerPrefs.GetInt (RESOLUTION_STATE);
-                IsOn = (result == 1);
+                IsOn = (result == (int)MainScript.eResolutionState.RS_1_4TH);
             }
             else
             {

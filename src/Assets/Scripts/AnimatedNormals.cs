@@ -248,15 +248,14 @@ public class AnimatedNormals: MonoBehaviour
 		return GetMesh(GO);
 	}
 	
-	private SkinnedMeshRenderer GetSkinnedMeshMesh(string Name)
+	private SkinnedMeshRenderer GetSkinnedMeshRenderer(string Name)
 	{
 		GameObject GO = GameObject.Find(Name);
 		
 		if (GO == null)
 			return null;
 		
-		SkinnedMeshRenderer SMR = GO.GetComponent<SkinnedMeshRenderer>();
-		return SMR;
+		return GO.GetComponent<SkinnedMeshRenderer>();
 	}
 	
 	private void GetAllSkinnedMeshes(GameObject Root, ref List<MeshReference>OutList )
@@ -386,8 +385,7 @@ public class AnimatedNormals: MonoBehaviour
 		if (Length == 0)
 			return null;
 
-		string FoundStr = S.Substring(Pos, Length);
-		return FoundStr;
+		return S.Substring(Pos, Length);
 	}
 
 	private List<string> GetModifierStringArray(string S, string Property, int StartIndex)
@@ -473,8 +471,7 @@ public class AnimatedNormals: MonoBehaviour
 			return;
 		}
 		
-		string Content = Res.text;
-		string S = Content;
+		string S = Res.text;
 
 		int ClipNameIndex = S.IndexOf("m_strClipName=\"");
 		int NextClipNameIndex = S.IndexOf("m_strClipName=\"", ClipNameIndex+1);
@@ -561,15 +558,13 @@ public class AnimatedNormals: MonoBehaviour
 
 	private Animator GetAvatarAnimator()
 	{
-		GameObject Management = GameObject.Find("AvatarRoot");
-		if(Management == null || Management.transform.childCount == 0)
+		GameObject AvatarRoot = GameObject.Find("AvatarRoot");
+		if(AvatarRoot == null || AvatarRoot.transform.childCount == 0)
 		{
 			return null;
 		}
-		GameObject Model = Management.transform.GetChild(0).gameObject;
-		Animator Anim = Model.GetComponent<Animator>();
-
-		return Anim;
+		GameObject Model = AvatarRoot.transform.GetChild(0).gameObject;
+		return Model.GetComponent<Animator>();
 	}
 
 	private AnimationClip GetClip(string name)
@@ -685,7 +680,6 @@ public class AnimatedNormals: MonoBehaviour
 		}
 		
 		float TA1 = Time.realtimeSinceStartup - TA0;
-		TA1 = TA1;
 	}
 	
 	void TestAnimations()

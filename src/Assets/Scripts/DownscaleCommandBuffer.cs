@@ -15,7 +15,6 @@ public class DownscaleCommandBuffer : MonoBehaviour
             OutputRT.filterMode = FilterMode.Point;
         }
 
-        CommandBuffer mCB = null;
         //----------------------------------
         if (!m_Material)
         {
@@ -24,7 +23,7 @@ public class DownscaleCommandBuffer : MonoBehaviour
             m_Material.hideFlags = HideFlags.HideAndDontSave;
         }
 
-        mCB = new CommandBuffer();
+        CommandBuffer mCB = new CommandBuffer();
         mCB.name = "Downscale texture to 1x1";
         int source = Shader.PropertyToID("_ScreenCopyTexture");
         mCB.GetTemporaryRT(source, -1, -1, 0, FilterMode.Bilinear);

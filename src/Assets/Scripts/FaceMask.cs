@@ -430,10 +430,10 @@ public class FaceMask : MonoBehaviour
 
     void Awake()
     {
-        int frameIndex = 0;
+        int isBGRA = 0;
         if (!MainScript.RunWithoutCpp)
         {
-            MainScript.GetPreviewTextureSize(ref m_previewWidth, ref m_previewHeight, ref frameIndex);
+            MainScript.GetPreviewTextureSize(ref m_previewWidth, ref m_previewHeight, ref isBGRA);
         }
         else
         {
@@ -583,7 +583,7 @@ public class FaceMask : MonoBehaviour
         {
             return;
         }
-        float width = 2f * m_contours[0].length;
+        float width = 2f * m_contours[(int)ContourType.Cheeks].length;
         int halfGrid = 8;
 
         Vector3 unitX = Vector3.Cross(normal, Vector3.up).normalized;
@@ -606,7 +606,7 @@ public class FaceMask : MonoBehaviour
         {
             return;
         }
-        float sideLen = DebugBoneScale * m_contours[0].length;
+        float sideLen = DebugBoneScale * m_contours[(int)ContourType.Cheeks].length;
         Vector3 whl = Vector3.one * sideLen;
         
         foreach (Transform bone in m_bones)
@@ -994,10 +994,10 @@ public class FaceMask : MonoBehaviour
     public void OnCameraFacingChanged()
     {
         // Get the latest info
-        int frameIndex = 0;
+        int isBGRA = 0;
         if (!MainScript.RunWithoutCpp)
         {
-            MainScript.GetPreviewTextureSize(ref m_previewWidth, ref m_previewHeight, ref frameIndex);
+            MainScript.GetPreviewTextureSize(ref m_previewWidth, ref m_previewHeight, ref isBGRA);
         }
         else
         {
@@ -1090,9 +1090,9 @@ public class FaceMask : MonoBehaviour
             
         if (-1 != m_baseBone)
         {
-            Transform object2 = m_bones[0];
-            object2.position = displayingFrame.poses[0].pos;
-            object2.rotation = displayingFrame.poses[0].rot;
+            Transform rootBone = m_bones[0];
+            rootBone.position = displayingFrame.poses[0].pos;
+            rootBone.rotation = displayingFrame.poses[0].rot;
         }
 
         for (int index = 0; index < m_contours.Length; index++)

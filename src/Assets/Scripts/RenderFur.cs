@@ -62,12 +62,12 @@ public class RenderFur : MonoBehaviour
 
                 OriginalMaterial = m;
 
-                int transformationModelIndex = FurLayers;
+                int materialCount = FurLayers;
                 if (isUsingCustomSSSShadersForRWROX)
                 {
-                    transformationModelIndex = FurLayers + 1;
+                    materialCount = FurLayers + 1;
                 }
-                rend.materials = new Material[transformationModelIndex];
+                rend.materials = new Material[materialCount];
 
                 if (isUsingCustomSSSShadersForRWROX)
                 {
@@ -80,10 +80,10 @@ public class RenderFur : MonoBehaviour
                     rend.materials[0].SetTexture("_BumpMap", m.GetTexture("_BumpMap"));
                     rend.materials[0].SetTextureScale("_BumpMap", m.GetTextureScale("_BumpMap"));
 
-                    Texture occlusionMap = m.GetTexture("_SpecGlossMap");
+                    Texture specGlossMap = m.GetTexture("_SpecGlossMap");
                     if (rend.materials[0].HasProperty("_SpecGlossMap"))
                     {
-                        rend.materials[0].SetTexture("_SpecGlossMap", occlusionMap);
+                        rend.materials[0].SetTexture("_SpecGlossMap", specGlossMap);
                         rend.materials[0].SetTextureScale("_SpecGlossMap", m.GetTextureScale("_SpecGlossMap"));
                     }
                     if (rend.materials[0].HasProperty("_OcclusionMap"))

@@ -288,12 +288,12 @@ public class Retargeting : MonoBehaviour {
         int i0 = (i + bone_indices.Count - 1) % bone_indices.Count;
         int i2 = (i + 1) % bone_indices.Count;
 
-        Vector3 next = positions[i0];
+        Vector3 prev = positions[i0];
         Vector3 curr = positions[i];
-        Vector3 prev = positions[i2];
+        Vector3 next = positions[i2];
 
-        Vector3 tangent = (prev - next) * 0.5f;
-        Vector3 middle = (next + prev) * 0.5f;
+        Vector3 tangent = (next - prev) * 0.5f;
+        Vector3 middle = (prev + next) * 0.5f;
         Vector3 normal = normals[i];
 
         Vector3 tangent_y = middle - curr;
@@ -332,9 +332,9 @@ public class Retargeting : MonoBehaviour {
         Matrix4x4[] offsets = new Matrix4x4[bone_indices.Count];
 
         for (int i = 0; i < bone_indices.Count; ++i) {
-            Matrix4x4 world_to_local = m_bones[bone_indices[i]].localToWorldMatrix;
+            Matrix4x4 local_to_world = m_bones[bone_indices[i]].localToWorldMatrix;
             Matrix4x4 tm = GetTangentSpace(bone_indices, positions, normals, i);
-            offsets[i] = tm.inverse * world_to_local;
+            offsets[i] = tm.inverse * local_to_world;
         }
 
         return offsets;
