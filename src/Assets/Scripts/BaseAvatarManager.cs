@@ -225,14 +225,14 @@ public class BaseAvatarManager : MonoBehaviour
                 }
 
                 float alphaDiff = AlphaTarget - InitialAlpha;
-                float finalAlayp = InitialAlpha + (alphaDiff * normalizedPosition);
+                float finalAlpha = InitialAlpha + (alphaDiff * normalizedPosition);
 
                 if(rimage != null)
-                    rimage.color = VPUtils.GetColor(rimage.color, finalAlayp);
+                    rimage.color = VPUtils.GetColor(rimage.color, finalAlpha);
                 else if (image != null)
-                    image.color = VPUtils.GetColor(image.color, finalAlayp);
+                    image.color = VPUtils.GetColor(image.color, finalAlpha);
                 else if (group != null)
-                    group.alpha = finalAlayp;
+                    group.alpha = finalAlpha;
 
                 if (State == eState.FINISHED && Callback != null)
                 {
@@ -809,9 +809,9 @@ public class BaseAvatarManager : MonoBehaviour
             if (type == eLoadingType.LIVE2D && loc == eAssetLocation.LIVE2DFOLDER)
             {
                 string Live2DAssetFilePath = Live2DAssetsPath + AssetName + "/ico_" + AssetName.Replace("avatarlive2D", string.Empty).Replace("avatarlive2d", string.Empty)+ ".png";
-				Texture2D text = FileManager.LoadTexture(Live2DAssetFilePath);
-				if (text)
-					ico = Sprite.Create(text, new Rect(0, 0, text.width, text.height), new Vector2(0.5f, 0.5f));
+				Texture2D iconTexture = FileManager.LoadTexture(Live2DAssetFilePath);
+				if (iconTexture)
+					ico = Sprite.Create(iconTexture, new Rect(0, 0, iconTexture.width, iconTexture.height), new Vector2(0.5f, 0.5f));
 			}
             else
 				ico = Resources.Load<Sprite>(IconsFolderName + AssetName);
@@ -1705,9 +1705,9 @@ public class BaseAvatarManager : MonoBehaviour
 		{
 			Avatar A = Avatars[i];
 			String AvatarName = A.GetName();
-			String PartialAvatarName = AvatarName.ToLower();
+			String LowerAvatarName = AvatarName.ToLower();
 
-			if (Name.Equals(PartialAvatarName) || A.GetName().Equals(Name))
+			if (Name.Equals(LowerAvatarName) || A.GetName().Equals(Name))
 			{
 				return i;
 			}
@@ -1942,8 +1942,8 @@ public class BaseAvatarManager : MonoBehaviour
 		LoadedFromBundle = true;
 
 		// Unpackage bundle
-		bool Load2DSceneFromBundle = false;
-		String Load2DSceneNameFromBundle = "Unknown";
+		bool MustLoadScene = false;
+		String BundleSceneName = "Unknown";
 
 		AssetBundle Bundle = null;
 
@@ -2008,25 +2008,25 @@ public class BaseAvatarManager : MonoBehaviour
 
             if (ScenePaths != null && ScenePaths.Length > 0)
 			{
-				Load2DSceneFromBundle = true;
+				MustLoadScene = true;
 
 				string scenesDirName = "Assets/Scenes/Avatars/";
 				int scenesDirIndx = ScenePaths[0].IndexOf(scenesDirName);
 				string fileName = ScenePaths[0].Substring(scenesDirIndx + scenesDirName.Length);
 				int fileNameIndx = fileName.IndexOf(".");
-				Load2DSceneNameFromBundle = fileName.Substring(0, fileNameIndx);
+				BundleSceneName = fileName.Substring(0, fileNameIndx);
 			}
 		}
 
         if(CurrentAvatar.IsLive2D())
         {
-            Load2DSceneNameFromBundle = Live2DSceneName;
-            Load2DSceneFromBundle = true;
+            BundleSceneName = Live2DSceneName;
+            MustLoadScene = true;
         }
 
-		if (Load2DSceneFromBundle)
+		if (MustLoadScene)
 		{
-			Application.LoadLevelAdditive(Load2DSceneNameFromBundle);
+			Application.LoadLevelAdditive(BundleSceneName);
 		}
 		if (loadFromResources)
 			Resources.UnloadUnusedAssets();
@@ -2645,9 +2645,9 @@ public class BaseAvatarManager : MonoBehaviour
         {
             Background bg = Backgrounds[i];
             String BgName = bg.GetName();
-            String PartialBgName = BgName.ToLower();
+            String LowerBgName = BgName.ToLower();
 
-            if (Name.Equals(PartialBgName) || bg.GetName().Equals(Name))
+            if (Name.Equals(LowerBgName) || bg.GetName().Equals(Name))
             {
                 return i;
             }
@@ -2715,8 +2715,8 @@ public class BaseAvatarManager : MonoBehaviour
 			return;
 
 		Transform WindowContentT = VPUtils.FindInChildren(BackgroundsWindow.transform, "Content");
-		Transform AvatarUIObjectT = VPUtils.FindInChildren(WindowContentT, BackgroundName);
-        if (AvatarUIObjectT)
+		Transform BackgroundUIObjectT = VPUtils.FindInChildren(WindowContentT, BackgroundName);
+        if (BackgroundUIObjectT)
         {
             // fade the previously selected item
             if (PreviousBackground != null)
@@ -2728,12 +2728,12 @@ public class BaseAvatarManager : MonoBehaviour
                 }
             }
 
-            SelectedBackgroundObject.transform.SetParent(AvatarUIObjectT, false);
+            SelectedBackgroundObject.transform.SetParent(BackgroundUIObjectT, false);
             SelectedBackgroundObject.SetActive(false);
             SelectedBackgroundObject.SetActive(true);
 
-            Image AvatarImage = AvatarUIObjectT.gameObject.GetComponent<Image>();
-            AvatarImage.color = new Color(1, 1, 1, 1);
+            Image BackgroundImage = BackgroundUIObjectT.gameObject.GetComponent<Image>();
+            BackgroundImage.color = new Color(1, 1, 1, 1);
         }
         else
         {

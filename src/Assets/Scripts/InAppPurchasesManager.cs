@@ -652,22 +652,22 @@ public class InAppPurchasesManager : MonoBehaviour
 
         InitLoyaltyInfoPanel();
 
-        List<DLCItem> CurrentDLCQueue = BuildDlcList();
-        RebuildShop = CurrentDLCQueue.Count != DlcList.Count || RebuildShop;
-        if (!RebuildShop && CurrentDLCQueue.Count == DlcList.Count)
+        List<DLCItem> NewDLCList = BuildDlcList();
+        RebuildShop = NewDLCList.Count != DlcList.Count || RebuildShop;
+        if (!RebuildShop && NewDLCList.Count == DlcList.Count)
         {
-            for (int i = 0; i < CurrentDLCQueue.Count; i++)
+            for (int i = 0; i < NewDLCList.Count; i++)
             {
-                if (!CurrentDLCQueue[i].Equals(DlcList[i]))
+                if (!NewDLCList[i].Equals(DlcList[i]))
                 {
                     RebuildShop = true;
                     break;
                 }
             }
         }
-        DlcList = CurrentDLCQueue;
+        DlcList = NewDLCList;
 
-        if (CurrentDLCQueue == null || DlcList == null || !RebuildShop)
+        if (NewDLCList == null || DlcList == null || !RebuildShop)
         {
             yield break;
         }
@@ -1129,7 +1129,7 @@ public class InAppPurchasesManager : MonoBehaviour
     {
         StopCoroutine("BuildDlcShopList");
         InputEventHandler.State state = InputEventHandler.THIS.GetCurrentState();
-        while (state != InputEventHandler.State.DlcShopMain && state != default(InputEventHandler.State))
+        while (state != InputEventHandler.State.DlcShopMain && state != InputEventHandler.State.MainScreen)
         {
             InputEventHandler.THIS.ExitState(state);
             state = InputEventHandler.THIS.GetCurrentState();

@@ -582,9 +582,7 @@ public class MainScript : MonoBehaviour
         Vector2 ActualScreenSize = new Vector2(Screen.width, Screen.height);
 
         Vector2 UIPosDifference = new Vector2(CanvasUnits.x / ActualScreenSize.x, CanvasUnits.y / ActualScreenSize.y);
-        Vector2 FinalPos = new Vector2(ScreenSize.x / UIPosDifference.x, ScreenSize.y / UIPosDifference.y);
-
-        return FinalPos;
+        return new Vector2(ScreenSize.x / UIPosDifference.x, ScreenSize.y / UIPosDifference.y);
     }
     void CreateTexturePreview()
     {
@@ -646,13 +644,13 @@ public class MainScript : MonoBehaviour
                 MyRectTransform.anchoredPosition = MoveAnchoredPosition;
 
 
-                RectTransform ThePanel = UICameraFeed.GetComponent<RectTransform>() as RectTransform;
+                RectTransform ThePanel = UICameraFeed.GetComponent<RectTransform>();
 
                 Transform ChangeFacingButtonTransform = VPUtils.FindInChildren(UICameraFeed.transform.parent, "ChangeCameraFacing");
                 if (ChangeFacingButtonTransform)
                 {
                     //Set button position and size
-                    RectTransform ChangeFacingButtonRt = ChangeFacingButtonTransform.GetComponent<RectTransform>() as RectTransform;
+                    RectTransform ChangeFacingButtonRt = ChangeFacingButtonTransform.GetComponent<RectTransform>();
                     ChangeFacingButtonRt.sizeDelta = ThePanel.sizeDelta * 0.4f;
 
                     Vector2 PosSnap;
@@ -1158,9 +1156,7 @@ public class MainScript : MonoBehaviour
 
     public Texture2D getNextLoadToFeedTexture()
     {
-        int i = readForFeedIndex;
-
-        return uiFeedTextures[i];
+        return uiFeedTextures[readForFeedIndex];
 
     }
 
@@ -1304,8 +1300,7 @@ public class MainScript : MonoBehaviour
             getTimeString (sb, "this is the source string", sb.Length, rewardType);
             String str = sb.ToString();
             str = str.Trim ();
-            long l = Convert.ToInt64 (str);
-            return l;
+            return Convert.ToInt64 (str);
         }
         else
             return 0;
@@ -1315,8 +1310,7 @@ public class MainScript : MonoBehaviour
     {
         if (!RunWithoutCpp)
         {
-            String s = timeInMilis.ToString();
-            setTimeString(s, rewardType);
+            setTimeString(timeInMilis.ToString(), rewardType);
         }
     }
 
@@ -1814,26 +1808,26 @@ public class MainScript : MonoBehaviour
 
     public void EnableRetargeting(int Enable)
     {
-        Retargeting AllRetargeters = null;
+        Retargeting AvatarRetargeting = null;
         GameObject FacerigRoot = BaseAvatarManager.THIS.GetAvatarModelRoot();
 
         if (FacerigRoot != null)
         {
-            AllRetargeters = FacerigRoot.GetComponent<Retargeting>();
-            if (AllRetargeters != null)
-                AllRetargeters.enabled = System.Convert.ToBoolean(Enable);
+            AvatarRetargeting = FacerigRoot.GetComponent<Retargeting>();
+            if (AvatarRetargeting != null)
+                AvatarRetargeting.enabled = System.Convert.ToBoolean(Enable);
         }
 
-        Avatar3D inputFilterInstance = (GameObject.Find("InputFilter") != null) ? GameObject.Find("InputFilter").GetComponent<Avatar3D>() : null;
-        if (inputFilterInstance != null)
+        Avatar3D avatar3D = (GameObject.Find("InputFilter") != null) ? GameObject.Find("InputFilter").GetComponent<Avatar3D>() : null;
+        if (avatar3D != null)
         {
-            inputFilterInstance.m_bRetargetingEnabled = System.Convert.ToBoolean(Enable);
+            avatar3D.m_bRetargetingEnabled = System.Convert.ToBoolean(Enable);
         }
 
-        GameObject MainCanvas = GameObject.Find("UI");
-        if (MainCanvas != null)
+        GameObject UIRoot = GameObject.Find("UI");
+        if (UIRoot != null)
         {
-            Transform retargetOption = VPUtils.FindInChildren(MainCanvas.transform, "RetargetingOption");
+            Transform retargetOption = VPUtils.FindInChildren(UIRoot.transform, "RetargetingOption");
             if (retargetOption)
             {
                 retargetOption.gameObject.GetComponent<CheckBox>().SetButtonState(Enable == 1 ? true : false);
@@ -1843,14 +1837,14 @@ public class MainScript : MonoBehaviour
 
     public void OnChangeRetargetting()
     {
-        Retargeting AllRetargeters = null;
+        Retargeting AvatarRetargeting = null;
         GameObject FacerigRoot = BaseAvatarManager.THIS.GetAvatarModelRoot();
 
         if (FacerigRoot != null)
         {
-            AllRetargeters = FacerigRoot.GetComponent<Retargeting>();
-            if (AllRetargeters != null)
-                EnableRetargeting(System.Convert.ToInt32(!AllRetargeters.enabled));
+            AvatarRetargeting = FacerigRoot.GetComponent<Retargeting>();
+            if (AvatarRetargeting != null)
+                EnableRetargeting(System.Convert.ToInt32(!AvatarRetargeting.enabled));
         }
     }
 

@@ -63,27 +63,27 @@ public class NotificationManager : MonoBehaviour {
                             NotificationManager.NotificationType newType;
                             switch (parsed)
                             {
-                                case 1:
+                                case (int)NotificationManager.NotificationType.Download:
                                     {
                                         newType = NotificationManager.NotificationType.Download;
                                         break;
                                     }
-                                case 2:
+                                case (int)NotificationManager.NotificationType.Daily:
                                     {
                                         newType = NotificationManager.NotificationType.Daily;
                                         break;
                                     }
-                                case 3:
+                                case (int)NotificationManager.NotificationType.Share:
                                     {
                                         newType = NotificationManager.NotificationType.Share;
                                         break;
                                     }
-                                case 4:
+                                case (int)NotificationManager.NotificationType.Media:
                                     {
                                         newType = NotificationManager.NotificationType.Media;
                                         break;
                                     }
-                                case 5:
+                                case (int)NotificationManager.NotificationType.Calibration:
                                     {
                                         newType = NotificationManager.NotificationType.Calibration;
                                         break;

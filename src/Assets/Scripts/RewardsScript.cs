@@ -46,7 +46,7 @@ public class RewardsScript : MonoBehaviour {
     bool isLoyaltyRewardAvailable = false;
     int loginPoints;
 
-    float deltaTime = 0.0f;
+    float elapsedTime = 0.0f;
 
     const int DAY = 24 * 60 * 60; //Day in seconds
 
@@ -76,7 +76,7 @@ public class RewardsScript : MonoBehaviour {
     {
 
         WWW www = new WWW("http://www.timeapi.org/utc/now");
-        yield return new WaitUntil(() => (MainScript.THIS.IsSavegameSetup() == 1 && www.isDone) || deltaTime > SaveGameTimeout || userTapped);
+        yield return new WaitUntil(() => (MainScript.THIS.IsSavegameSetup() == 1 && www.isDone) || elapsedTime > SaveGameTimeout || userTapped);
 
         if (www.isDone && string.IsNullOrEmpty(www.error))
         {
@@ -151,7 +151,7 @@ public class RewardsScript : MonoBehaviour {
     }
     void Update()
     {
-        deltaTime += Time.deltaTime;
+        elapsedTime += Time.deltaTime;
 
         if (isFilling)
         {
@@ -162,13 +162,13 @@ public class RewardsScript : MonoBehaviour {
 
     void FillLoyaltyBar()
     {
-        loyaltyBarImage.fillAmount = 1.0f / fillTime * deltaTime;
+        loyaltyBarImage.fillAmount = 1.0f / fillTime * elapsedTime;
 
         if (loyaltyBarImage.fillAmount >= 1.0f)
         {
             loyaltyBarPanel.SetActive(false);
             isFilling = false;
-            deltaTime = 0.0f;
+            elapsedTime = 0.0f;
             loyaltyBarImage.fillAmount = 0;
             GetDailyReward(DailyLoginRewardValue, DailyReward.Loyalty);
             NotificationManager.THIS.EnqueueNotification(NotificationManager.NotificationType.Daily,
@@ -233,7 +233,7 @@ public class RewardsScript : MonoBehaviour {
         if (isLoyaltyRewardAvailable)
         {
             isFilling = true;
-            deltaTime = 0.0f;
+            elapsedTime = 0.0f;
         }
 
         MainScript.THIS.EnableAvatarDraw(true, false);
