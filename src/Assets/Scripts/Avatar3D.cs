@@ -254,8 +254,8 @@ public class Avatar3D : AvatarAnimCompBase
 
         // center of the eye 
         Vector3 vInitialMidEye = Camera.main.WorldToScreenPoint(vInitialMidEyePos);
-        float eye_x = (float)vInitialMidEye.x / (float)Screen.width;
-        float eye_y = (float)vInitialMidEye.y / (float)Screen.height;
+        float eye_x = vInitialMidEye.x / (float)Screen.width;
+        float eye_y = vInitialMidEye.y / (float)Screen.height;
 
         float ratioYAW = 1f;
         float ratioROLL = 1.0f;
@@ -288,57 +288,57 @@ public class Avatar3D : AvatarAnimCompBase
             return;
         }
         {
-            AnimatorComponent.SetFloat("yaw", trackerOutputInfo.actionInputs[1]);
-            AnimatorComponent.SetFloat("roll", trackerOutputInfo.actionInputs[2]);
-            AnimatorComponent.SetFloat("pitch", trackerOutputInfo.actionInputs[0]);
+            AnimatorComponent.SetFloat("yaw", trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eFE_Head_Yaw]);
+            AnimatorComponent.SetFloat("roll", trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eFE_Head_Roll]);
+            AnimatorComponent.SetFloat("pitch", trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eFE_Head_Pitch]);
 
             float maxMouthCloseVis = Mathf.Max(
-                trackerOutputInfo.actionInputs[13], trackerOutputInfo.actionInputs[9],
-                trackerOutputInfo.actionInputs[10], trackerOutputInfo.actionInputs[11],
-                trackerOutputInfo.actionInputs[12]);
+                trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU26_Open], trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU20_Mouth_Stretch],
+                trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU20R_Mouth_StretchRight], trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU20S_Mouth_StretchUpset],
+                trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU20SR_Mouth_StretchUpsetRight]);
 
             float weight = 1.0f;
 
-            SetLayerWeight(m_nUnveilTeethUpLayerIdx, confidence_size * Mathf.Min(1 - Mathf.Clamp01(maxMouthCloseVis), VPUtils.LinearFunc(0.1f, 1, 0.3f, 0, trackerOutputInfo.actionInputs[14])));
-            SetLayerWeight(m_nUnveilTeethDownLayerIdx, confidence_size * Mathf.Min(1 - Mathf.Clamp01(weight), VPUtils.LinearFunc(0.1f, 1, 0.3f, 0, trackerOutputInfo.actionInputs[14])));
-            Play("Mouth_unveilledTeeth_U", m_nUnveilTeethUpLayerIdx, trackerOutputInfo.actionInputs[16]);
-            Play("Mouth_unveilledTeeth_D", m_nUnveilTeethDownLayerIdx, trackerOutputInfo.actionInputs[17]);
+            SetLayerWeight(m_nUnveilTeethUpLayerIdx, confidence_size * Mathf.Min(1 - Mathf.Clamp01(maxMouthCloseVis), VPUtils.LinearFunc(0.1f, 1, 0.3f, 0, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU18_Kiss])));
+            SetLayerWeight(m_nUnveilTeethDownLayerIdx, confidence_size * Mathf.Min(1 - Mathf.Clamp01(weight), VPUtils.LinearFunc(0.1f, 1, 0.3f, 0, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU18_Kiss])));
+            Play("Mouth_unveilledTeeth_U", m_nUnveilTeethUpLayerIdx, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU08_UpperLip_Raise]);
+            Play("Mouth_unveilledTeeth_D", m_nUnveilTeethDownLayerIdx, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU10_UpperLip_Down]);
 
-            float closedLeftWeight = trackerOutputInfo.actionInputs[9] * trackerOutputInfo.actionInputs[13];
-            float closedRightWeight = trackerOutputInfo.actionInputs[10] * trackerOutputInfo.actionInputs[13];
+            float openSmileLeftWeight = trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU20_Mouth_Stretch] * trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU26_Open];
+            float openSmileRightWeight = trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU20R_Mouth_StretchRight] * trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU26_Open];
 
-            SetLayerWeight(m_nOpenMouthSmileLLayerIdx, confidence_size * closedLeftWeight * (1 - trackerOutputInfo.actionInputs[8]));
-            SetLayerWeight(m_nOpenMouthSmileRLayerIdx, confidence_size * closedRightWeight * (1 - trackerOutputInfo.actionInputs[8]));
-            SetLayerWeight(m_nMouthSmileLLayerIdx, confidence_size * (1 - closedLeftWeight));
-            SetLayerWeight(m_nMouthSmileRLayerIdx, confidence_size * (1 - closedRightWeight));
+            SetLayerWeight(m_nOpenMouthSmileLLayerIdx, confidence_size * openSmileLeftWeight * (1 - trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU12R_SmileUnsure]));
+            SetLayerWeight(m_nOpenMouthSmileRLayerIdx, confidence_size * openSmileRightWeight * (1 - trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU12R_SmileUnsure]));
+            SetLayerWeight(m_nMouthSmileLLayerIdx, confidence_size * (1 - openSmileLeftWeight));
+            SetLayerWeight(m_nMouthSmileRLayerIdx, confidence_size * (1 - openSmileRightWeight));
             SetLayerWeight(m_nMouthSmileVisimeLLayerIdx, 0);
             SetLayerWeight(m_nMouthSmileVisimeRLayerIdx, 0);
-            Play("MouthClosedLeft_U", m_nMouthSmileLLayerIdx, trackerOutputInfo.actionInputs[9]);
-            Play("MouthClosedRight_U", m_nMouthSmileRLayerIdx, trackerOutputInfo.actionInputs[10]);
-            Play("MouthClosedLeft_visime_U", m_nMouthSmileVisimeLLayerIdx, trackerOutputInfo.actionInputs[9]);
-            Play("MouthClosedRight_visime_U", m_nMouthSmileVisimeRLayerIdx, trackerOutputInfo.actionInputs[10]);
-            Play("MouthOpenLeft_U", m_nOpenMouthSmileLLayerIdx, trackerOutputInfo.actionInputs[9]);
-            Play("MouthOpenRight_U", m_nOpenMouthSmileRLayerIdx, trackerOutputInfo.actionInputs[10]);
+            Play("MouthClosedLeft_U", m_nMouthSmileLLayerIdx, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU20_Mouth_Stretch]);
+            Play("MouthClosedRight_U", m_nMouthSmileRLayerIdx, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU20R_Mouth_StretchRight]);
+            Play("MouthClosedLeft_visime_U", m_nMouthSmileVisimeLLayerIdx, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU20_Mouth_Stretch]);
+            Play("MouthClosedRight_visime_U", m_nMouthSmileVisimeRLayerIdx, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU20R_Mouth_StretchRight]);
+            Play("MouthOpenLeft_U", m_nOpenMouthSmileLLayerIdx, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU20_Mouth_Stretch]);
+            Play("MouthOpenRight_U", m_nOpenMouthSmileRLayerIdx, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU20R_Mouth_StretchRight]);
 
-            SetLayerWeight(m_nOpenMouthUpsetLLayerIdx, confidence_size * (trackerOutputInfo.actionInputs[13] * trackerOutputInfo.actionInputs[8]));
-            SetLayerWeight(m_nOpenMouthUpsetRLayerIdx, confidence_size * (trackerOutputInfo.actionInputs[13] * trackerOutputInfo.actionInputs[8]));
-            SetLayerWeight(m_nMouthUpsetLLayerIdx, confidence_size * (1 - trackerOutputInfo.actionInputs[13]));
-            SetLayerWeight(m_nMouthUpsetRLayerIdx, confidence_size * (1 - trackerOutputInfo.actionInputs[13]));
-            Play("MouthOpenLeft_D", m_nOpenMouthUpsetLLayerIdx, trackerOutputInfo.actionInputs[11]);
-            Play("MouthOpenRight_D", m_nOpenMouthUpsetRLayerIdx, trackerOutputInfo.actionInputs[12]);
-            Play("MouthClosedLeft_D", m_nMouthUpsetLLayerIdx, trackerOutputInfo.actionInputs[11]);
-            Play("MouthClosedRight_D", m_nMouthUpsetRLayerIdx, trackerOutputInfo.actionInputs[12]);
+            SetLayerWeight(m_nOpenMouthUpsetLLayerIdx, confidence_size * (trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU26_Open] * trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU12R_SmileUnsure]));
+            SetLayerWeight(m_nOpenMouthUpsetRLayerIdx, confidence_size * (trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU26_Open] * trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU12R_SmileUnsure]));
+            SetLayerWeight(m_nMouthUpsetLLayerIdx, confidence_size * (1 - trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU26_Open]));
+            SetLayerWeight(m_nMouthUpsetRLayerIdx, confidence_size * (1 - trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU26_Open]));
+            Play("MouthOpenLeft_D", m_nOpenMouthUpsetLLayerIdx, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU20S_Mouth_StretchUpset]);
+            Play("MouthOpenRight_D", m_nOpenMouthUpsetRLayerIdx, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU20SR_Mouth_StretchUpsetRight]);
+            Play("MouthClosedLeft_D", m_nMouthUpsetLLayerIdx, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU20S_Mouth_StretchUpset]);
+            Play("MouthClosedRight_D", m_nMouthUpsetRLayerIdx, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU20SR_Mouth_StretchUpsetRight]);
 
             SetLayerWeight(m_nKissLayerIdx, confidence_size * 1.0f);
-            Play("Kiss", m_nKissLayerIdx, trackerOutputInfo.actionInputs[14]);
-            AnimatorComponent.SetFloat("kiss", trackerOutputInfo.actionInputs[14]);
-            AnimatorComponent.SetFloat("kiss_LR", trackerOutputInfo.actionInputs[15]);
+            Play("Kiss", m_nKissLayerIdx, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU18_Kiss]);
+            AnimatorComponent.SetFloat("kiss", trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU18_Kiss]);
+            AnimatorComponent.SetFloat("kiss_LR", trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU18LR_KissLeftRight]);
 
-            Play("MouthOpen", m_nMouthOpenLayerIdx, trackerOutputInfo.actionInputs[13]);
-            AnimatorComponent.SetFloat("mouth_open", trackerOutputInfo.actionInputs[13]);
+            Play("MouthOpen", m_nMouthOpenLayerIdx, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU26_Open]);
+            AnimatorComponent.SetFloat("mouth_open", trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU26_Open]);
             SetLayerWeight(m_nMouthOpenLayerIdx, confidence_size * 1.0f);
             
-            AnimatorComponent.SetFloat("mouth_smile_unsure", trackerOutputInfo.actionInputs[8]);
+            AnimatorComponent.SetFloat("mouth_smile_unsure", trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU12R_SmileUnsure]);
             if (bIsGongBao)
             {
                 Play("LeftEyeClosed", m_nLeftEyeClosedLayerIdx, 0.0f);
@@ -350,30 +350,30 @@ public class Avatar3D : AvatarAnimCompBase
             {
                 SetLayerWeight(m_nLeftEyeClosedLayerIdx, 1.0f);
                 SetLayerWeight(m_nRightEyeClosedLayerIdx, 1.0f);
-                Play("RightEyeClosed", m_nRightEyeClosedLayerIdx, trackerOutputInfo.actionInputs[27]);
-                Play("LeftEyeClosed", m_nLeftEyeClosedLayerIdx, trackerOutputInfo.actionInputs[26]);
+                Play("RightEyeClosed", m_nRightEyeClosedLayerIdx, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU45R_BlinkClosed_Right]);
+                Play("LeftEyeClosed", m_nLeftEyeClosedLayerIdx, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU45_BlinkClosed_Left]);
             }
 
             float left_eyebrow_ud = 0.5f;
             float right_eyebrow_ud = 0.5f;
             float left_eyebrow_ext_down = 0.5f;
             float right_eyebrow_ext_down = 0.5f;
-            float tmpVal = trackerOutputInfo.actionInputs[20];
-            float tmpRegRatio = trackerOutputInfo.actionInputs[21];
+            float tmpVal = trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU01_InnerBrowRaiser_Left];
+            float tmpRegRatio = trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU01LR_InnerBrowRaiser_Right];
 
-            float closedLeftWeight_eb = VPUtils.LinearFunc(0.8f, 1f, 1.0f, 0, trackerOutputInfo.actionInputs[26]);
-            float closedRightWeight_eb = VPUtils.LinearFunc(0.8f, 1f, 1.0f, 0, trackerOutputInfo.actionInputs[27]);
+            float closedLeftWeight_eb = VPUtils.LinearFunc(0.8f, 1f, 1.0f, 0, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU45_BlinkClosed_Left]);
+            float closedRightWeight_eb = VPUtils.LinearFunc(0.8f, 1f, 1.0f, 0, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU45R_BlinkClosed_Right]);
             SetLayerWeight(m_nEyebrowLeftLayerIdx, confidence_size * 1.0f);
             SetLayerWeight(m_nEyebrowRightLayerIdx, confidence_size * 1.0f);
             SetLayerWeight(m_nEyebrowLeftExtLayerIdx, confidence_size * 1.0f);
             SetLayerWeight(m_nEyebrowRightExtLayerIdx, confidence_size * 1.0f);
-            Play("LeftEyebrow_U_secondary", m_nEyebrowLeftSecLayerIdx, trackerOutputInfo.actionInputs[24]);
-            Play("RightEyebrow_U_secondary", m_nEyebrowRightSecLayerIdx, trackerOutputInfo.actionInputs[25]);
+            Play("LeftEyebrow_U_secondary", m_nEyebrowLeftSecLayerIdx, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU05_InnerBrowRaiser_Left]);
+            Play("RightEyebrow_U_secondary", m_nEyebrowRightSecLayerIdx, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU05LR_InnerBrowRaiser_Right]);
 
-            left_eyebrow_ud = trackerOutputInfo.actionInputs[20];
-            right_eyebrow_ud = trackerOutputInfo.actionInputs[21];
-            left_eyebrow_ext_down = trackerOutputInfo.actionInputs[22];
-            right_eyebrow_ext_down = trackerOutputInfo.actionInputs[23];
+            left_eyebrow_ud = trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU01_InnerBrowRaiser_Left];
+            right_eyebrow_ud = trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU01LR_InnerBrowRaiser_Right];
+            left_eyebrow_ext_down = trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU02_OuterBrowRaiser_Left];
+            right_eyebrow_ext_down = trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU02LR_OuterBrowRaiser_Right];
 
             float fSeperateWeightL = 1.0f;
             float fSeperateWeightR = 1.0f;
@@ -382,46 +382,46 @@ public class Avatar3D : AvatarAnimCompBase
 
             if (bIsMinion)
             {
-                fSeperateWeightL = VPUtils.LinearFunc(0.5f, 1f, 1.0f, 0, trackerOutputInfo.actionInputs[26]);
-                fSeperateWeightR = VPUtils.LinearFunc(0.5f, 1f, 1.0f, 0, trackerOutputInfo.actionInputs[27]); ;
-                fSeperateExtWeightL = VPUtils.LinearFunc(0.0f, 1f, 1.0f, 0, trackerOutputInfo.actionInputs[26]); ;
-                fSeperateExtWeightR = VPUtils.LinearFunc(0.0f, 1f, 1.0f, 0, trackerOutputInfo.actionInputs[27]); ;
+                fSeperateWeightL = VPUtils.LinearFunc(0.5f, 1f, 1.0f, 0, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU45_BlinkClosed_Left]);
+                fSeperateWeightR = VPUtils.LinearFunc(0.5f, 1f, 1.0f, 0, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU45R_BlinkClosed_Right]); ;
+                fSeperateExtWeightL = VPUtils.LinearFunc(0.0f, 1f, 1.0f, 0, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU45_BlinkClosed_Left]); ;
+                fSeperateExtWeightR = VPUtils.LinearFunc(0.0f, 1f, 1.0f, 0, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU45R_BlinkClosed_Right]); ;
 
-                float infOther_eyebrow = (left_eyebrow_ud * 0.5f + right_eyebrow_ud * 0.5f);
-                if ((infOther_eyebrow > 0.25f) && (infOther_eyebrow < 0.75f))
+                float avg_eyebrow_ud = (left_eyebrow_ud * 0.5f + right_eyebrow_ud * 0.5f);
+                if ((avg_eyebrow_ud > 0.25f) && (avg_eyebrow_ud < 0.75f))
                 {
                     SetLayerWeight(m_nEyebrowLeftLayerIdx, 0);
                     SetLayerWeight(m_nEyebrowRightLayerIdx, 0);
                 }
-                else if (infOther_eyebrow <= 0.25f)
+                else if (avg_eyebrow_ud <= 0.25f)
                 {
                     SetLayerWeight(m_nEyebrowLeftLayerIdx, confidence_size * fSeperateWeightL *
-                        VPUtils.LinearFunc(0.25f, 0, 0.0f, 1f, infOther_eyebrow));
+                        VPUtils.LinearFunc(0.25f, 0, 0.0f, 1f, avg_eyebrow_ud));
                     SetLayerWeight(m_nEyebrowRightLayerIdx, confidence_size * fSeperateWeightR *
-                         VPUtils.LinearFunc(0.25f, 0, 0.0f, 1f, infOther_eyebrow));
+                         VPUtils.LinearFunc(0.25f, 0, 0.0f, 1f, avg_eyebrow_ud));
                 }
                 else
                 {
                     SetLayerWeight(m_nEyebrowLeftLayerIdx, confidence_size * fSeperateWeightL *
-                        VPUtils.LinearFunc(0.75f, 0, 1f, 1f, infOther_eyebrow));
+                        VPUtils.LinearFunc(0.75f, 0, 1f, 1f, avg_eyebrow_ud));
                     SetLayerWeight(m_nEyebrowRightLayerIdx, confidence_size * fSeperateWeightR *
-                         VPUtils.LinearFunc(0.75f, 0, 1f, 1f, infOther_eyebrow));
+                         VPUtils.LinearFunc(0.75f, 0, 1f, 1f, avg_eyebrow_ud));
                 }
 
                 SetLayerWeight(m_nEyebrowLeftExtLayerIdx, 0);
                 SetLayerWeight(m_nEyebrowRightExtLayerIdx, 0);
             }
-            Play("LeftEyeSquint", m_nLeftEyeSquintLayerIdx, fSeperateExtWeightL * trackerOutputInfo.actionInputs[30]);
+            Play("LeftEyeSquint", m_nLeftEyeSquintLayerIdx, fSeperateExtWeightL * trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU07S_EyeSquint_Left]);
             AnimatorComponent.SetFloat("left_eyebrow_ud", left_eyebrow_ud);
             AnimatorComponent.SetFloat("left_eyebrow_ext_ud", left_eyebrow_ext_down);
-            Play("RightEyeSquint", m_nRightEyeSquintLayerIdx, fSeperateExtWeightR * trackerOutputInfo.actionInputs[31]);
+            Play("RightEyeSquint", m_nRightEyeSquintLayerIdx, fSeperateExtWeightR * trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU07SR_EyeSquint_Right]);
             AnimatorComponent.SetFloat("right_eyebrow_ud", right_eyebrow_ud);
             AnimatorComponent.SetFloat("right_eyebrow_ext_ud", right_eyebrow_ext_down);
 
-            AnimatorComponent.SetFloat("left_eye_lr", trackerOutputInfo.actionInputs[32]);
-            AnimatorComponent.SetFloat("left_eye_ud", trackerOutputInfo.actionInputs[33]);
-            AnimatorComponent.SetFloat("right_eye_lr", trackerOutputInfo.actionInputs[34]);
-            AnimatorComponent.SetFloat("right_eye_ud", trackerOutputInfo.actionInputs[35]);
+            AnimatorComponent.SetFloat("left_eye_lr", trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU62_EyeExpression_L_LeftRight]);
+            AnimatorComponent.SetFloat("left_eye_ud", trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU63_EyeExpression_L_UpDown]);
+            AnimatorComponent.SetFloat("right_eye_lr", trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU64_EyeExpression_R_LeftRight]);
+            AnimatorComponent.SetFloat("right_eye_ud", trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU65_EyeExpression_R_UpDown]);
 
 			//for visemes
 			for (int i = m_nViseme_AA_LayerIdx; i <= m_nViseme_FV_LayerIdx; ++i)

@@ -137,8 +137,8 @@ public class AvatarAnimCompBase : MonoBehaviour {
 		{
 			z = 0.0f;
 		}
-		float x3 = VPUtils.LinearFunc(0.3f, -0.5f, 0.7f, 0.5f, trackerOutputInfo.actionInputs[1]);
-		float x0 = VPUtils.LinearFunc(0.3f, -0.5f, 0.7f, 0.5f, trackerOutputInfo.actionInputs[0]);
+		float x3 = VPUtils.LinearFunc(0.3f, -0.5f, 0.7f, 0.5f, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eFE_Head_Yaw]);
+		float x0 = VPUtils.LinearFunc(0.3f, -0.5f, 0.7f, 0.5f, trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eFE_Head_Pitch]);
 		
 		Vector3 vEyeLPos = new Vector3();
 		Vector3 vEyeRPos = new Vector3();

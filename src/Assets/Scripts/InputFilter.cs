@@ -169,8 +169,8 @@ public class InputFilter : MonoBehaviour
         m_fUnveilTeeth = new cDampedNamedVar(-0.1f, 0.5f, PUPIL_BEHAVIOR_SMOOTH_TIRED);
         m_fUnveilTeethDown = new cDampedNamedVar(-0.9f, -0.5f, PUPIL_BEHAVIOR_SMOOTH_TIRED);
 
-        m_arrVisemes = new cDampedNamedVar[16];
-        for (int i = 0; i < 16; ++i)
+        m_arrVisemes = new cDampedNamedVar[(int)eVisemeTypes.eViseme_COUNT];
+        for (int i = 0; i < (int)eVisemeTypes.eViseme_COUNT; ++i)
         {
             m_arrVisemes[i] = new cDampedNamedVar(0f, 1f, PUPIL_BEHAVIOR_SMOOTH_TIRED);
         }
@@ -237,7 +237,7 @@ public class InputFilter : MonoBehaviour
         m_fUnveilTeeth.Reset( -0.1f, 0.5f, PUPIL_BEHAVIOR_SMOOTH_TIRED);
         m_fUnveilTeethDown.Reset( -0.9f, -0.5f, PUPIL_BEHAVIOR_SMOOTH_TIRED);
 
-        for (int i = 0; i < 16; ++i)
+        for (int i = 0; i < (int)eVisemeTypes.eViseme_COUNT; ++i)
         {
             m_arrVisemes[i].Reset(0f, 1f, PUPIL_BEHAVIOR_SMOOTH_TIRED);
         }
@@ -337,8 +337,8 @@ public class InputFilter : MonoBehaviour
         if (info.eyeLeftUnit.x == float.PositiveInfinity || info.eyeRightUnit.x == float.PositiveInfinity ||
             info.eyeLeftUnit.y == float.PositiveInfinity || info.eyeRightUnit.y == float.PositiveInfinity)
         {
-            float fCurrentHeadZPerc = 0.5f * m_fEyeLRLeft.GetNormalizedCurrentValue() + 0.5f * m_fEyeLRRight.GetNormalizedCurrentValue();
-            if ((info.fYaw < 0f && fCurrentHeadZPerc < 0.5f) || (info.fYaw > 0f && fCurrentHeadZPerc > 0.5f))
+            float fGazeLRPerc = 0.5f * m_fEyeLRLeft.GetNormalizedCurrentValue() + 0.5f * m_fEyeLRRight.GetNormalizedCurrentValue();
+            if ((info.fYaw < 0f && fGazeLRPerc < 0.5f) || (info.fYaw > 0f && fGazeLRPerc > 0.5f))
             {
                 return true;
             }
@@ -381,8 +381,8 @@ public class InputFilter : MonoBehaviour
         if (info.eyeLeftUnit.x == float.PositiveInfinity || info.eyeRightUnit.x == float.PositiveInfinity ||
             info.eyeLeftUnit.y == float.PositiveInfinity || info.eyeRightUnit.y == float.PositiveInfinity)
         {
-            float fCurrentHeadZPerc = 0.5f * m_fEyeLRLeft.GetNormalizedCurrentValue() + 0.5f * m_fEyeLRRight.GetNormalizedCurrentValue();
-            if ((info.fYaw < 0f && fCurrentHeadZPerc < 0.5f) || (info.fYaw > 0f && fCurrentHeadZPerc > 0.5f))
+            float fGazeLRPerc = 0.5f * m_fEyeLRLeft.GetNormalizedCurrentValue() + 0.5f * m_fEyeLRRight.GetNormalizedCurrentValue();
+            if ((info.fYaw < 0f && fGazeLRPerc < 0.5f) || (info.fYaw > 0f && fGazeLRPerc > 0.5f))
             {
                 return false;
             }
@@ -445,17 +445,17 @@ public class InputFilter : MonoBehaviour
         m_fEyeSquintLeft.Update(info.eyeLeftSquint);
         m_fEyeSquintRight.Update(info.eyeRightSquint);
 
-        float fX = 0, fY = 0, fZ = 0;
+        float fEyeLeftLR = 0, fEyeRightLR = 0, fEyesUD = 0;
         if (currentAvatar != null)
         {
 
-            currentAvatar.LookAtCamera(ref fX, ref fY, ref fZ);
+            currentAvatar.LookAtCamera(ref fEyeLeftLR, ref fEyeRightLR, ref fEyesUD);
         }
 
-        m_fEyeLRLeft.Update(VPUtils.LinearFunc(0f, m_fEyeLRLeft.GetRangeMin(), 1f, m_fEyeLRLeft.GetRangeMax(), fX));
-        m_fEyeLRRight.Update(VPUtils.LinearFunc(0f, m_fEyeLRRight.GetRangeMin(), 1f, m_fEyeLRRight.GetRangeMax(), fY));
-        m_fEyeUDLeft.Update(VPUtils.LinearFunc(0f, m_fEyeUDLeft.GetRangeMin(), 1f, m_fEyeUDLeft.GetRangeMax(), fZ));
-        m_fEyeUDRight.Update(VPUtils.LinearFunc(0f, m_fEyeUDRight.GetRangeMin(), 1f, m_fEyeUDRight.GetRangeMax(), fZ));
+        m_fEyeLRLeft.Update(VPUtils.LinearFunc(0f, m_fEyeLRLeft.GetRangeMin(), 1f, m_fEyeLRLeft.GetRangeMax(), fEyeLeftLR));
+        m_fEyeLRRight.Update(VPUtils.LinearFunc(0f, m_fEyeLRRight.GetRangeMin(), 1f, m_fEyeLRRight.GetRangeMax(), fEyeRightLR));
+        m_fEyeUDLeft.Update(VPUtils.LinearFunc(0f, m_fEyeUDLeft.GetRangeMin(), 1f, m_fEyeUDLeft.GetRangeMax(), fEyesUD));
+        m_fEyeUDRight.Update(VPUtils.LinearFunc(0f, m_fEyeUDRight.GetRangeMin(), 1f, m_fEyeUDRight.GetRangeMax(), fEyesUD));
 
         // Eye brows...
         if (m_fEyebrowInUpLeft.GetNormalizedCurrentValue() > 0f)
@@ -650,23 +650,23 @@ public class InputFilter : MonoBehaviour
 
         m_fEyebrowsHide.UpdateToMin();
 
-        float fX = 0, fY = 0, fZ = 0;
+        float fEyeLeftLR = 0, fEyeRightLR = 0, fEyesUD = 0;
         if (currentAvatar != null)
         {
             if (!s_bLookAtPointer)
             {
-                currentAvatar.LookAtCamera(ref fX, ref fY, ref fZ);
+                currentAvatar.LookAtCamera(ref fEyeLeftLR, ref fEyeRightLR, ref fEyesUD);
             }
             else
             {
-                currentAvatar.LookAtMouse(ref fX, ref fY, ref fZ);
+                currentAvatar.LookAtMouse(ref fEyeLeftLR, ref fEyeRightLR, ref fEyesUD);
             }
         }
 
-        m_fEyeLRLeft.Update(VPUtils.LinearFunc(0f, m_fEyeLRLeft.GetRangeMin(), 1f, m_fEyeLRLeft.GetRangeMax(), fX));
-        m_fEyeLRRight.Update(VPUtils.LinearFunc(0f, m_fEyeLRRight.GetRangeMin(), 1f, m_fEyeLRRight.GetRangeMax(), fY));
-        m_fEyeUDLeft.Update(VPUtils.LinearFunc(0f, m_fEyeUDLeft.GetRangeMin(), 1f, m_fEyeUDLeft.GetRangeMax(), fZ));
-        m_fEyeUDRight.Update(VPUtils.LinearFunc(0f, m_fEyeUDRight.GetRangeMin(), 1f, m_fEyeUDRight.GetRangeMax(), fZ));
+        m_fEyeLRLeft.Update(VPUtils.LinearFunc(0f, m_fEyeLRLeft.GetRangeMin(), 1f, m_fEyeLRLeft.GetRangeMax(), fEyeLeftLR));
+        m_fEyeLRRight.Update(VPUtils.LinearFunc(0f, m_fEyeLRRight.GetRangeMin(), 1f, m_fEyeLRRight.GetRangeMax(), fEyeRightLR));
+        m_fEyeUDLeft.Update(VPUtils.LinearFunc(0f, m_fEyeUDLeft.GetRangeMin(), 1f, m_fEyeUDLeft.GetRangeMax(), fEyesUD));
+        m_fEyeUDRight.Update(VPUtils.LinearFunc(0f, m_fEyeUDRight.GetRangeMin(), 1f, m_fEyeUDRight.GetRangeMax(), fEyesUD));
 
         m_fEyebrowInUpLeft.UpdateToMin();
         m_fEyebrowInDownLeft.UpdateToMax();
@@ -693,7 +693,7 @@ public class InputFilter : MonoBehaviour
         m_fEyeBrowOuterLeft = m_fEyebrowOutUpDownLeft.GetNormalizedCurrentValue();
         m_fEyeBrowOuterRight = m_fEyebrowOutUpDownRight.GetNormalizedCurrentValue();
 
-        for (int i = 0; i < 16; ++i)
+        for (int i = 0; i < (int)eVisemeTypes.eViseme_COUNT; ++i)
         {
             m_arrVisemes[i].Reset(0f, 1f, PUPIL_BEHAVIOR_SMOOTH_TIRED);
         }
@@ -733,9 +733,9 @@ public class InputFilter : MonoBehaviour
         currentAvatar.trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU12R_SmileUnsure]/*8*/ = m_fSmileUnsure.GetNormalizedCurrentValue();
 
         // eyes-ex
-        currentAvatar.trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU01_OuterBrowRaiser_Left]/*20*/ = m_fEyeBrowInnerLeft;
-        currentAvatar.trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU01LR_InnerBrowLeft]/*21*/ = m_fEyeBrowInnerRight;
-        currentAvatar.trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU02_OuterBrowRaiser_Right]/*22*/ = m_fEyeBrowOuterLeft;
+        currentAvatar.trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU01_InnerBrowRaiser_Left]/*20*/ = m_fEyeBrowInnerLeft;
+        currentAvatar.trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU01LR_InnerBrowRaiser_Right]/*21*/ = m_fEyeBrowInnerRight;
+        currentAvatar.trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU02_OuterBrowRaiser_Left]/*22*/ = m_fEyeBrowOuterLeft;
         currentAvatar.trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU02LR_OuterBrowRaiser_Right]/*23*/ = m_fEyeBrowOuterRight;
 
         currentAvatar.trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU05_InnerBrowRaiser_Left]/*24*/ = m_fEyebrowInSecUpDownLeft.GetNormalizedCurrentValue();
@@ -752,7 +752,7 @@ public class InputFilter : MonoBehaviour
         currentAvatar.trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU07S_EyeSquint_Left]/*30*/ = m_fEyeSquintLeft.GetNormalizedCurrentValue();
         currentAvatar.trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU07SR_EyeSquint_Right]/*31*/ = m_fEyeSquintRight.GetNormalizedCurrentValue();
 
-        for (int i = 0; i < 16; ++i)
+        for (int i = 0; i < (int)eVisemeTypes.eViseme_COUNT; ++i)
         {
             currentAvatar.trackerOutputInfo.visemeInputs[i]/*0 - 15*/= m_arrVisemes[i].GetNormalizedCurrentValue();
         }
@@ -1099,25 +1099,25 @@ public class InputFilter : MonoBehaviour
         }
 
         // gaze
-        float fX = 0, fY = 0, fZ = 0;
+        float fEyeLeftLR = 0, fEyeRightLR = 0, fEyesUD = 0;
         if (currentAvatar != null)
         {
             if (!s_bLookAtPointer)
             {
-                currentAvatar.LookAtCamera(ref fX, ref fY, ref fZ);
+                currentAvatar.LookAtCamera(ref fEyeLeftLR, ref fEyeRightLR, ref fEyesUD);
             }
             else
             {
-                currentAvatar.LookAtMouse(ref fX, ref fY, ref fZ);
+                currentAvatar.LookAtMouse(ref fEyeLeftLR, ref fEyeRightLR, ref fEyesUD);
             }
         }
 
         if (s_bLookAtPointer)
         {
-            m_fEyeLRLeft.Update(VPUtils.LinearFunc(0f, m_fEyeLRLeft.GetRangeMin(), 1f, m_fEyeLRLeft.GetRangeMax(), fX));
-            m_fEyeLRRight.Update(VPUtils.LinearFunc(0f, m_fEyeLRRight.GetRangeMin(), 1f, m_fEyeLRRight.GetRangeMax(), fY));
-            m_fEyeUDLeft.Update(VPUtils.LinearFunc(0f, m_fEyeUDLeft.GetRangeMin(), 1f, m_fEyeUDLeft.GetRangeMax(), fZ));
-            m_fEyeUDRight.Update(VPUtils.LinearFunc(0f, m_fEyeUDRight.GetRangeMin(), 1f, m_fEyeUDRight.GetRangeMax(), fZ));
+            m_fEyeLRLeft.Update(VPUtils.LinearFunc(0f, m_fEyeLRLeft.GetRangeMin(), 1f, m_fEyeLRLeft.GetRangeMax(), fEyeLeftLR));
+            m_fEyeLRRight.Update(VPUtils.LinearFunc(0f, m_fEyeLRRight.GetRangeMin(), 1f, m_fEyeLRRight.GetRangeMax(), fEyeRightLR));
+            m_fEyeUDLeft.Update(VPUtils.LinearFunc(0f, m_fEyeUDLeft.GetRangeMin(), 1f, m_fEyeUDLeft.GetRangeMax(), fEyesUD));
+            m_fEyeUDRight.Update(VPUtils.LinearFunc(0f, m_fEyeUDRight.GetRangeMin(), 1f, m_fEyeUDRight.GetRangeMax(), fEyesUD));
         }
         else
         {
@@ -1126,8 +1126,8 @@ public class InputFilter : MonoBehaviour
             float fAvgOrientationX = info.eyeLeftUnit.x * 0.5f + info.eyeRightUnit.x * 0.5f;
             float fAvgOrientationY = info.eyeLeftUnit.y * 0.5f + info.eyeRightUnit.y * 0.5f;
 
-            float fCurrentHeadZPerc = m_fEyeLRLeft.SimulateUpdate(fAvgOrientationX) * 0.5f + m_fEyeLRRight.SimulateUpdate(fAvgOrientationX) * 0.5f;
-            float fCurrentHeadXPerc = m_fEyeUDLeft.SimulateUpdate(fAvgOrientationY) * 0.5f + m_fEyeUDRight.SimulateUpdate(fAvgOrientationY) * 0.5f;
+            float fGazeLRPerc = m_fEyeLRLeft.SimulateUpdate(fAvgOrientationX) * 0.5f + m_fEyeLRRight.SimulateUpdate(fAvgOrientationX) * 0.5f;
+            float fGazeUDPerc = m_fEyeUDLeft.SimulateUpdate(fAvgOrientationY) * 0.5f + m_fEyeUDRight.SimulateUpdate(fAvgOrientationY) * 0.5f;
 
             if (ShouldArtificiallyLookBack(info))
             {
@@ -1137,35 +1137,35 @@ public class InputFilter : MonoBehaviour
             {
                 if (m_bEyeBlinkLeft || m_bEyeBlinkRight || ShouldArtificiallyLookAtCam(info))
                 {
-                    m_fEyeLRLeft.Update(VPUtils.LinearFunc(0f, m_fEyeLRLeft.GetRangeMin(), 1f, m_fEyeLRLeft.GetRangeMax(), fX));
-                    m_fEyeLRRight.Update(VPUtils.LinearFunc(0f, m_fEyeLRRight.GetRangeMin(), 1f, m_fEyeLRRight.GetRangeMax(), fY));
-                    m_fEyeUDLeft.Update(VPUtils.LinearFunc(0f, m_fEyeUDLeft.GetRangeMin(), 1f, m_fEyeUDLeft.GetRangeMax(), fZ));
-                    m_fEyeUDRight.Update(VPUtils.LinearFunc(0f, m_fEyeUDRight.GetRangeMin(), 1f, m_fEyeUDRight.GetRangeMax(), fZ));
+                    m_fEyeLRLeft.Update(VPUtils.LinearFunc(0f, m_fEyeLRLeft.GetRangeMin(), 1f, m_fEyeLRLeft.GetRangeMax(), fEyeLeftLR));
+                    m_fEyeLRRight.Update(VPUtils.LinearFunc(0f, m_fEyeLRRight.GetRangeMin(), 1f, m_fEyeLRRight.GetRangeMax(), fEyeRightLR));
+                    m_fEyeUDLeft.Update(VPUtils.LinearFunc(0f, m_fEyeUDLeft.GetRangeMin(), 1f, m_fEyeUDLeft.GetRangeMax(), fEyesUD));
+                    m_fEyeUDRight.Update(VPUtils.LinearFunc(0f, m_fEyeUDRight.GetRangeMin(), 1f, m_fEyeUDRight.GetRangeMax(), fEyesUD));
                 }
                 else
                 {
                     #region mod for non-deterministic behavior
 
-                    if (!s_bLookAtPointer && (fCurrentHeadZPerc < 0.02f || fCurrentHeadZPerc > 0.98f))
+                    if (!s_bLookAtPointer && (fGazeLRPerc < 0.02f || fGazeLRPerc > 0.98f))
                     {
                         m_fEyeLRLeft.Update(fAvgOrientationX);
                         m_fEyeLRRight.Update(fAvgOrientationX);
                     }
                     else
                     {
-                        m_fEyeLRLeft.Update(VPUtils.LinearFunc(0f, m_fEyeLRLeft.GetRangeMin(), 1f, m_fEyeLRLeft.GetRangeMax(), fX));
-                        m_fEyeLRRight.Update(VPUtils.LinearFunc(0f, m_fEyeLRRight.GetRangeMin(), 1f, m_fEyeLRRight.GetRangeMax(), fY));
+                        m_fEyeLRLeft.Update(VPUtils.LinearFunc(0f, m_fEyeLRLeft.GetRangeMin(), 1f, m_fEyeLRLeft.GetRangeMax(), fEyeLeftLR));
+                        m_fEyeLRRight.Update(VPUtils.LinearFunc(0f, m_fEyeLRRight.GetRangeMin(), 1f, m_fEyeLRRight.GetRangeMax(), fEyeRightLR));
                     }
 
-                    if (!s_bLookAtPointer && (fCurrentHeadXPerc < 0.02f || fCurrentHeadXPerc > 0.98f))
+                    if (!s_bLookAtPointer && (fGazeUDPerc < 0.02f || fGazeUDPerc > 0.98f))
                     {
                         m_fEyeUDLeft.Update(fAvgOrientationY);
                         m_fEyeUDRight.Update(fAvgOrientationY);
                     }
                     else
                     {
-                        m_fEyeUDLeft.Update(VPUtils.LinearFunc(0f, m_fEyeUDLeft.GetRangeMin(), 1f, m_fEyeUDLeft.GetRangeMax(), fZ));
-                        m_fEyeUDRight.Update(VPUtils.LinearFunc(0f, m_fEyeUDRight.GetRangeMin(), 1f, m_fEyeUDRight.GetRangeMax(), fZ));
+                        m_fEyeUDLeft.Update(VPUtils.LinearFunc(0f, m_fEyeUDLeft.GetRangeMin(), 1f, m_fEyeUDLeft.GetRangeMax(), fEyesUD));
+                        m_fEyeUDRight.Update(VPUtils.LinearFunc(0f, m_fEyeUDRight.GetRangeMin(), 1f, m_fEyeUDRight.GetRangeMax(), fEyesUD));
                     }
 
                     #endregion
@@ -1259,7 +1259,7 @@ public class InputFilter : MonoBehaviour
 
         if (!bIsTalking || bIsSilence)
         {
-            for (int i = 0; i < 16; ++i)
+            for (int i = 0; i < (int)eVisemeTypes.eViseme_COUNT; ++i)
             {
                 m_arrVisemes[i].SetSmoothTime(s_fDecVisemeSmoothVal);
                 m_arrVisemes[i].Update(0f);
@@ -1271,7 +1271,7 @@ public class InputFilter : MonoBehaviour
             return;
         }
 
-        List<int> lWeightless = new List<int>();
+        List<int> lUpdatedVisemes = new List<int>();
         float fVisemesSummaryWeight = 0f;
         float fTopWeightVal = 0f;
 
@@ -1331,7 +1331,7 @@ public class InputFilter : MonoBehaviour
             m_arrVisemes[(int)nTopViseme].SetInitialSmoothTime(_fTopWeightSmooth);
             m_arrVisemes[(int)nTopViseme].SetSmoothTime(s_fIncVisemeSmoothVal);
             m_arrVisemes[(int)nTopViseme].Update(fTopViseme);
-            lWeightless.Add((int)nTopViseme);
+            lUpdatedVisemes.Add((int)nTopViseme);
             fVisemesSummaryWeight += fTopViseme;
         }
 
@@ -1344,7 +1344,7 @@ public class InputFilter : MonoBehaviour
                 m_arrVisemes[(int)oTempViseme.nViseme].SetInitialSmoothTime(_fTopWeightSmooth);
                 m_arrVisemes[(int)oTempViseme.nViseme].SetSmoothTime(s_fIncVisemeSmoothVal);
                 m_arrVisemes[(int)oTempViseme.nViseme].Update(lWeights[i]);
-                lWeightless.Add((int)oTempViseme.nViseme);
+                lUpdatedVisemes.Add((int)oTempViseme.nViseme);
                 fVisemesSummaryWeight += lWeights[i];
             }
         }
@@ -1352,20 +1352,20 @@ public class InputFilter : MonoBehaviour
         #endregion
 
         // update others
-        for (int i = 0; i < 16; ++i)
+        for (int i = 0; i < (int)eVisemeTypes.eViseme_COUNT; ++i)
         {
-            bool bMissed = false;
+            bool bAlreadyUpdated = false;
 
-            for (int j = 0; j < lWeightless.Count; ++j)
+            for (int j = 0; j < lUpdatedVisemes.Count; ++j)
             {
-                if (i == lWeightless[j])
+                if (i == lUpdatedVisemes[j])
                 {
-                    bMissed = true;
+                    bAlreadyUpdated = true;
                     break;
                 }
             }
 
-            if (!bMissed)
+            if (!bAlreadyUpdated)
             {
                 if (bIsSilence)
                 {
@@ -1395,8 +1395,7 @@ public class InputFilter : MonoBehaviour
 
     void UpdateEyeMovementBehavior()
     {
-        float fDeltaTime = Time.deltaTime;
-        m_fEyeMovementTimer += fDeltaTime;
+        m_fEyeMovementTimer += Time.deltaTime;
 
         float fTimeMultiplier = 1f;
 

@@ -39,7 +39,7 @@ public class tTrackerInfo
     public tActionUnits actionUnits = new tActionUnits();
 
     public tVisemeConstituent[] arrVisemeConstituents = new tVisemeConstituent[3];
-    public float[] visemeInputs = new float[16];
+    public float[] visemeInputs = new float[(int)eVisemeTypes.eViseme_COUNT];
 
     public FaceMask.TrackerData[] FaceMasks = new FaceMask.TrackerData[5];
 

@@ -1,7 +1,7 @@
 public class tTrackerOutputInfo
 {
     public float[] actionInputs = new float[76];
-    public float[] visemeInputs = new float[16];
+    public float[] visemeInputs = new float[(int)eVisemeTypes.eViseme_COUNT];
 
     public tTrackerOutputInfo()
     {
@@ -10,25 +10,25 @@ public class tTrackerOutputInfo
             actionInputs[i] = 0;
         }
 
-        actionInputs[0] = 0.5f;
-        actionInputs[1] = 0.5f;
-        actionInputs[2] = 0.5f;
-        actionInputs[3] = 0.5f;
-        actionInputs[4] = 0.5f;
-        actionInputs[5] = 0.5f;
-        actionInputs[15] = 0.5f;
-        actionInputs[20] = 0.5f;
-        actionInputs[21] = 0.5f;
-        actionInputs[22] = 0.5f;
-        actionInputs[23] = 0.5f;
-        actionInputs[24] = 0.5f;
-        actionInputs[25] = 0.5f;
-        actionInputs[26] = 0.33f;
-        actionInputs[27] = 0.33f;
-        actionInputs[32] = 0.5f;
-        actionInputs[33] = 0.5f;
-        actionInputs[34] = 0.5f;
-        actionInputs[35] = 0.5f;
+        actionInputs[(int)eActionUnitTypes.eFE_Head_Pitch] = 0.5f;
+        actionInputs[(int)eActionUnitTypes.eFE_Head_Yaw] = 0.5f;
+        actionInputs[(int)eActionUnitTypes.eFE_Head_Roll] = 0.5f;
+        actionInputs[(int)eActionUnitTypes.eFE_Body_Pitch] = 0.5f;
+        actionInputs[(int)eActionUnitTypes.eFE_Body_Yaw] = 0.5f;
+        actionInputs[(int)eActionUnitTypes.eFE_Body_Roll] = 0.5f;
+        actionInputs[(int)eActionUnitTypes.eAU18LR_KissLeftRight] = 0.5f;
+        actionInputs[(int)eActionUnitTypes.eAU01_InnerBrowRaiser_Left] = 0.5f;
+        actionInputs[(int)eActionUnitTypes.eAU01LR_InnerBrowRaiser_Right] = 0.5f;
+        actionInputs[(int)eActionUnitTypes.eAU02_OuterBrowRaiser_Left] = 0.5f;
+        actionInputs[(int)eActionUnitTypes.eAU02LR_OuterBrowRaiser_Right] = 0.5f;
+        actionInputs[(int)eActionUnitTypes.eAU05_InnerBrowRaiser_Left] = 0.5f;
+        actionInputs[(int)eActionUnitTypes.eAU05LR_InnerBrowRaiser_Right] = 0.5f;
+        actionInputs[(int)eActionUnitTypes.eAU45_BlinkClosed_Left] = 0.33f;
+        actionInputs[(int)eActionUnitTypes.eAU45R_BlinkClosed_Right] = 0.33f;
+        actionInputs[(int)eActionUnitTypes.eAU62_EyeExpression_L_LeftRight] = 0.5f;
+        actionInputs[(int)eActionUnitTypes.eAU63_EyeExpression_L_UpDown] = 0.5f;
+        actionInputs[(int)eActionUnitTypes.eAU64_EyeExpression_R_LeftRight] = 0.5f;
+        actionInputs[(int)eActionUnitTypes.eAU65_EyeExpression_R_UpDown] = 0.5f;
         actionInputs[62] = 1;
         actionInputs[52] = 0.2f;
         actionInputs[50] = 0.5f;
@@ -53,7 +53,7 @@ public class tTrackerOutputInfo
         actionInputs[71] = 0.66f;
         actionInputs[72] = 0.66f;
         actionInputs[73] = 0.66f;
-        for (int i = 0; i < 16; i++)
+        for (int i = 0; i < (int)eVisemeTypes.eViseme_COUNT; i++)
         {
             visemeInputs[i] = 0;
         }

@@ -258,14 +258,14 @@ public class Avatar2D : AvatarAnimCompBase {
 
         bool bIsInputNameShizuku = m_strAvatarName.ToLower().CompareTo("shizuku") == 0;
 
-        int nKay = bIsInputNameShizuku ? -1 : model.getParamIndex("PARAM_CHEEK");
-        int nHennezia = model.getParamIndex("PARAM_TERE");
+        int nCheekParamIndex = bIsInputNameShizuku ? -1 : model.getParamIndex("PARAM_CHEEK");
+        int nTereParamIndex = model.getParamIndex("PARAM_TERE");
         int nMergeParamIndex = -1;
 
-        if(nKay !=-1 && nHennezia != -1) {
-            nMergeParamIndex = Mathf.Min(nKay, nHennezia);
+        if(nCheekParamIndex !=-1 && nTereParamIndex != -1) {
+            nMergeParamIndex = Mathf.Min(nCheekParamIndex, nTereParamIndex);
         } else {
-            nMergeParamIndex = Mathf.Max(nKay, nHennezia);
+            nMergeParamIndex = Mathf.Max(nCheekParamIndex, nTereParamIndex);
         }
 
         m_arrInputSpecialPoses[0].Init(model, nMergeParamIndex, 0.0f, 1.0f, 0.5f);
@@ -336,8 +336,8 @@ public class Avatar2D : AvatarAnimCompBase {
 
     void UpdateEyesLidsInputs() {
 
-        float fEyeL = trackerOutputInfo.actionInputs[26];
-        float fEyeR = trackerOutputInfo.actionInputs[27];
+        float fEyeL = trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU45_BlinkClosed_Left];
+        float fEyeR = trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU45R_BlinkClosed_Right];
 
         if(fEyeL <= 0.33f) {
             fEyeL = VPUtils.LinearFunc(0.0f, 0.0f, 0.33f, 0.1f, fEyeL);
@@ -365,17 +365,17 @@ public class Avatar2D : AvatarAnimCompBase {
             trackerOutputInfo.actionInputs[28] * 0.5f +
             trackerOutputInfo.actionInputs[29] * 0.5f);
 
-        m_pInputEyeLeftPupPosX.Set(trackerOutputInfo.actionInputs[32]);
-        m_pInputEyeRightPupPosX.Set(trackerOutputInfo.actionInputs[34]);
+        m_pInputEyeLeftPupPosX.Set(trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU62_EyeExpression_L_LeftRight]);
+        m_pInputEyeRightPupPosX.Set(trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU64_EyeExpression_R_LeftRight]);
 
-        m_pInputEyeLeftPupPosY.Set(trackerOutputInfo.actionInputs[33]);
-        m_pInputEyeRightPupPosY.Set(trackerOutputInfo.actionInputs[35]);
+        m_pInputEyeLeftPupPosY.Set(trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU63_EyeExpression_L_UpDown]);
+        m_pInputEyeRightPupPosY.Set(trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU65_EyeExpression_R_UpDown]);
     }
 
     void UpdateEyebrowsInputs() {
 
-        float fBrowR_Up = trackerOutputInfo.actionInputs[23];
-        float fBrowR_Down = trackerOutputInfo.actionInputs[21];
+        float fBrowR_Up = trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU02LR_OuterBrowRaiser_Right];
+        float fBrowR_Down = trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU01LR_InnerBrowRaiser_Right];
 
         float fBrowR_Y = 0.5f;
 
@@ -385,8 +385,8 @@ public class Avatar2D : AvatarAnimCompBase {
             fBrowR_Y= VPUtils.LinearFunc(0.25f, 1.0f, 0.5f, 0.5f, fBrowR_Down * 0.5f + fBrowR_Up * 0.5f);
         }
 
-        float fBrowL_Up = trackerOutputInfo.actionInputs[22];
-        float fBrowL_Down = trackerOutputInfo.actionInputs[20];
+        float fBrowL_Up = trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU02_OuterBrowRaiser_Left];
+        float fBrowL_Down = trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU01_InnerBrowRaiser_Left];
 
         float fBrowL_Y = 0.5f;
 
@@ -402,10 +402,10 @@ public class Avatar2D : AvatarAnimCompBase {
         m_pVarEyeBrowR_Form.Update(fBrowR_Y);
         m_pVarEyeBrowL_Form.Update(fBrowL_Y);
 
-        m_pVarEyeBrowR_Angle.Update(trackerOutputInfo.actionInputs[21]);
-        m_pVarEyeBrowL_Angle.Update(trackerOutputInfo.actionInputs[20]);
+        m_pVarEyeBrowR_Angle.Update(trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU01LR_InnerBrowRaiser_Right]);
+        m_pVarEyeBrowL_Angle.Update(trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU01_InnerBrowRaiser_Left]);
 
-        float fEyeFormFinalValue_n = trackerOutputInfo.actionInputs[21] * 0.5f + trackerOutputInfo.actionInputs[20] * 0.5f;
+        float fEyeFormFinalValue_n = trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU01LR_InnerBrowRaiser_Right] * 0.5f + trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU01_InnerBrowRaiser_Left] * 0.5f;
 
         m_pVarEyeForm.Update(fEyeFormFinalValue_n);
 
@@ -431,31 +431,31 @@ public class Avatar2D : AvatarAnimCompBase {
             0.0f,
             1.0f,
             1.0f,
-            trackerOutputInfo.actionInputs[9] * 0.5f +
-            trackerOutputInfo.actionInputs[10] * 0.5f -
-            (trackerOutputInfo.actionInputs[11] * 0.5f + trackerOutputInfo.actionInputs[12] * 0.5f));
+            trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU20_Mouth_Stretch] * 0.5f +
+            trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU20R_Mouth_StretchRight] * 0.5f -
+            (trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU20S_Mouth_StretchUpset] * 0.5f + trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU20SR_Mouth_StretchUpsetRight] * 0.5f));
 
         m_pInputMouthForm.Set(fMouthForm_Value);
-        m_pInputMouthWideOpen.Set(trackerOutputInfo.actionInputs[13]);
+        m_pInputMouthWideOpen.Set(trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eAU26_Open]);
     }
 
     void UpdateHead() {
 
-        m_pInputHeadTwist.Set(trackerOutputInfo.actionInputs[1]);
-        m_pInputHeadUD.Set(trackerOutputInfo.actionInputs[0]);
-        m_pInputHeadLR.Set(trackerOutputInfo.actionInputs[2]);
+        m_pInputHeadTwist.Set(trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eFE_Head_Yaw]);
+        m_pInputHeadUD.Set(trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eFE_Head_Pitch]);
+        m_pInputHeadLR.Set(trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eFE_Head_Roll]);
 
         // project last legs movements to body, for realism
         float fLegLRCompensation = 0.0f;
 
-        float fLegsLR = trackerOutputInfo.actionInputs[2];
+        float fLegsLR = trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eFE_Head_Roll];
 
         const float LEG_CONST_AMPLITUDE = 0.07f;
 
         fLegLRCompensation = VPUtils.LinearFunc(0.0f, LEG_CONST_AMPLITUDE, 1.0f, -LEG_CONST_AMPLITUDE, fLegsLR);
-        m_pInputMoveLR.Set(trackerOutputInfo.actionInputs[5] + fLegLRCompensation);
-        m_pInputMoveFB.Set(trackerOutputInfo.actionInputs[3]);
-        m_pInputMoveTwist.Set(trackerOutputInfo.actionInputs[4]);
+        m_pInputMoveLR.Set(trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eFE_Body_Roll] + fLegLRCompensation);
+        m_pInputMoveFB.Set(trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eFE_Body_Pitch]);
+        m_pInputMoveTwist.Set(trackerOutputInfo.actionInputs[(int)eActionUnitTypes.eFE_Body_Yaw]);
     }
 
     //--------------------------------------------------------------------------
