@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// The avatar, background and shop jobs J11-J15, driven through the start as a user does.
+// The avatar, background and shop jobs, driven through the start as a user does.
 public class JobsAvatarShopTests : IDisposable
 {
 	public JobsAvatarShopTests()
@@ -28,7 +28,7 @@ public class JobsAvatarShopTests : IDisposable
 	// Menus built from the list files (locked items named unavailable_ with their state image on); the avatars button opens the
 	// current avatar's category, a category button switches menus, the back key closes them; scroll arrows only where items don't fit.
 	[Fact]
-	public void J11_Menus()
+	public void Menus()
 	{
 		void Arrows(string menu, bool left, bool right)
 		{
@@ -84,7 +84,7 @@ public class JobsAvatarShopTests : IDisposable
 	[Theory]
 	[InlineData(null, "AvatarsWindow/avatar02", "avatar02", "avatar02", typeof(Avatar3D))]
 	[InlineData("Live2D", "Live2DWindow/avatarlive2d01", "avatarlive2d01", "Live2DAvatar", typeof(Avatar2D))]
-	public void J12_LoadAvatar(string category, string item, string avatar, string model, Type component)
+	public void LoadAvatar(string category, string item, string avatar, string model, Type component)
 	{
 		string folder = Support.StartApp();
 		App.Command("click AvatarsButton");
@@ -110,7 +110,7 @@ public class JobsAvatarShopTests : IDisposable
 	// The default 2D background is fitted to the render texture (360x640, 64x32 texture: scale 1 - 920/360 / (1 + 920/360));
 	// choosing the 3D one replaces it under BackgroundRoot as a cubemap background; the choice is restored at the next start.
 	[Fact]
-	public void J13_LoadBackground()
+	public void LoadBackground()
 	{
 		string folder = Support.StartApp();
 		Material plane = App.Find<MeshRenderer>("BackgroundRoot/bg_2d_01").material;
@@ -135,7 +135,7 @@ public class JobsAvatarShopTests : IDisposable
 	// A custom Live2D avatar (behind the custom Live2D pack) loads from the Live2D folder; DeleteAvatar asks, Yes removes its
 	// folder, reloads the previous avatar and rebuilds the Live2D menu without it.
 	[Fact]
-	public void J14_DeleteCustomAvatar()
+	public void DeleteCustomAvatar()
 	{
 		Support.FaceRigTest_SetDlcBought("custom_live2d_and", 1);
 		string folder = Support.NewDataFolder();
@@ -163,7 +163,7 @@ public class JobsAvatarShopTests : IDisposable
 	// The shop opens full screen (interface: back only) with the points and the catalogue's avatars; an item opens its preview,
 	// Back closes the preview, then the shop.
 	[Fact]
-	public void J15_Shop()
+	public void Shop()
 	{
 		string folder = Support.NewDataFolder();
 		string catalogue = Path.Combine(folder, "catalogue.txt");

@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// The app shell's jobs J01-J10, driven through the start as a user does.
+// The app shell's jobs, driven through the start as a user does.
 public class JobsShellTests : IDisposable
 {
 	public JobsShellTests()
@@ -28,7 +28,7 @@ public class JobsShellTests : IDisposable
 	// First use: intro over the daily-login panel, timestamp stored; render texture at the saved resolution (1/4), feed 480x640.
 	// The next start keeps the timestamp and shows no intro.
 	[Fact]
-	public void J01_Start()
+	public void Start()
 	{
 		string folder = Support.Boot();
 		Assert.True(App.Find("IntroPanel").activeSelf);
@@ -50,7 +50,7 @@ public class JobsShellTests : IDisposable
 
 	// A tap raises the frame rate, idling past FPSSwitchDelay lowers it; a window slides between its pivots over PanelAnimationTime.
 	[Fact]
-	public void J02_PerFrame()
+	public void PerFrame()
 	{
 		Support.StartApp();
 		MainScript main = MainScript.THIS;
@@ -69,7 +69,7 @@ public class JobsShellTests : IDisposable
 
 	// After the render-image copy has run 5 frames, the screenshot panel shows the screen-sized image (no play button).
 	[Fact]
-	public void J03_Screenshot()
+	public void Screenshot()
 	{
 		Support.StartApp();
 		App.Command("click ScreenshotButton");
@@ -85,7 +85,7 @@ public class JobsShellTests : IDisposable
 
 	// Sharing gives the daily screenshot reward (once a day), hands the pixels to the share sheet and closes the panel.
 	[Fact]
-	public void J04_ShareScreenshot()
+	public void ShareScreenshot()
 	{
 		Support.StartApp();
 		MainScript main = MainScript.THIS;
@@ -110,7 +110,7 @@ public class JobsShellTests : IDisposable
 	// Recording: video canvases up, input controllers on the video widget, one frame recorded per frame;
 	// stop: main canvas back, controllers removed, the video preview (play button) left on screen; play shows the recorded file.
 	[Fact]
-	public void J05_Video()
+	public void Video()
 	{
 		Support.StartApp();
 		App.Command("click VideoButton");
@@ -139,7 +139,7 @@ public class JobsShellTests : IDisposable
 	[Theory]
 	[InlineData(false)]
 	[InlineData(true)]
-	public void J06_Calibrate(bool timer)
+	public void Calibrate(bool timer)
 	{
 		Support.StartApp();
 		Assert.Equal("No face detected", App.Find<Text>("NewFaceDetected/Title").text);
@@ -171,7 +171,7 @@ public class JobsShellTests : IDisposable
 
 	// The options window opens on the options tab with localised labels, switches to the about tab, and closes with Back.
 	[Fact]
-	public void J07_Options()
+	public void Options()
 	{
 		Support.StartApp();
 		App.Command("click OptionsButton");
@@ -193,7 +193,7 @@ public class JobsShellTests : IDisposable
 
 	// The facing button flips the camera and rebuilds the feed with the facing's uv; a second press within the cooldown is ignored.
 	[Fact]
-	public void J08_CameraFacing()
+	public void CameraFacing()
 	{
 		Support.StartApp();
 		MainScript main = MainScript.THIS;
@@ -216,7 +216,7 @@ public class JobsShellTests : IDisposable
 
 	// The loyalty reward's notification shows; the calibration notification waits in the queue until the popup's animation ends.
 	[Fact]
-	public void J09_Notifications()
+	public void Notifications()
 	{
 		Support.setTimeString("0", (int)DailyReward.Login);
 		Support.Boot();
@@ -240,7 +240,7 @@ public class JobsShellTests : IDisposable
 
 	// The language list opens from the options; choosing a language saves it, rebuilds the texts and closes the list.
 	[Fact]
-	public void J10_Localisation()
+	public void Localisation()
 	{
 		Support.StartApp();
 		Text optionsTab = App.Find<Text>("OptionsTab/Text");

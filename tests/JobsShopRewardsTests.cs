@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// The shop, rewards, promotions and ads jobs J16-J20, driven through the start as a user does.
+// The shop, rewards, promotions and ads jobs, driven through the start as a user does.
 public class JobsShopRewardsTests : IDisposable
 {
 	const string TimeUrl = "http://www.timeapi.org/utc/now";
@@ -38,7 +38,7 @@ public class JobsShopRewardsTests : IDisposable
 	// The locked custom-Live2D menu item opens the shop on its preview; buying it with money or unlocking it with CREDS fails
 	// (the store answers unpaid): nothing is owned and the menu item stays locked.
 	[Fact]
-	public void J16_UnavailableItemRedirectsToItsPreviewAndBuyingFails()
+	public void UnavailableItemRedirectsToItsPreviewAndBuyingFails()
 	{
 		Support.StartApp(folder);
 		OpenLive2DMenu();
@@ -64,7 +64,7 @@ public class JobsShopRewardsTests : IDisposable
 	// Owned custom Live2D: the menu's add button opens the download panel; a file:// zip is unzipped into the Live2D folder,
 	// the menu gets the avatar, a notification tells; choosing it loads the model from the Live2D folder.
 	[Fact]
-	public void J17_CustomLive2DImportAndLoad()
+	public void CustomLive2DImportAndLoad()
 	{
 		Support.FaceRigTest_SetDlcBought("custom_live2d_and", 1);
 		Support.StartApp(folder);
@@ -95,7 +95,7 @@ public class JobsShopRewardsTests : IDisposable
 	// starts the loyalty bar, which after its fill time gives DailyLoginRewardValue once. A start a day later, reading the
 	// file this one wrote: day 2 gives 15, no first-time bonus again.
 	[Fact]
-	public void J18_FirstLoginThenLoyaltyBarOnceThenDay2()
+	public void FirstLoginThenLoyaltyBarOnceThenDay2()
 	{
 		string save = Path.Combine(folder, "savegame.txt");
 		Support.SetEnv("FACERIG_SAVEGAME_FILE", save);
@@ -126,7 +126,7 @@ public class JobsShopRewardsTests : IDisposable
 	// The promo server (PromoURL mapped to a local file) badges the promoted pack in the shop and schedules the generic promo
 	// notifications: 6, every 14 days from the first multiple of 14 days after the month's start, alternating the 2 messages.
 	[Fact]
-	public void J19_PromoBadgesPackAndSchedulesNotifications()
+	public void PromoBadgesPackAndSchedulesNotifications()
 	{
 		string promo = Path.Combine(folder, "promo.txt");
 		File.WriteAllText(promo, "{\"productId\":\"custom_live2d\",\"loyaltyDiscount\":-50,\"moneyDiscount\":0,\"startDate\":\"2000-01-01\",\"endDate\":\"2099-12-31\"}\n");
@@ -146,7 +146,7 @@ public class JobsShopRewardsTests : IDisposable
 	// Banner shown (150 of 1920 px): ObjectsToMove go up 2560 * 150 / 1920 = 200, ObjectsToScale start above the banner;
 	// ToggleAds(false) puts them back.
 	[Fact]
-	public void J20_AdsMoveTheUiForTheBanner()
+	public void AdsMoveTheUiForTheBanner()
 	{
 		Support.StartApp(folder);
 		RectTransform bottom = (RectTransform)App.Find("BottomSurface").transform;

@@ -10,7 +10,7 @@ using UnityEngine.Rendering;
 using UnityEngine.UI;
 using Xunit;
 
-// The tracking, animation, rendering and customisation jobs J21-J30, driven through the start as a user does.
+// The tracking, animation, rendering and customisation jobs, driven through the start as a user does.
 public class JobsTrackingTests : IDisposable
 {
 	// A neutral face: the first tracked pose calibrates.
@@ -42,7 +42,7 @@ public class JobsTrackingTests : IDisposable
 	// camera (eyes centred), a far gaze turns both eyes; the look-at pitch in degrees, a touch's height against the eyes' height.
 	// Without the tracker interface InputFilter runs on.
 	[Fact]
-	public void J21_Avatar3DFollowsTheTracker()
+	public void Avatar3DFollowsTheTracker()
 	{
 		Support.StartApp();
 		Support.Track("yaw=20 closeL=1 closeR=1 visemes=AA:0.9 confidence=0.5 gazeL=0,0 gazeR=0,0");
@@ -84,7 +84,7 @@ public class JobsTrackingTests : IDisposable
 	// Avatar2D.UpdateModel -> Live2D parameters: head angle remapped to 30..-30, a wink closes one eye (open eyes keep the model
 	// file's 1), mouth open, a head roll leans the body; a custom model named shizuku gets its own parameters.
 	[Fact]
-	public void J22_Live2DFollowsTheTracker()
+	public void Live2DFollowsTheTracker()
 	{
 		Support.FaceRigTest_SetDlcBought("custom_live2d_and", 1);
 		string folder = Support.NewDataFolder(), shizuku = Path.Combine(folder, "Live2D", "avatarlive2dshizuku");
@@ -121,7 +121,7 @@ public class JobsTrackingTests : IDisposable
 	// Retargeting follows the lip offsets (in the support mesh's uv space: +y moves the lips down) and the brow offsets (+y up);
 	// switched off (MainScript.EnableRetargeting, as the option and the avatar list's RetargetingState do) the bones hold.
 	[Fact]
-	public void J23_RetargetingMovesLipAndBrowBonesUntilSwitchedOff()
+	public void RetargetingMovesLipAndBrowBonesUntilSwitchedOff()
 	{
 		Support.StartApp();
 		Transform corner = App.Find("BipLLipCorner").transform, brow = App.Find("BipLEyebrow_2").transform;
@@ -164,7 +164,7 @@ public class JobsTrackingTests : IDisposable
 	// The face mask clones itself for 5 faces; the tracked face 0 poses its bones from the contours, is shown and opens its mouth;
 	// untracked faces stay hidden.
 	[Fact]
-	public void J24_FaceMaskPosedFromContours()
+	public void FaceMaskPosedFromContours()
 	{
 		Support.StartApp();
 		Choose("Facemasks", "FacemasksWindow/avatarmask01");
@@ -186,7 +186,7 @@ public class JobsTrackingTests : IDisposable
 	// samples at 1/60 s: from the rest height down 0.01 * 58/60), weight = 1 - (value - min) / range, written to uv4.x of the
 	// vertices skinned to the cheeks (3 and 5): 0 with the mouth closed, more once Retargeting drops the lower lip.
 	[Fact]
-	public void J25_AnimatedNormalsWriteUv4()
+	public void AnimatedNormalsWriteUv4()
 	{
 		Support.StartApp();
 		Mesh mesh = App.Find<SkinnedMeshRenderer>("AvatarRoot").sharedMesh;
@@ -203,7 +203,7 @@ public class JobsTrackingTests : IDisposable
 	// A modifier of a blended-normals config as ReadModifierData reads it: fractional distances, the axis as a number (0 X, 1 Y,
 	// 2 Z), affected bones only from its own array (an empty one takes none of the next modifier's).
 	[Fact]
-	public void J25_BlendedNormalsConfigReadsNumbersAndItsOwnBones()
+	public void BlendedNormalsConfigReadsNumbersAndItsOwnBones()
 	{
 		Support.StartApp();
 		string config = "m_arrModifiers(0)=(m_strReferenceBoneName=\"BipHead\",m_nReferenceAxis=1,m_strBoneName=\"Bip_LipDown\",m_nAffectedComponent=0,"
@@ -229,7 +229,7 @@ public class JobsTrackingTests : IDisposable
 	// The customisation menu selects the first customisation (hair, shader kept); the picker's colour reaches the selected
 	// customisation's materials; eyes get the customisation shader with type 0. An avatar without customisations opens it too.
 	[Fact]
-	public void J26_CustomisationColourReachesMaterials()
+	public void CustomisationColourReachesMaterials()
 	{
 		Support.StartApp();
 		Support.Frames(2);
@@ -259,7 +259,7 @@ public class JobsTrackingTests : IDisposable
 	// Glasses on the nose (between the eyes, offset 0.1, 0.4), the hat where the ray hits the head's collider (radius 0.12);
 	// key T: transparent avatar with a sphere (world scale 0.05) on every bone, key R: shaders back and spheres gone.
 	[Fact]
-	public void J27_PropsAttachToNoseAndHead()
+	public void PropsAttachToNoseAndHead()
 	{
 		Support.StartApp();
 		App.Command("click PropsButton");
@@ -287,7 +287,7 @@ public class JobsTrackingTests : IDisposable
 	// avatar02's hair: base material + one fur shell per layer (layer i at (i+1)/FurLayers, length 0.6 FurLength, 256x256 noise);
 	// Update passes FurLength on and rebuilds the shells when FurLayers changes.
 	[Fact]
-	public void J28_FurShellsFollowLengthAndLayers()
+	public void FurShellsFollowLengthAndLayers()
 	{
 		Support.StartApp();
 		Choose(null, "AvatarsWindow/avatar02");
@@ -313,7 +313,7 @@ public class JobsTrackingTests : IDisposable
 
 	// The capture camera's frames go into the target cubemap one face a frame; after the last face the next cubemap starts.
 	[Fact]
-	public void J29_CubemapCaptureFillsFacesFrameByFrame()
+	public void CubemapCaptureFillsFacesFrameByFrame()
 	{
 		Support.StartApp();
 		CubemapConvertor convertor = App.Find<CubemapConvertor>("CubemapConvertor");
@@ -339,7 +339,7 @@ public class JobsTrackingTests : IDisposable
 	// the default on both, the 3D background again its light. DownscaleCommandBuffer (called directly: nothing in the app does)
 	// adds its downscale buffer, into a 1x1 target, to the camera.
 	[Fact]
-	public void J30_LightAndDownscaleCommandBuffer()
+	public void LightAndDownscaleCommandBuffer()
 	{
 		Support.StartApp();
 		Color before = RenderSettings.ambientLight;
